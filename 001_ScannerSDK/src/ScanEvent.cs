@@ -1,0 +1,11 @@
+namespace ScannerSDK;
+
+/// <summary>
+/// スキャンイベント。
+/// </summary>
+public sealed record ScanEvent(
+    ulong TimestampMs,
+    int BarcodeType,
+    string Text,
+    byte[] TextBytes,
+    byte[] RawBytes);

@@ -1,0 +1,3 @@
+namespace Scanner.Domain.DataReceive;
+
+public sealed record ReceiveFilterOption(string Key, string Label);

@@ -1,0 +1,8 @@
+namespace Scanner.Domain.Device;
+
+public enum DeviceModelSource
+{
+    Unknown,
+    Automatic,
+    Manual
+}

@@ -1,0 +1,10 @@
+namespace Scanner.Domain.Device;
+
+public enum DeviceQuickAction
+{
+    TriggerScan,
+    Sleep,
+    SaveCustomDefaults,
+    RestoreCustomDefaults,
+    FactoryReset
+}

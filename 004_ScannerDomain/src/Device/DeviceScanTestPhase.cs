@@ -1,0 +1,10 @@
+namespace Scanner.Domain.Device;
+
+public enum DeviceScanTestPhase
+{
+    Idle,
+    Waiting,
+    Confirmed,
+    Failed,
+    Cancelled
+}

@@ -1,0 +1,8 @@
+namespace Scanner.Domain.Device;
+
+public enum DeviceSymbologyGroup
+{
+    Global,
+    Linear,
+    Matrix
+}

@@ -1,0 +1,9 @@
+namespace Scanner.Domain.Wifi;
+
+public enum WifiProtocol
+{
+    TcpServer,
+    TcpClient,
+    HttpServer,
+    MqttSubscriber
+}
