@@ -35,7 +35,7 @@ public sealed record DeviceSession(
     /// <summary>
     /// Not defaulted, so it stays null unless set in the initializer.
     /// </summary>
-    public IReadOnlyList<DeviceConfigurationEntry> Configuration
+    public IReadOnlyList<DeviceConfigurationEntry>? Configuration
     {
         get;
         init;

@@ -40,7 +40,7 @@ public sealed record DeviceSettingAttempt(string EntryKey, string Label, string 
 
 public sealed record DeviceSettingDefinition(string EntryKey, string Group, string Label, string Description, DeviceSettingKind Kind, string SuggestedValue, IReadOnlyList<string> Choices, int Minimum = 0, int Maximum = 100, string? CurrentValue = null, string CurrentValueSource = "Unknown")
 {
-    public string Validate(string value) => Validate(value, message => message.ToString());
+    public string? Validate(string value) => Validate(value, message => message.ToString());
 
     /// <summary>
     /// Returns null when the value is valid. The message is passed to format so callers can render
