@@ -12,12 +12,12 @@ public interface IDeviceReceiveSession : IAsyncDisposable
 
     DeviceReceiveCapabilities Capabilities { get; }
 
-    ValueTask<DeviceMode> ReadModeAsync(CancellationToken cancellationToken = default);
+    ValueTask<DeviceReceiveMode> ReadModeAsync(CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Returns a DeviceMode, which may differ from the requested mode.
+    /// Returns a DeviceReceiveMode, which may differ from the requested mode.
     /// </summary>
-    ValueTask<DeviceMode> SetModeAsync(DeviceMode mode, CancellationToken cancellationToken = default);
+    ValueTask<DeviceReceiveMode> SetModeAsync(DeviceReceiveMode mode, CancellationToken cancellationToken = default);
 
     ValueTask<DeviceStorageUsage> QueryStorageAsync(CancellationToken cancellationToken = default);
 
@@ -31,6 +31,11 @@ public interface IDeviceReceiveSession : IAsyncDisposable
 
     ValueTask ClearStorageAsync(CancellationToken cancellationToken = default);
 }
+
+/// <summary>
+/// Called with each stored scan as it arrives during an upload.
+/// </summary>
+public delegate void DeviceStorageUploadObserver(DeviceScanTestResult record);
 
 /// <summary>
 /// Receive-path feature flags for the current device.

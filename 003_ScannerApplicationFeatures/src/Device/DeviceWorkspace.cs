@@ -340,13 +340,13 @@ public sealed class DeviceWorkspace
         {
             return null;
         }
-        SetAttempt(definition, targetValue, DeviceSettingAttemptState.Precheck, WorkspaceText.Get("正在校验演示目标…"));
+        SetAttempt(definition, targetValue, DeviceSettingAttemptState.Validating, WorkspaceText.Get("正在校验演示目标…"));
         // Validation runs before a generation is taken, so a rejected value never cancels or
         // supersedes a running operation.
         var validation = definition.Validate(targetValue, WorkspaceText.Format);
         if (validation is not null)
         {
-            SetAttempt(definition, targetValue, DeviceSettingAttemptState.Rejected, validation);
+            SetAttempt(definition, targetValue, DeviceSettingAttemptState.ValidationFailed, validation);
             _journal.Add("设备", WorkspaceText.Get("演示设置校验失败"), WorkspaceText.Get("输入未通过本地规则，未模拟写入"), "失败");
             return _settingResults[entryKey];
         }
@@ -533,7 +533,7 @@ public sealed class DeviceWorkspace
                 return null;
             }
             LastScanTest = result;
-            ScanTestPhase = DeviceScanTestPhase.Received;
+            ScanTestPhase = DeviceScanTestPhase.Confirmed;
             StatusMessageValue = IsLive ? WorkspaceText.Message("已收到当前 SDK 会话的扫码事件。") : WorkspaceText.Message("已捕获演示事件，仅验证界面流程；不代表真实扫码或设备确认。");
             _journal.Add("设备", IsLive ? WorkspaceText.Get("扫码测试") : WorkspaceText.Get("下一次扫码演示"), IsLive ? WorkspaceText.Get("收到当前会话的扫码事件") : WorkspaceText.Get("捕获虚构事件；未记录内容"), IsLive ? "收到" : "演示");
             return result;
@@ -553,7 +553,7 @@ public sealed class DeviceWorkspace
             {
                 return null;
             }
-            ScanTestPhase = DeviceScanTestPhase.TimedOut;
+            ScanTestPhase = DeviceScanTestPhase.Failed;
             StatusMessageValue = IsLive ? WorkspaceText.Message("等待扫码超时，请重新开始测试。") : WorkspaceText.Message("等待演示扫码超时，请重新开始测试。");
             _journal.Add("设备", IsLive ? WorkspaceText.Get("扫码测试") : WorkspaceText.Get("下一次扫码演示"), IsLive ? WorkspaceText.Get("等待 SDK 扫码超时") : WorkspaceText.Get("preview.scan.timeout；未记录内容"), "失败");
         }
@@ -563,8 +563,8 @@ public sealed class DeviceWorkspace
             {
                 return null;
             }
-            // Live errors are shown as TimedOut because the phase has no separate failure value.
-            ScanTestPhase = DeviceScanTestPhase.TimedOut;
+            // Live errors are shown as Failed, the same phase as a timeout.
+            ScanTestPhase = DeviceScanTestPhase.Failed;
             StatusMessageValue = WorkspaceText.Message("未能接收扫码，请检查设备连接后重试。");
             _journal.Add("设备", WorkspaceText.Get("扫码测试"), WorkspaceText.Get("SDK 扫码等待结束，未收到可用事件"), "失败");
         }

@@ -54,7 +54,7 @@ public sealed partial class LiveDeviceWorkspace
         IsDiscovering ||
         _devices.Any(device =>
             device.IsChangingConnection ||
-            device.ScanPhase == DeviceScanTestPhase.Scanning ||
+            device.ScanPhase == DeviceScanTestPhase.Waiting ||
             device.PendingQuickAction is not null ||
             device.IsConfiguring);
 
@@ -379,7 +379,7 @@ public sealed partial class LiveDeviceWorkspace
         {
             DeviceSession session = await _gateway.ConnectAsync(
                 device.Device,
-                resetToDefaults: false,
+                simulateFailure: false,
                 cancellation.Token);
             // A session that arrives after cancellation, or for a different device id, is
             // disconnected at once so no SDK session is leaked; cancellation wins over the
@@ -688,7 +688,7 @@ public sealed partial class LiveDeviceWorkspace
         return action switch
         {
             DeviceQuickAction.TriggerScan => session.SupportsTriggerScan,
-            DeviceQuickAction.ImmediateSleep => session.SupportsImmediateSleep,
+            DeviceQuickAction.Sleep => session.SupportsImmediateSleep,
             _ => false,
         };
     }
@@ -716,7 +716,7 @@ public sealed partial class LiveDeviceWorkspace
             device.QuickActionCancellation = cancellation;
             device.SetQuickActionResult(
                 action,
-                DeviceSettingAttemptState.Waiting,
+                DeviceSettingAttemptState.Writing,
                 WorkspaceText.FormatMessage($"正在提交{label}指令…"));
             Notify();
 
@@ -738,7 +738,7 @@ public sealed partial class LiveDeviceWorkspace
                     action,
                     confirmed
                         ? DeviceSettingAttemptState.Confirmed
-                        : DeviceSettingAttemptState.Unconfirmed,
+                        : DeviceSettingAttemptState.Submitted,
                     confirmed
                         ? WorkspaceText.FormatMessage($"设备已确认{label}指令。")
                         : WorkspaceText.FormatMessage($"已提交{label}指令，尚未收到设备确认。"));
@@ -820,7 +820,7 @@ public sealed partial class LiveDeviceWorkspace
             ReferenceEquals(device.Session, session) &&
             session.HasKnownFirmware &&
             device.QuickActionCancellation is null &&
-            entry is { IsAction: false, ValueKind: not DeviceConfigurationValueKind.Unknown } &&
+            entry is { IsAction: false, ValueKind: not DeviceConfigurationValueKind.Unsupported } &&
             (write ? entry.CanWrite : entry.CanRead) &&
             session.Configuration is { } configuration &&
             configuration.Any(candidate => ReferenceEquals(candidate, entry));
@@ -1350,7 +1350,7 @@ public sealed partial class LiveDeviceWorkspace
         try
         {
             device.ScanCancellation = cancellation;
-            device.ScanPhase = DeviceScanTestPhase.Scanning;
+            device.ScanPhase = DeviceScanTestPhase.Waiting;
             device.ScanFeedbackMessage = WorkspaceText.Message("请使用所选扫描枪扫一个测试条码，等待最多 15 秒。");
 
             try
@@ -1368,7 +1368,7 @@ public sealed partial class LiveDeviceWorkspace
                 }
 
                 device.AddScan(result);
-                device.ScanPhase = DeviceScanTestPhase.Received;
+                device.ScanPhase = DeviceScanTestPhase.Confirmed;
                 device.ScanFeedbackMessage = WorkspaceText.Message("已收到此会话的扫码。");
                 _journal.Add(
                     "设备",

@@ -198,7 +198,7 @@ public sealed class LiveDevice
         _scanTests.Clear();
         // A test still waiting for a scan keeps its phase and prompt; only the history is cleared
         // so the pending test is not reset.
-        if (ScanPhase is not DeviceScanTestPhase.WaitingForScan)
+        if (ScanPhase is not DeviceScanTestPhase.Waiting)
         {
             ScanPhase = DeviceScanTestPhase.Idle;
             ScanFeedbackMessage = default;

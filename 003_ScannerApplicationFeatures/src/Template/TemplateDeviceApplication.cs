@@ -1,5 +1,4 @@
 using Scanner.Application.Features.Device;
-using Scanner.Application;
 using Scanner.Application.Shared;
 using Scanner.Domain.Device;
 using Scanner.Domain.Template;
@@ -48,7 +47,7 @@ public sealed class TemplateDeviceApplication
             .Select(item => item.Entry)
             .OfType<DeviceConfigurationEntry>()
             .Where(entry => _devices.SupportsConfigurationOperation(
-                device, session, entry, includeSessionGate: false))
+                device, session, entry, write: false))
             .ToArray();
         var readings = new Dictionary<string, DeviceConfigurationReading>(StringComparer.Ordinal);
         await _devices.ReadConfigurationBatchAsync(
@@ -57,7 +56,7 @@ public sealed class TemplateDeviceApplication
             {
                 // Only successful readings reported by the device itself count as evidence; other
                 // sources leave the item shown as unknown.
-                if (!result.Failed && result.Reading is { Source: Scanner.Domain.Device.DeviceConfigurationEvidenceSource.DeviceReport } reading)
+                if (!result.Failed && result.Reading is { Source: DeviceConfigurationValueSource.SdkTypedRefresh } reading)
                     readings[entry.EntryKey] = reading;
             },
             cancellationToken);
@@ -208,13 +207,13 @@ public sealed class TemplateDeviceApplication
 
             var value = ResolveValue(target, entry);
             string? blockedReason;
-            // Only transient settings may be applied from a template; the read acknowledgement
-            // beep setting is excluded even if transient.
-            if (entry.Risk != DeviceConfigurationRisk.Transient ||
+            // Only normal-risk settings may be applied from a template; the read acknowledgement
+            // beep setting is excluded even if normal-risk.
+            if (entry.Risk != DeviceConfigurationRisk.Normal ||
                 ReferenceEquals(entry, session.ReadAckBeepSetting?.Entry))
                 blockedReason = WorkspaceText.Get("此设置需在设备页单独操作。");
             else if (!_devices.SupportsConfigurationOperation(
-                device, session, entry, includeSessionGate: true))
+                device, session, entry, write: true))
                 blockedReason = entry.WriteUnavailableReason ?? WorkspaceText.Get("当前设备会话不支持写入此项。");
             else if (value is null || !entry.AcceptsTarget(value))
                 blockedReason = WorkspaceText.Get("目标值或类型与当前设备能力不匹配。");

@@ -96,7 +96,7 @@ public sealed class WifiWorkspace : IDisposable
                 {
                     WifiProtocol.TcpServer => WorkspaceText.Get("演示监听中 · 未打开真实 TCP 端口"),
                     WifiProtocol.TcpClient => WorkspaceText.Get("演示已连接 · 未连接真实 TCP 主机"),
-                    WifiProtocol.HttpPost => WorkspaceText.Get("演示 HTTP 服务已就绪 · 未打开真实端口"),
+                    WifiProtocol.HttpServer => WorkspaceText.Get("演示 HTTP 服务已就绪 · 未打开真实端口"),
                     _ => WorkspaceText.Get("演示已订阅 · 未连接真实 MQTT Broker")
                 };
                 journal.Add("Wi-Fi 接收", WorkspaceText.Get("启动会话"), profile.ProtocolLabel, "演示");
@@ -191,7 +191,7 @@ public sealed class WifiWorkspace : IDisposable
             return;
         }
         // Retained records are MQTT-only and never count toward HasFreshEvidence.
-        if (retained && Profile.Protocol != WifiProtocol.Mqtt)
+        if (retained && Profile.Protocol != WifiProtocol.MqttSubscriber)
         {
             Status = WorkspaceText.Get("保留消息仅用于 MQTT 示例。");
             Notify();
@@ -200,7 +200,7 @@ public sealed class WifiWorkspace : IDisposable
         var source = _sources[index];
         // The sequence number is never reset, so sample values stay unique across sessions, e.g.
         // DEMO-WIFI-0001, then DEMO-WIFI-0002.
-        var record = new ReceivedRecord(Guid.NewGuid().ToString("N"), $"DEMO-WIFI-{++_sequence:0000}", source.Label + WorkspaceText.Get("（示例来源）"), Profile.ProtocolLabel, DateTimeOffset.Now, retained, SessionId, RecordSourceKey(source.Key), source.ConnectionId, source.Endpoint, Simulated: true);
+        var record = new ReceivedRecord(Guid.NewGuid().ToString("N"), $"DEMO-WIFI-{++_sequence:0000}", source.Label + WorkspaceText.Get("（示例来源）"), Profile.ProtocolLabel, DateTimeOffset.Now, retained, SessionId, RecordSourceKey(source.Key), source.ConnectionId, source.Endpoint, IsPreview: true);
         _session.Insert(0, record);
         // History gets the same record only when the preference is on; clearing the session list
         // leaves it intact.
@@ -216,9 +216,9 @@ public sealed class WifiWorkspace : IDisposable
         // Use protocol capability, not string labels, to decide whether the
         // source key is a routable destination. MQTT intentionally allows an
         // empty source_id; everything else must name a connected source.
-        if (Profile.Protocol == WifiProtocol.HttpPost) { Status = WorkspaceText.Get("HTTP 使用响应策略，不提供定向发送。"); Notify(); return; }
+        if (Profile.Protocol == WifiProtocol.HttpServer) { Status = WorkspaceText.Get("HTTP 使用响应策略，不提供定向发送。"); Notify(); return; }
         var source = _sources.FirstOrDefault(item => item.Key == sourceKey);
-        var mqtt = Profile.Protocol == WifiProtocol.Mqtt;
+        var mqtt = Profile.Protocol == WifiProtocol.MqttSubscriber;
         if (!mqtt && (source is null || source.State == "已断开")) { Status = WorkspaceText.Get("请选择已连接的示例来源。"); Notify(); return; }
         // MQTT sends take no line ending; an unrecognised ending maps to null and is rejected
         // below.
@@ -295,9 +295,9 @@ public sealed class WifiWorkspace : IDisposable
         // TCP Client sources share the profile host; other protocols get per-index addresses, e.g.
         // index 1 gives 192.0.2.11.
         var host = Profile?.Protocol is WifiProtocol.TcpClient ? Profile.Host : $"192.0.2.{10 + index}";
-        if (Profile?.Protocol is WifiProtocol.Mqtt) host = index == 1 ? Profile.UploadTopic : $"demo/scanner/source-{index}";
+        if (Profile?.Protocol is WifiProtocol.MqttSubscriber) host = index == 1 ? Profile.UploadTopic : $"demo/scanner/source-{index}";
         // MQTT sources carry port 0; without a profile the port defaults to 9000.
-        var port = Profile?.Protocol is WifiProtocol.Mqtt ? 0 : Profile?.Port ?? 9000;
+        var port = Profile?.Protocol is WifiProtocol.MqttSubscriber ? 0 : Profile?.Port ?? 9000;
         return new WifiSource($"source-{index}", $"DEMO-SOURCE-{index:00}", WorkspaceText.Get("演示已连接"), 0, host, port, null, Guid.NewGuid().ToString("N"));
     }
 
