@@ -12,12 +12,15 @@ public sealed partial class ReceiveWorkspace : IDisposable
 {
     private readonly WorkspacePreferences _preferences;
     private readonly OperationJournal _journal;
-    private readonly IReceivePreviewPort _previewPort;
+    /// <summary>
+    /// Set only by the preview constructor; the null-forgiving uses rely on IsLive being false.
+    /// </summary>
+    private readonly IReceivePreviewPort? _previewPort;
     /// <summary>
     /// Supplies the device chosen on the device page; read again after every await so a device
     /// switched mid-operation is noticed.
     /// </summary>
-    private readonly Func<ReceiveDeviceContext?> _currentPreviewDevice;
+    private readonly Func<ReceiveDeviceContext?>? _currentPreviewDevice;
     private readonly List<ReceivedRecord> _session = [];
     private readonly List<ReceivedRecord> _history = [];
     private CancellationTokenSource? _operation;
@@ -81,7 +84,7 @@ public sealed partial class ReceiveWorkspace : IDisposable
             // the context from the selected ready session.
             if (!IsLive)
             {
-                return _currentPreviewDevice();
+                return _currentPreviewDevice!();
             }
             var session = CurrentLiveSession;
             return session is null ? null : ToContext(session);
@@ -139,7 +142,7 @@ public sealed partial class ReceiveWorkspace : IDisposable
 
         try
         {
-            await _previewPort.WaitAsync(operation.Token);
+            await _previewPort!.WaitAsync(operation.Token);
             if (generation != _generation || operation.IsCancellationRequested) return;
             // The device may have changed during the wait; the session only starts for the device
             // captured at the beginning.
@@ -290,7 +293,7 @@ public sealed partial class ReceiveWorkspace : IDisposable
         Notify();
         try
         {
-            await _previewPort.WaitAsync(operation.Token);
+            await _previewPort!.WaitAsync(operation.Token);
             // Storage mode, the session and the device are checked again after the wait, since any
             // of them may have changed.
             if (generation != _generation || operation.IsCancellationRequested || !EnsureCurrentSession()) return;
@@ -365,7 +368,7 @@ public sealed partial class ReceiveWorkspace : IDisposable
         Notify();
         try
         {
-            await _previewPort.WaitAsync(operation.Token);
+            await _previewPort!.WaitAsync(operation.Token);
             if (generation != _generation || operation.IsCancellationRequested || !EnsureCurrentSession()) return;
             StorageUpdatedAt = DateTimeOffset.UtcNow;
             // A successful refresh clears the status message instead of reporting success.

@@ -5,6 +5,6 @@ namespace Scanner.Application.Features.Device;
 /// </summary>
 public sealed record BluetoothSetupCode(
     string Title,
-    string Symbology,
-    string Payload,
-    string Error);
+    string? Symbology,
+    string? Payload,
+    string? Error);

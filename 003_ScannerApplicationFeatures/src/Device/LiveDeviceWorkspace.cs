@@ -800,7 +800,7 @@ public sealed partial class LiveDeviceWorkspace
         LiveDevice device,
         DeviceSession session,
         DeviceConfigurationEntry entry,
-        bool write)
+        bool write = false)
     {
         // CanConfigureSession skips the IsConfiguring check so the write batch can re-check
         // entries while its own operation holds the flag.
@@ -811,7 +811,7 @@ public sealed partial class LiveDeviceWorkspace
         LiveDevice device,
         DeviceSession session,
         DeviceConfigurationEntry entry,
-        bool write)
+        bool write = false)
     {
         // The entry must be the same instance as one in the session's configuration, so entries
         // from an earlier session are refused.
@@ -869,7 +869,7 @@ public sealed partial class LiveDeviceWorkspace
             return Task.CompletedTask;
         }
 
-        (DeviceConfigurationEntry Entry, string OffValue, string OriginalValue)? ackBeepSetting =
+        (DeviceConfigurationEntry Entry, string OffValue, string OnValue)? ackBeepSetting =
             muteAckBeep ? session.ReadAckBeepSetting : null;
         // Muting needs write access to the beep entry; without it the batch reads with the beep
         // left as is rather than failing.
@@ -894,7 +894,7 @@ public sealed partial class LiveDeviceWorkspace
         LiveDevice device,
         DeviceSession session,
         IReadOnlyList<DeviceConfigurationEntry> entries,
-        (DeviceConfigurationEntry Entry, string OffValue, string OriginalValue)? ackBeepSetting,
+        (DeviceConfigurationEntry Entry, string OffValue, string OnValue)? ackBeepSetting,
         Action<DeviceConfigurationEntry, DeviceConfigurationResult> report,
         CancellationToken cancellationToken)
     {

@@ -10,7 +10,7 @@ public sealed record DeviceConfigurationResult
 
     public DeviceConfigurationResult(
         string Message,
-        DeviceConfigurationReading Reading,
+        DeviceConfigurationReading? Reading,
         bool Failed = false)
     {
         this.Reading = Reading;
@@ -20,7 +20,7 @@ public sealed record DeviceConfigurationResult
 
     internal DeviceConfigurationResult(
         WorkspaceMessage message,
-        DeviceConfigurationReading reading,
+        DeviceConfigurationReading? reading,
         bool Failed = false)
         : this("", reading, Failed)
     {
@@ -35,7 +35,7 @@ public sealed record DeviceConfigurationResult
         init => _message = value;
     }
 
-    public DeviceConfigurationReading Reading
+    public DeviceConfigurationReading? Reading
     {
         get;
         init;
@@ -49,7 +49,7 @@ public sealed record DeviceConfigurationResult
 
     public void Deconstruct(
         out string Message,
-        out DeviceConfigurationReading Reading,
+        out DeviceConfigurationReading? Reading,
         out bool Failed)
     {
         Message = this.Message;
@@ -170,7 +170,7 @@ public sealed class LiveDevice
     }
 
     internal void UpdateDiscovery(
-        DiscoveredDevice discovered,
+        DiscoveredDevice? discovered,
         string? modelKey = null)
     {
         // Prefers the Bluetooth discovery name and falls back to the display name; a null device

@@ -1,7 +1,7 @@
 using Scanner.Application.Shared;
 namespace Scanner.Application.Features.Template;
 public sealed record OfflinePreviewHistoryEntry(
-    DateTimeOffset HappenedAt, string TemplateId, int ItemCount, string Action, string Result)
+    DateTimeOffset HappenedAt, string? TemplateId, int ItemCount, string Action, string Result)
 {
     /// <summary>
     /// Result is matched by exact string; unmatched or null values show the unknown-preview label,
@@ -32,4 +32,4 @@ public sealed record TemplateSettingCode(
     public string? Transport { get; init; }
 }
 public sealed record TemplateImportDraft(
-    string Name, string ModelScope, IReadOnlyList<Scanner.Domain.Template.TemplateTarget> Targets, TemplateModel Model);
+    string Name, string ModelScope, IReadOnlyList<Scanner.Domain.Template.TemplateTarget> Targets, TemplateModel? Model);

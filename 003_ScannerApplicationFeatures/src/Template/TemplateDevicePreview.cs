@@ -10,7 +10,7 @@ public sealed record TemplateDevicePreviewItem(
     string TargetValue,
     string CurrentValue,
     string Source,
-    string BlockedReason)
+    string? BlockedReason)
 {
     /// <summary>
     /// Tells a missing device value apart from an empty CurrentValue string.

@@ -42,10 +42,10 @@ public sealed record DeviceSession(
     }
 
     /// <summary>
-    /// Null when the device exposes no read-acknowledge beep setting; the tuple carries the keys
-    /// used to address it.
+    /// Null when the device exposes no read-acknowledge beep setting; the tuple carries the values
+    /// that turn it off and on.
     /// </summary>
-    public (DeviceConfigurationEntry Entry, string DomainKey, string EntryKey)? ReadAckBeepSetting
+    public (DeviceConfigurationEntry Entry, string OffValue, string OnValue)? ReadAckBeepSetting
     {
         get;
         init;

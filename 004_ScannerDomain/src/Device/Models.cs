@@ -10,7 +10,7 @@ public sealed record RecentDevice(DiscoveredDevice Device, DateTimeOffset LastCo
     /// Keeps the earlier record's model only when that record has the same Id and a known model.
     /// Otherwise this record is returned unchanged.
     /// </summary>
-    public RecentDevice PreserveRecordedModel(RecentDevice previous)
+    public RecentDevice PreserveRecordedModel(RecentDevice? previous)
     {
         if (previous is null || previous.Device.Id != Device.Id || !DeviceModelName.IsKnown(previous.Device.Model))
             return this;
