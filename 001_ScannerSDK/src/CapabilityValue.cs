@@ -27,6 +27,6 @@ public sealed record CapabilityValue(CapabilityValueKind Kind, byte[] Bytes,
         if (value is null) throw new ArgumentNullException(nameof(value));
         // The encoder receives the parameter name so a non-ASCII character reports against "value"
         // rather than an internal argument.
-        return new(CapabilityValueKind.AsciiText, ScannerSDK.Internal.AsciiEncoding.GetBytes(value, nameof(value)), null, value);
+        return new(CapabilityValueKind.BytesAscii, ScannerSDK.Internal.AsciiEncoding.GetBytes(value, nameof(value)), null, value);
     }
 }

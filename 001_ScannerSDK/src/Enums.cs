@@ -184,6 +184,7 @@ public enum DiscoveryFailureCode
     BleFilteredScanFallbackFailed = 3,
     BleUnfilteredScanFailed = 4,
     BlePermissionDenied = 5,
+    PlatformError = 6,
 }
 
 public enum KeyboardLayout

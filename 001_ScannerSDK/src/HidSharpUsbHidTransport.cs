@@ -63,7 +63,6 @@ internal static class HidSharpUsbHidTransport
         NativeMethods.nsdk_windows_usb_hid_notify_disconnected_for_connection,
         -6,
         -5,
-        traceInputData: true,
         trace: Trace);
 
     /// <summary>

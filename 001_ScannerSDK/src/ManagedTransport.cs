@@ -3,7 +3,6 @@ using System.Threading.Channels;
 using System.Runtime.InteropServices;
 using InTheHand.Bluetooth;
 using InTheHand.Net;
-using InTheHand.Net.Bluetooth;
 using InTheHand.Net.Sockets;
 using ScannerSDK.Internal;
 #pragma warning disable CA1416
@@ -134,7 +133,7 @@ internal sealed class InTheHandBluetoothBackend:IBluetoothBackend
   if(transport==TransportType.SppClassic && MappedSerialBluetoothBackend.IsMappedPort(deviceId))return MappedSerialBluetoothBackend.OpenMappedPort(deviceId);
   if(transport!=TransportType.SppClassic || !deviceId.StartsWith("ith-spp:",StringComparison.Ordinal))throw new ArgumentException("Device ID must use ith-ble:, ith-spp:, or spp-com: for the selected transport.");
   EnsureSppPlatform();
-  var client=new BluetoothClient();var lifetime=new SppClientLifetime(client);
+  var client=new BluetoothClient();var lifetime=new SppClientLifetime(client.Close,client.Dispose);
   try
   {
    await lifetime.ConnectAsync(() => client.ConnectAsync(

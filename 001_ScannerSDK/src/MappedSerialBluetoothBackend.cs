@@ -28,7 +28,7 @@ internal sealed class MappedSerialBluetoothBackend : IBluetoothBackend
     {
         // Discovery is never available from this backend; cancellation is still honoured first.
         cancellationToken.ThrowIfCancellationRequested();
-        throw new PlatformNotSupportedException(transport == TransportType.BluetoothLe
+        throw new PlatformNotSupportedException(transport == TransportType.BleGatt
             ? BleUnavailable
             : SppDiscoveryUnavailable);
     }
@@ -39,7 +39,7 @@ internal sealed class MappedSerialBluetoothBackend : IBluetoothBackend
         CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        if (transport == TransportType.BluetoothLe)
+        if (transport == TransportType.BleGatt)
         {
             throw new PlatformNotSupportedException(BleUnavailable);
         }

@@ -1,5 +1,3 @@
-using ScannerSDK.Protocol;
-
 namespace ScannerSDK;
 
 /// <summary>

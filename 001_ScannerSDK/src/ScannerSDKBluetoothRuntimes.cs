@@ -7,11 +7,6 @@ using System.Runtime.Versioning;
 using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
-using InTheHand.Bluetooth;
-using InTheHand.Net;
-using InTheHand.Net.Bluetooth;
-using InTheHand.Net.Sockets;
-using InTheHand.Net.Bluetooth.AttributeIds;
 
 namespace ScannerSDK;
 
@@ -193,11 +188,11 @@ sealed class BluetoothTransportRuntime {
     internal BleTransportProvider BleProvider => ResolveProvider(options.BleProvider);
 
     /// <summary>
-    /// Unspecified picks CoreBluetooth on macOS and InTheHand elsewhere; explicit choices pass
+    /// Automatic picks CoreBluetooth on macOS and InTheHand elsewhere; explicit choices pass
     /// through unchanged.
     /// </summary>
     internal static BleTransportProvider ResolveProvider(BleTransportProvider provider) =>
-        provider == BleTransportProvider.Unspecified
+        provider == BleTransportProvider.Automatic
             ? OperatingSystem.IsMacOS()
                 ? BleTransportProvider.AppleCoreBluetooth
                 : BleTransportProvider.InTheHand
@@ -230,7 +225,7 @@ sealed class BluetoothTransportRuntime {
     }
     internal async Task DiscoverAsync(ScannerSdk sdk, TransportType transport,
         DeviceModelId selectedModel, CancellationToken cancellationToken) {
-        if (transport == TransportType.Bluetooth &&
+        if (transport == TransportType.BleGatt &&
             BleProvider == BleTransportProvider.WindowsWinRt) {
             throw new InvalidOperationException(
                 "WinRT discovery must use the SDK BLE discovery coordinator.");

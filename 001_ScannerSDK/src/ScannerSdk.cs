@@ -623,14 +623,16 @@ public sealed class ScannerSdk : IDisposable
         {
             bluetooth.EnsureDiscoverySupported(transport);
         }
-        var bleRequested = requestedTransports.Contains(TransportType.BleGatt);
-        var usbHidRequested = requestedTransports.Contains(TransportType.UsbHid);
-        var usbSerialRequested = requestedTransports.Contains(TransportType.UsbSerial);
-        var sppRequested = requestedTransports.Contains(TransportType.SppClassic);
+        // SCANNER_SDK_NATIVE_DISCOVERY=1 hands every requested transport to the native layer.
+        var nativeOnly = Environment.GetEnvironmentVariable("SCANNER_SDK_NATIVE_DISCOVERY") == "1";
+        var bleRequested = !nativeOnly && requestedTransports.Contains(TransportType.BleGatt);
+        var usbHidRequested = !nativeOnly && requestedTransports.Contains(TransportType.UsbHid);
+        var usbSerialRequested = !nativeOnly && requestedTransports.Contains(TransportType.UsbSerial);
+        var sppRequested = !nativeOnly && requestedTransports.Contains(TransportType.SppClassic);
         var appleBle = bleRequested &&
             bluetooth.BleProvider == BleTransportProvider.AppleCoreBluetooth;
         var nativeTransports = requestedTransports
-            .Where(transport => transport != TransportType.UsbHid &&
+            .Where(transport => nativeOnly || transport != TransportType.UsbHid &&
                 transport != TransportType.UsbSerial &&
                 transport != TransportType.SppClassic &&
                 (transport != TransportType.BleGatt || appleBle))

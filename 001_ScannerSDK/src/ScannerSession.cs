@@ -83,7 +83,7 @@ public sealed class ScannerSession
                 if (currentState == SessionState.Ready) return;
                 // Terminal states can never become Ready (TransitionState refuses that move), so
                 // waiting further would only end in a timeout.
-                if (currentState is SessionState.Failed or SessionState.Disconnected)
+                if (currentState is SessionState.Error or SessionState.Disconnected)
                     throw new ScannerException(ScannerError.InvalidState, "waitUntilReady");
                 // Captured under the same lock as the state check, so a transition that happens
                 // between the check and the await still completes this task and is not missed.
@@ -329,14 +329,23 @@ public sealed class ScannerSession
             cancellationToken.ThrowIfCancellationRequested();
             EnsureReady(nameof(ExecuteCapabilityActionAsync));
             var entry = ResolveCapabilityEntry(entryKey, nameof(ExecuteCapabilityActionAsync));
-            if (entry.Kind != CapabilityEntryKind.Action || !entry.SupportsAction)
+            if (entry.Kind != CapabilityEntryKind.Action || !entry.SupportsExecute)
                 throw new NotSupportedException("Capability entry does not support action: " + entryKey);
             // A missing value is sent as an empty array of length 0, never as null.
             var value = valueSnapshot ?? Array.Empty<byte>();
             var response = NativeStructs.CommandResponse();
-            NativeMapper.Check(
-                NativeMethods.nsdk_session_execute_capability_action(Handle, entryKey, value, (uint)value.Length, ref response),
-                "executeCapabilityAction");
+            var request = NativeStructs.CapabilityActionRequest();
+            request.EntryKey = entryKey;
+            request.ValueSize = (uint)value.Length;
+            var input = GCHandle.Alloc(value, GCHandleType.Pinned);
+            try
+            {
+                request.ValueBytes = value.Length > 0 ? input.AddrOfPinnedObject() : IntPtr.Zero;
+                NativeMapper.Check(
+                    NativeMethods.nsdk_session_execute_capability_action(Handle, ref request, ref response),
+                    "executeCapabilityAction");
+            }
+            finally { input.Free(); }
             return NativeMapper.ToManaged(ref response);
         }, cancellationToken);
     }
@@ -357,17 +366,26 @@ public sealed class ScannerSession
             var parameters = parameterSnapshot ?? [];
             var payload = payloadSnapshot ?? Array.Empty<byte>();
             var response = NativeStructs.CommandResponse();
-            NativeMapper.Check(
-                NativeMethods.nsdk_session_execute_nt212x_command(
-                    Handle,
-                    kind,
-                    parameters,
-                    checked((uint)parameters.Length),
-                    payload,
-                    checked((uint)payload.Length),
-                    persist ? 1 : 0,
-                    ref response),
-                "executeNt212xCommand");
+            var request = NativeStructs.Nt212xCommandRequest();
+            request.Kind = kind;
+            request.ParameterSize = checked((uint)parameters.Length);
+            request.PayloadSize = checked((uint)payload.Length);
+            request.Persist = persist ? 1 : 0;
+            var parameterHandle = GCHandle.Alloc(parameters, GCHandleType.Pinned);
+            var payloadHandle = GCHandle.Alloc(payload, GCHandleType.Pinned);
+            try
+            {
+                request.ParameterBytes = parameters.Length > 0 ? parameterHandle.AddrOfPinnedObject() : IntPtr.Zero;
+                request.PayloadBytes = payload.Length > 0 ? payloadHandle.AddrOfPinnedObject() : IntPtr.Zero;
+                NativeMapper.Check(
+                    NativeMethods.nsdk_session_execute_nt212x_command(Handle, ref request, ref response),
+                    "executeNt212xCommand");
+            }
+            finally
+            {
+                parameterHandle.Free();
+                payloadHandle.Free();
+            }
             return NativeMapper.ToManaged(ref response);
         }, cancellationToken);
     }
@@ -635,10 +653,10 @@ public sealed class ScannerSession
         TaskCompletionSource previousPublication;
         lock (sync)
         {
-            // Once the session has reached Failed or Disconnected, only another terminal state is
+            // Once the session has reached Error or Disconnected, only another terminal state is
             // accepted; a late Ready or Connecting event from the native side is dropped here, so
             // waiters and subscribers never see a session come back to life after it ended.
-            if (currentState is SessionState.Failed or SessionState.Disconnected && state is not (SessionState.Failed or SessionState.Disconnected)) return;
+            if (currentState is SessionState.Error or SessionState.Disconnected && state is not (SessionState.Error or SessionState.Disconnected)) return;
             currentState = state;
             // Each published state completes the current publication task and installs a fresh one
             // under the lock, so a waiter that captured the old task wakes exactly once per change

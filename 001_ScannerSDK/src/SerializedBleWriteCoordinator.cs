@@ -30,7 +30,7 @@ internal sealed class SerializedBleWriteCoordinator : IDisposable
             // before running the operation.
             if (Volatile.Read(ref disposed) != 0) return SerializedBleWriteStatus.Canceled;
             return await operation(operationLifetime.Token).ConfigureAwait(false)
-                ? SerializedBleWriteStatus.Written
+                ? SerializedBleWriteStatus.Success
                 : SerializedBleWriteStatus.Failed;
         }
         catch (OperationCanceledException) when (lifetime.IsCancellationRequested)

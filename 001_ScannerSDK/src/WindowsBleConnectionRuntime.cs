@@ -87,7 +87,7 @@ internal sealed class WindowsBleConnectionRuntime
         {
             // Blocks the caller until the write finishes; success counts only if the connection is
             // still current afterwards.
-            if (io.WriteAsync(data).GetAwaiter().GetResult() == SerializedBleWriteStatus.Written)
+            if (io.WriteAsync(data).GetAwaiter().GetResult() == SerializedBleWriteStatus.Success)
                 return IsCurrent(slot, connection);
         }
         catch

@@ -28,7 +28,7 @@ internal static class WindowsBleRuntime
         var device = await Windows.Devices.Bluetooth.BluetoothLEDevice.FromBluetoothAddressAsync(address).AsTask(cancellationToken).ConfigureAwait(false);
         return device is null ? null : new WindowsBleConnection(deviceId, device);
     }, NativeMethods.nsdk_windows_ble_notify_ready_for_connection,
-        (deviceId, token, bytes) => NativeMethods.nsdk_windows_ble_notify_packet_for_connection(deviceId, token, bytes, unchecked((nuint)bytes.Length)),
+        (deviceId, token, bytes) => NativeMethods.nsdk_windows_ble_notify_packet_for_connection(deviceId, token, bytes, (uint)bytes.Length),
         NativeMethods.nsdk_windows_ble_notify_disconnected_for_connection);
     private static bool callbacksInstalled;
     private static readonly BleDiscoveryCoordinator ScanCoordinator = new(
@@ -326,7 +326,7 @@ internal static class WindowsBleRuntime
             TransportType.BleGatt,
             code,
             $"Windows BLE discovery could not start: {DescribeException(exception)}",
-            PlatformReason: exception.HResult != 0 ? exception.HResult : null);
+            PlatformErrorCode: exception.HResult != 0 ? exception.HResult : null);
     }
 
     private static DiscoveryFailure BuildStopFailure(Exception exception)
@@ -335,8 +335,8 @@ internal static class WindowsBleRuntime
             TransportType.BleGatt,
             DiscoveryFailureCode.BleUnfilteredScanFailed,
             $"Windows BLE discovery could not stop cleanly: {DescribeException(exception)}",
-            PlatformReason: exception.HResult != 0 ? exception.HResult : null,
-            IsRecoverable: true);
+            PlatformErrorCode: exception.HResult != 0 ? exception.HResult : null,
+            Recoverable: true);
     }
 
     private static DiscoveryFailure BuildWatcherFailure(Windows.Devices.Bluetooth.BluetoothError error)

@@ -1,4 +1,3 @@
-using InTheHand.Bluetooth;
 using ScannerSDK.Internal;
 
 namespace ScannerSDK.Internal;

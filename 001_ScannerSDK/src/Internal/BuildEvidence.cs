@@ -7,8 +7,6 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Diagnostics;
 using System.Text.RegularExpressions;
-using InTheHand.Net;
-using InTheHand.Net.Sockets;
 using System.Net.Sockets;
 using System.Threading.Channels;
 using System.Runtime.CompilerServices;

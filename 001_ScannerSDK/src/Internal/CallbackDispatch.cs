@@ -1,5 +1,4 @@
 using ScannerSDK.Internal;
-using Windows.Devices.Enumeration;
 
 namespace ScannerSDK.Internal;
 
@@ -10,7 +9,7 @@ internal static class CallbackDispatch
     /// receiving the value.
     /// </summary>
     internal static void Invoke<T>(Action<T>? handlers, T value, string name,
-        Action<string, Exception> report)
+        Action<string, Exception>? report = null)
     {
         if (handlers is null) return;
 
@@ -27,7 +26,7 @@ internal static class CallbackDispatch
         }
     }
 
-    internal static void Guard(Action callback, string name, Action<string, Exception> report)
+    internal static void Guard(Action callback, string name, Action<string, Exception>? report)
     {
         try
         {
@@ -43,7 +42,7 @@ internal static class CallbackDispatch
     /// A null report delegate is tolerated, and exceptions thrown by the reporter itself are
     /// swallowed.
     /// </summary>
-    private static void Report(Action<string, Exception> report, string name, Exception error)
+    private static void Report(Action<string, Exception>? report, string name, Exception error)
     {
         try
         {
