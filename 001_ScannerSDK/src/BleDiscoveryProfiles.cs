@@ -26,7 +26,8 @@ internal static class BleDiscoveryProfiles
         var profiles = Profiles(selected);
         foreach (var profile in profiles)
         {
-            if (profile.Services.FirstOrDefault(services.Contains) is var service && service != Guid.Empty)
+            var service = profile.Services.FirstOrDefault(services.Contains);
+            if (service != Guid.Empty)
             {
                 return (profile.ModelId, "service:" + service);
             }
