@@ -23,7 +23,7 @@ public sealed class JsonLiveDeviceRecentStore : ILiveDeviceRecentStore
 
     private readonly string? _filePath;
 
-    public JsonLiveDeviceRecentStore(string filePath)
+    public JsonLiveDeviceRecentStore(string? filePath)
     {
         _filePath = string.IsNullOrEmpty(filePath) ? null : Path.GetFullPath(filePath);
     }
@@ -269,8 +269,8 @@ public sealed class JsonLiveDeviceRecentStore : ILiveDeviceRecentStore
         && !string.IsNullOrWhiteSpace(transport)
         && record.DeviceNumber is null or > 0
         && record.LastConnectedAt != default
-        && record.ModelSource is DeviceModelSource.Unknown or DeviceModelSource.ProbedHardware
-            or DeviceModelSource.HostRecord;
+        && record.ModelSource is DeviceModelSource.Unknown or DeviceModelSource.Automatic
+            or DeviceModelSource.Manual;
 
     private sealed record RecentFile(int Version, RecentRecord[]? Devices);
 

@@ -121,8 +121,8 @@ public sealed class SettingCodeExportWriter : ISettingCodeExportWriter
 
     private static Row CreateRow(SettingCodeExportItem item, int index, SheetText text)
     {
-        var isMatrix = item.Symbology == "DataMatrix";
-        var symbology = isMatrix ? "Data Matrix" : "Code 128";
+        var isMatrix = item.Symbology is "DataMatrix" or "QrCode";
+        var symbology = item.Symbology switch { "DataMatrix" => "Data Matrix", "QrCode" => "QR Code", _ => "Code 128" };
         var code = SettingCodeRenderer.Render(item.Symbology, item.Payload);
         var runs = ReadBlackRuns(code);
         // An image with no black pixels would make Min throw and leave nothing to draw, so it is

@@ -78,7 +78,7 @@ public sealed class PreviewDeviceGateway : IDeviceGateway, IDeviceActionGateway
             WorkspaceText.Get("扫描"),
             WorkspaceText.Get("触发方式"),
             WorkspaceText.Get("仅用于演示选项表单，不代表设备支持能力。"),
-            DeviceSettingKind.Listing,
+            DeviceSettingKind.Choice,
             "按键触发",
             ["按键触发", "连续扫描", "感应触发"]),
         new DeviceSettingDefinition(
@@ -86,7 +86,7 @@ public sealed class PreviewDeviceGateway : IDeviceGateway, IDeviceActionGateway
             WorkspaceText.Get("扫描"),
             WorkspaceText.Get("重复读取间隔（ms）"),
             WorkspaceText.Get("请输入 100–5000；此值不会写入设备。"),
-            DeviceSettingKind.Number,
+            DeviceSettingKind.Integer,
             "500",
             [],
             100,
@@ -96,7 +96,7 @@ public sealed class PreviewDeviceGateway : IDeviceGateway, IDeviceActionGateway
             WorkspaceText.Get("输出"),
             WorkspaceText.Get("结束符"),
             WorkspaceText.Get("预览扫码输出的结束符选项。"),
-            DeviceSettingKind.Listing,
+            DeviceSettingKind.Choice,
             "回车",
             ["无", "回车", "换行", "Tab"]),
         new DeviceSettingDefinition(
@@ -114,7 +114,7 @@ public sealed class PreviewDeviceGateway : IDeviceGateway, IDeviceActionGateway
             WorkspaceText.Get("反馈"),
             WorkspaceText.Get("提示音"),
             WorkspaceText.Get("演示反馈选项，真实能力将在 SDK 接入后提供。"),
-            DeviceSettingKind.Listing,
+            DeviceSettingKind.Choice,
             "中",
             ["关闭", "低", "中", "高"]),
         new DeviceSettingDefinition(
@@ -122,7 +122,7 @@ public sealed class PreviewDeviceGateway : IDeviceGateway, IDeviceActionGateway
             WorkspaceText.Get("码制"),
             WorkspaceText.Get("示例码制开关"),
             WorkspaceText.Get("这是表单样例，不是设备码制支持清单。"),
-            DeviceSettingKind.Listing,
+            DeviceSettingKind.Choice,
             "启用",
             ["启用", "停用"])
     ];
