@@ -34,7 +34,7 @@ public sealed class ExportTests
         {
             var document = new SettingCodeExportDocument("入库", "M1", DateTimeOffset.UnixEpoch,
                 [new SettingCodeExportItem("蜂鸣", "开", "Code128", "BEEP1")]);
-            await new SettingCodeExportWriter().WriteAsync(path, document, SettingCodeExportFormat.Png, default);
+            await new SettingCodeExportWriter().WriteAsync(path, document, SettingCodeExportFormat.Png, TestContext.Current.CancellationToken);
 
             using var bitmap = SKBitmap.Decode(path).Copy(SKColorType.Bgra8888);
             Assert.Equal("BEEP1", Decode(bitmap.Bytes, bitmap.Width, bitmap.Height));
@@ -52,7 +52,7 @@ public sealed class ExportTests
             [
                 new("1", "=1+1", "USB", "scan", DateTimeOffset.UnixEpoch),
                 new("2", "A\u0001B", "BLE", "scan", DateTimeOffset.UnixEpoch, BarcodeType: 3),
-            ]);
+            ], TestContext.Current.CancellationToken);
 
             using var workbook = new XLWorkbook(path);
             var sheet = workbook.Worksheet(1);
