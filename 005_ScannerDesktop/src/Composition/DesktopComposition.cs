@@ -10,6 +10,7 @@ using Avalonia.Platform;
 using Scanner.Application.Features.Device;
 using Scanner.Application.Features.DataReceive;
 using Scanner.Application.Features.LocalData;
+using Scanner.Application.Features.Support;
 using Scanner.Application.Shared;
 using Scanner.Desktop.Features.Device;
 using Scanner.Desktop.Features.DataReceive;

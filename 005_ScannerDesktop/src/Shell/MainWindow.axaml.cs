@@ -34,6 +34,36 @@ public partial class MainWindow : FAAppWindow
 
     internal Func<Task>? BeforeCloseAsync { get; init; }
 
+    public MainWindow()
+    {
+        InitializeComponent();
+        TitleBar.ExtendsContentIntoTitleBar = true;
+        TitleBar.Height = TitleBarHost.Height;
+        PageSearchBox.FilterMode = AutoCompleteFilterMode.Custom;
+        PageSearchBox.ItemFilter = (text, item) => item is ShellPageSearchItem page && page.Matches(text);
+        KeyDown += OnWindowKeyDown;
+        Closing += OnWindowClosing;
+        DataContextChanged += OnDataContextChanged;
+        PropertyChanged += (_, e) =>
+        {
+            if (e.Property == ClientSizeProperty) UpdateWindowsTitleBarBrand();
+            else if (e.Property == WindowStateProperty && OperatingSystem.IsMacOS()) QueueMacWindowButtonLayout();
+        };
+        if (!OperatingSystem.IsMacOS()) return;
+        // The native traffic lights sit at the left of the title bar, so the history buttons move
+        // right of them.
+        TitleBarLeading.Margin = new Thickness(MacTitleBarHistoryInset, 0, 0, 0);
+        Opened += ScheduleMacWindowButtonLayout;
+        Resized += ScheduleMacWindowButtonLayout;
+    }
+
+    /// <summary>Disposing the shell stops the workspace and disposes every page.</summary>
+    protected override void OnClosed(EventArgs e)
+    {
+        base.OnClosed(e);
+        _viewModel?.Dispose();
+    }
+
     private void UpdateWindowsTitleBarBrand() =>
         WindowBrand.IsVisible = ClientSize.Width >= 960;
 

@@ -7,8 +7,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.VisualTree;
-using Scanner.Application.DataReceive;
-using Scanner.Desktop.Codecs;
 using Scanner.Desktop.Shell;
 using Scanner.Domain.DataReceive;
 

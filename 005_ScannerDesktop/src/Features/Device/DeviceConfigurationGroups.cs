@@ -21,8 +21,8 @@ internal static class DeviceConfigurationGroups
     internal static IReadOnlyList<(DeviceSymbologyGroup Group, string Title)> SymbologyGroups { get; } = new[]
     {
         (DeviceSymbologyGroup.Global, GlobalSymbologyTitle),
-        (DeviceSymbologyGroup.OneDimensional, "一维码"),
-        (DeviceSymbologyGroup.TwoDimensional, "二维码")
+        (DeviceSymbologyGroup.Linear, "一维码"),
+        (DeviceSymbologyGroup.Matrix, "二维码")
     };
 
     internal static string GetGroupTitle(DeviceConfigurationEntry entry) =>

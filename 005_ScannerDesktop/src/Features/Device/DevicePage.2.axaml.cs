@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Media;
-using Scanner.Desktop.Features.ImageFlow;
 using Scanner.Desktop.Features.Settings;
 using Scanner.Desktop.Localization;
 

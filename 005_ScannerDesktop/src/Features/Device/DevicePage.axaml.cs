@@ -3,9 +3,6 @@ using Avalonia.Data.Converters;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
-using Scanner.Application.Device;
-using Scanner.Desktop.Preferences;
-using Scanner.Desktop.Services;
 using Scanner.Domain.Device;
 
 namespace Scanner.Desktop.Features.Device;

@@ -16,7 +16,7 @@ public sealed class DevicePageViewModel : ObservableObject, IDisposable {
         new(DeviceQuickAction.Sleep,"立即休眠","只演示休眠确认；不会断开或休眠真实设备。"),
         new(DeviceQuickAction.SaveCustomDefaults,"保存自定义默认值","只演示保存确认；不保存真实设备配置。"),
         new(DeviceQuickAction.RestoreCustomDefaults,"恢复自定义默认值","只演示恢复确认；当前值仍为 Unknown。"),
-        new(DeviceQuickAction.RestoreFactory,"恢复出厂设置","只演示恢复确认；不删除模板、历史或真实设备配置。")];
+        new(DeviceQuickAction.FactoryReset,"恢复出厂设置","只演示恢复确认；不删除模板、历史或真实设备配置。")];
     private readonly DeviceWorkspace _workspace;
     private readonly WorkspacePreferences? _preferences;
     private string _filter;
@@ -167,16 +167,16 @@ public sealed class DevicePageViewModel : ObservableObject, IDisposable {
     public bool IsWaitingForScan=>_workspace.ScanTestPhase==DeviceScanTestPhase.Waiting;
     public bool CanStartScanTest=>IsConnected&&!IsBusy;
     public bool CanRunAction=>IsConnected&&!IsBusy&&_workspace.SupportsPreviewActions;
-    public bool IsActionRunning=>_workspace.LastAction?.State==DeviceSettingAttemptState.Running;
+    public bool IsActionRunning=>_workspace.LastAction?.State==DeviceSettingAttemptState.Writing;
     public string ActionResult=>_workspace.LastActionFeedback??UiText.Get("选择一个快捷动作，确认后仅运行演示流程。真实设备支持能力尚未核验。");
     public string ScanPhaseLabel=>_workspace.ScanTestPhase switch {
         DeviceScanTestPhase.Waiting=>IsPreview?UiText.Get("等待下一条演示事件（15 秒）"):UiText.Get("等待当前设备扫码（15 秒）"),
-        DeviceScanTestPhase.Received=>IsPreview?UiText.Get("已捕获（演示）"):UiText.Get("已收到 SDK 扫码"),
-        DeviceScanTestPhase.TimedOut=>IsPreview?UiText.Get("等待超时，可重试"):UiText.Get("等待未完成，可重试"),
-        DeviceScanTestPhase.Canceled=>UiText.Get("已取消等待"),
+        DeviceScanTestPhase.Confirmed=>IsPreview?UiText.Get("已捕获（演示）"):UiText.Get("已收到 SDK 扫码"),
+        DeviceScanTestPhase.Failed=>IsPreview?UiText.Get("等待超时，可重试"):UiText.Get("等待未完成，可重试"),
+        DeviceScanTestPhase.Cancelled=>UiText.Get("已取消等待"),
         _=>UiText.Get("尚未开始下一次扫码测试")};
     public string ConnectionStatus=>IsDiscovering?StatusMessage:IsPreview?(IsWaitingForScan?UiText.Get("等待演示扫码"):IsActionRunning?UiText.Get("设备动作演示中"):IsWriting?UiText.Get("单项演示写入中"):IsConnected?UiText.Get("演示会话已就绪"):IsBusy?UiText.Get("演示连接处理中"):UiText.Get("未连接真实设备")):_workspace.State switch {
-        DeviceWorkspaceState.Connecting=>UiText.Get("正在连接设备"), DeviceWorkspaceState.Releasing=>UiText.Get("正在释放会话"),
+        DeviceWorkspaceState.Connecting=>UiText.Get("正在连接设备"), DeviceWorkspaceState.Disconnecting=>UiText.Get("正在释放会话"),
         DeviceWorkspaceState.WaitingForScan=>UiText.Get("等待设备扫码"),
         _=>IsConnected?UiText.Get("SDK 会话已就绪"):UiText.Get("未连接设备")};
     public string StatusMessage=>_workspace.StatusMessage;

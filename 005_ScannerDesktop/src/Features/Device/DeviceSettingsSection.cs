@@ -107,7 +107,7 @@ public sealed class LiveDeviceSettingRow:ObservableObject
  /// only from a confirmed write falls back to the choice list.
  /// </summary>
  public bool ShowToggle
-  =>CanWrite&&Entry.ValueKind==DeviceConfigurationValueKind.Enumeration
+  =>CanWrite&&Entry.ValueKind==DeviceConfigurationValueKind.Choice
    &&ActualValue is not null;
 
  public bool ShowChoices
@@ -133,15 +133,15 @@ public sealed class LiveDeviceSettingRow:ObservableObject
  /// here.
  /// </summary>
  private string? ActualValue
-  =>_result?.Reading is{Source:DeviceConfigurationValueSource.Device} reading?
+  =>_result?.Reading is{Source:DeviceConfigurationValueSource.SdkTypedRefresh} reading?
    reading.Value:null;
 
  private bool IsValueInput
-  =>Entry.ValueKind is DeviceConfigurationValueKind.ConstrainedText
-   or DeviceConfigurationValueKind.BoundedInteger;
+  =>Entry.ValueKind is DeviceConfigurationValueKind.Text
+   or DeviceConfigurationValueKind.Integer;
 
  private WorkspaceMessage ValueRequirement=>Entry.ValueKind!=
-  DeviceConfigurationValueKind.BoundedInteger
+  DeviceConfigurationValueKind.Integer
   ?WorkspaceText.Message("请输入非空的可打印 ASCII 文本。")
   :WorkspaceText.FormatMessage(
    $"请输入 {Entry.MinimumInteger} 到 {Entry.MaximumInteger} 之间的整数。");
@@ -177,7 +177,7 @@ public sealed class LiveDeviceSettingRow:ObservableObject
    // readable.
    string? settingState=_result?.Reading is{} reading
     ?reading.Source
-      ==DeviceConfigurationValueSource.Device
+      ==DeviceConfigurationValueSource.SdkTypedRefresh
      ?UiText.Format(
       $"当前值：{DisplayValue(reading.Value)}（设备读取于 {reading.Timestamp.ToLocalTime():HH:mm:ss}）")
      :UiText.Format(
@@ -267,7 +267,7 @@ public sealed class LiveDeviceSettingRow:ObservableObject
   string submitted=ValueDraft;
   // Integers are normalized before validation, e.g. " 007 " becomes "7". NumberStyles.None rejects
   // signs and separators, so such input goes through unchanged and fails AcceptsTarget.
-  if(Entry.ValueKind==DeviceConfigurationValueKind.BoundedInteger&&
+  if(Entry.ValueKind==DeviceConfigurationValueKind.Integer&&
    int.TryParse(submitted.Trim(),System.Globalization.NumberStyles.None,
     System.Globalization.CultureInfo.InvariantCulture,
     out int normalized))
@@ -293,8 +293,8 @@ public sealed class LiveDeviceSettingRow:ObservableObject
 
  private void SubmitValue(string value,string label)
  {
-  // Only ProtocolOnly entries write immediately. Every other risk level needs confirmation first.
-  if(Entry.Risk==DeviceConfigurationRisk.ProtocolOnly)
+  // Only Normal-risk entries write immediately. Every other risk level needs confirmation first.
+  if(Entry.Risk==DeviceConfigurationRisk.Normal)
   {
    WriteAsync(value);
    return;

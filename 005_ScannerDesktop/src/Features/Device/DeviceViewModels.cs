@@ -196,10 +196,10 @@ public sealed class DeviceSettingEditor : ObservableObject
 
     private static string StateLabel(DeviceSettingAttemptState state) => state switch
     {
-        DeviceSettingAttemptState.ValidatingDemo => Scanner.Desktop.Localization.UiText.Get("校验演示目标"),
+        DeviceSettingAttemptState.Validating => Scanner.Desktop.Localization.UiText.Get("校验演示目标"),
         DeviceSettingAttemptState.Writing => Scanner.Desktop.Localization.UiText.Get("演示写入中"),
         DeviceSettingAttemptState.Confirmed => Scanner.Desktop.Localization.UiText.Get("已确认（演示）"),
-        DeviceSettingAttemptState.Canceled => Scanner.Desktop.Localization.UiText.Get("已取消（演示）"),
+        DeviceSettingAttemptState.Cancelled => Scanner.Desktop.Localization.UiText.Get("已取消（演示）"),
         DeviceSettingAttemptState.Failed => Scanner.Desktop.Localization.UiText.Get("失败（演示）"),
         _ => Scanner.Desktop.Localization.UiText.Get("校验未通过")
     };

@@ -44,7 +44,7 @@ public sealed class LiveDeviceRow : LiveDeviceTab
         ConnectCommand = new AsyncRelayCommand(() => workspace.ConnectAsync(device));
         DisconnectCommand = new AsyncRelayCommand(() => workspace.DisconnectAsync(device));
         TriggerScanCommand = new AsyncRelayCommand(() => workspace.RunQuickActionAsync(device, DeviceQuickAction.TriggerScan));
-        ImmediateSleepCommand = new AsyncRelayCommand(() => workspace.RunQuickActionAsync(device, DeviceQuickAction.ImmediateSleep));
+        ImmediateSleepCommand = new AsyncRelayCommand(() => workspace.RunQuickActionAsync(device, DeviceQuickAction.Sleep));
         // Refresh runs last, after Configuration is created, because it updates Configuration with
         // the current session.
         Refresh();
@@ -97,7 +97,7 @@ public sealed class LiveDeviceRow : LiveDeviceTab
         : DeviceDisplayText.Model(PresentedDevice) + " · " + RosterTransport;
     public string ModelIdentity => PresentedDevice.ModelSource switch
     {
-        DeviceModelSource.Auto => UiText.Format($"自动识别 · {PresentedDevice.DisplayModel}"),
+        DeviceModelSource.Automatic => UiText.Format($"自动识别 · {PresentedDevice.DisplayModel}"),
         DeviceModelSource.Manual => UiText.Format($"手动指定 · {PresentedDevice.DisplayModel}"),
         _ => ""
     };
@@ -152,14 +152,14 @@ public sealed class LiveDeviceRow : LiveDeviceTab
     public string ConfigurationFeedback => Device.ConfigurationFeedback;
     public bool QuickActionFailed => Device.QuickActionResult?.State == DeviceSettingAttemptState.Failed;
     public bool CanTriggerScan => _workspace.CanRunQuickAction(Device, DeviceQuickAction.TriggerScan);
-    public bool CanSleepImmediately => _workspace.CanRunQuickAction(Device, DeviceQuickAction.ImmediateSleep);
+    public bool CanSleepImmediately => _workspace.CanRunQuickAction(Device, DeviceQuickAction.Sleep);
     public string TriggerScanLabel => Device.PendingQuickAction == DeviceQuickAction.TriggerScan ? UiText.Get("触发中…") : UiText.Get("触发扫描");
-    public string ImmediateSleepLabel => Device.PendingQuickAction == DeviceQuickAction.ImmediateSleep ? UiText.Get("提交中…") : UiText.Get("立即休眠");
+    public string ImmediateSleepLabel => Device.PendingQuickAction == DeviceQuickAction.Sleep ? UiText.Get("提交中…") : UiText.Get("立即休眠");
     public string TriggerScanHint => QuickActionHint(Device.Session?.SupportsTriggerScan == true, UiText.Get("触发扫描枪开始扫描"));
     public string ImmediateSleepHint => QuickActionHint(Device.Session?.SupportsImmediateSleep == true, UiText.Get("休眠可能中断连接，确认后执行"));
     public bool IsReady => Device.State == LiveDeviceConnectionState.Ready;
     public bool IsFailed => Device.State == LiveDeviceConnectionState.Failed;
-    public bool IsWaiting => Device.ScanPhase == DeviceScanTestPhase.WaitingScan;
+    public bool IsWaiting => Device.ScanPhase == DeviceScanTestPhase.Waiting;
     public bool CanConnect => Device.IsDiscovered && Device.State is LiveDeviceConnectionState.Available or LiveDeviceConnectionState.Failed;
     /// <summary>
     /// The warning appears only when the device can be connected, a model was chosen for this

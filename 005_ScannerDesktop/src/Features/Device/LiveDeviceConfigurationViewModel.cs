@@ -84,7 +84,7 @@ public sealed class LiveDeviceConfigurationViewModel : ObservableObject
         // Action entries, entries without a value kind, and entries that can be neither read nor
         // written never become rows.
         _rowsByGroup = session?.Configuration?
-            .Where(entry => entry is { IsAction: false, ValueKind: not DeviceConfigurationValueKind.None, CanRead: true } or { IsAction: false, ValueKind: not DeviceConfigurationValueKind.None, CanWrite: true })
+            .Where(entry => entry is { IsAction: false, ValueKind: not DeviceConfigurationValueKind.Unsupported, CanRead: true } or { IsAction: false, ValueKind: not DeviceConfigurationValueKind.Unsupported, CanWrite: true })
             .Select(entry => new LiveDeviceSettingRow(_workspace, _device, session, entry, () => CanInteract && entry.DomainKey == CurrentGroup, _confirmWrite))
             .ToLookup(row => row.Entry.DomainKey);
         RefreshDisplayEntries();
@@ -233,7 +233,7 @@ public sealed class LiveDeviceConfigurationViewModel : ObservableObject
     {
         var query = SearchQuery.Trim();
         // When the category title itself matches the query, every row in it matches.
-        var matchesGroup = UiText.Get(DeviceConfigurationGroups.Categories[_selectedGroup].TitleKey).Contains(query, StringComparison.OrdinalIgnoreCase);
+        var matchesGroup = UiText.Get(DeviceConfigurationGroups.Categories[_selectedGroup].Title).Contains(query, StringComparison.OrdinalIgnoreCase);
         var sections = new List<DeviceConfigurationSection>();
         var ungrouped = new List<LiveDeviceSettingRow>();
 
@@ -247,9 +247,9 @@ public sealed class LiveDeviceConfigurationViewModel : ObservableObject
 
         if (IsSymbology)
         {
-            var globalTitle = DeviceConfigurationGroups.GetSymbologyTitle(DeviceSymbologyGroup.Invalid);
+            var globalTitle = DeviceConfigurationGroups.GetSymbologyTitle(DeviceSymbologyGroup.Global);
             var globalRows = CurrentRows
-                .Where(row => row.Entry.SymbologyGroup is null or DeviceSymbologyGroup.Invalid &&
+                .Where(row => row.Entry.SymbologyGroup is null or DeviceSymbologyGroup.Global &&
                     (globalTitle.Contains(query, StringComparison.OrdinalIgnoreCase) || Matches(row)))
                 .ToArray();
             if (globalRows.Length > 0)
@@ -300,7 +300,7 @@ public sealed class LiveDeviceConfigurationViewModel : ObservableObject
         foreach (var (group, titleKey) in DeviceConfigurationGroups.SymbologyGroups)
         {
             // Invalid marks the global settings, already handled as their own section.
-            if (group is DeviceSymbologyGroup.Invalid) continue;
+            if (group is DeviceSymbologyGroup.Global) continue;
             var title = UiText.Get(titleKey);
             var matchesCategory = title.Contains(query, StringComparison.OrdinalIgnoreCase);
             var rows = rowsByGroup[group].Where(row => matchesCategory || matches(row)).ToArray();

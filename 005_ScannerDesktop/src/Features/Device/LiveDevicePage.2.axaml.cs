@@ -8,17 +8,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Scanner.Application.Features.Device;
-using Scanner.Application.Features.Live;
-using Scanner.Application.Features.LiveSession;
-#if DEBUG
-using Scanner.Application.Features.UiDump;
-#endif
-using Scanner.Desktop.UI.Controls;
-using Scanner.Desktop.UI.Localization;
-using Scanner.Desktop.UI.Styling;
-using Scanner.Domain;
-using Scanner.Domain.Proto.V1;
-using Scanner.Infrastructure.Network.Mdns;
 
 namespace Scanner.Desktop.Features.Device;
 

@@ -6,11 +6,7 @@ using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using FluentAvalonia.UI.Controls;
-using Scanner.Application.Common;
-using Scanner.Application.Device;
-using Scanner.Desktop.Features.ImageEditing;
 using Scanner.Desktop.Localization;
-using Scanner.Desktop.Services;
 using Scanner.Domain.Device;
 
 namespace Scanner.Desktop.Features.Device;

@@ -120,6 +120,17 @@ public sealed partial class LiveDevicePageViewModel : ObservableObject, IDisposa
            && IsRosterDevice(row)
            && !VisibleDevices.Contains(row);
 
+    /// <summary>
+    /// The roster lists devices with a session, a connection in progress or a recent record;
+    /// devices only found by the guide stay out of it.
+    /// </summary>
+    private static bool IsRosterDevice(LiveDeviceRow row)
+        => row.Device.Session is not null || row.Device.IsChangingConnection || row.Device.LastConnectedAt is not null;
+
+    private bool PassesDiscoveryPreferences(LiveDeviceRow row)
+        => _preferences.DiscoveryFilter.Allows(row.Device.Device.DisplayName)
+           && (!_preferences.OnlyKnownDevices || row.Device.LastConnectedAt is not null);
+
     public bool IsDetailOpen
     {
         get => _isDetailOpen;

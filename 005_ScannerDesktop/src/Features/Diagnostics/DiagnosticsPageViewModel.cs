@@ -117,6 +117,8 @@ public sealed partial class DiagnosticsPageViewModel : ObservableObject, IDispos
         ? UiText.Get("选择一条记录查看脱敏详情。")
         : UiText.Format($"{e.Timestamp.ToLocalTime():yyyy-MM-dd HH:mm:ss}\n模块：{UiText.Get(e.Area)}\n操作：{UiText.Get(e.Action)}\n结果：{UiText.Get(e.Outcome)}\n\n{UiText.Get(e.Detail)}\n\n范围：当前会话的应用操作摘要。");
 
+    public bool IsDetailedDiagnostics => _diagnosticEnd is not null;
+
     public string DiagnosticsButtonLabel => IsDetailedDiagnostics ? UiText.Get("停止详细诊断演示") : UiText.Get("开启 5 分钟详细诊断演示");
 
     public string DiagnosticsStatus => _diagnosticEnd is not { } end

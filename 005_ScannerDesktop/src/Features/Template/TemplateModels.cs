@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Avalonia.Media.Imaging;
-using Scanner.Application.ScanDevice;
 using Scanner.Desktop.Localization;
 using Scanner.Desktop.Shared;
 using Scanner.Domain.Device;
@@ -87,6 +86,8 @@ public sealed partial class TemplateParameterRow : ObservableObject
 
     public bool IsHeading => Entry is null;
 
+    public bool IsCollapsible => FamilyGroup is not null && FamilyEntries.Count > 0;
+
     /// <summary>
     /// Collapsible headings are excluded here, leaving only plain section titles.
     /// </summary>
@@ -141,7 +142,7 @@ internal static class TemplateSettingDisplay
 
         DeviceConfigurationOption? choice = setting.ValueKind switch
         {
-            DeviceConfigurationValueKind.SingleSelect => setting.Choices.FirstOrDefault(
+            DeviceConfigurationValueKind.Choice => setting.Choices.FirstOrDefault(
                 choice => choice.Value == rawValue),
             DeviceConfigurationValueKind.Boolean when bool.TryParse(rawValue, out bool value) =>
                 setting.Choices.FirstOrDefault(choice => choice.BooleanValue == value),

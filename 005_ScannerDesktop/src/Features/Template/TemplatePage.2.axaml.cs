@@ -1,15 +1,12 @@
 using System;
 using System.Collections.Generic;
 using Avalonia.Data.Converters;
-using Scanner.Desktop.Wireup;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.VisualTree;
-using Scanner.Desktop.Features.SettingCodes;
-using Scanner.Desktop.ViewModels;
 using Scanner.Domain.Device;
 using Scanner.Domain.Template;
 

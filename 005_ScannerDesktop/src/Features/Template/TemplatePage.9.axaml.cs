@@ -7,12 +7,7 @@ using Avalonia.Data.Converters;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
-using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
 using FluentAvalonia.UI.Controls;
-using Scanner.Application;
-using Scanner.Application.Models;
-using Scanner.Application.Templates;
 using Scanner.Desktop.Localization;
 
 namespace Scanner.Desktop.Features.Template;

@@ -8,7 +8,6 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using FluentAvalonia.UI.Controls;
 using Scanner.Application;
-using Scanner.Desktop.Features.Template.Preview;
 using Scanner.Desktop.Localization;
 using Scanner.Domain.Template;
 

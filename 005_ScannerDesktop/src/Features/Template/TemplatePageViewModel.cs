@@ -60,7 +60,7 @@ public sealed class TemplatePageViewModel : ObservableObject, IDisposable
     private readonly HashSet<(DeviceSymbologyGroup Group, string FamilyKey)> _expandedSdkParameterFamilies = [];
     private IReadOnlyList<TemplateParameterCategory> _sdkParameterCategories = [];
     private ObservableCollection<TemplateParameterRow> _sdkParameterRows = [];
-    private static readonly IReadOnlyList<TemplateSymbologyFilter> SymbologyFilters = [.. DeviceConfigurationGroups.SymbologyGroups.Select(group => new TemplateSymbologyFilter(group.Group, group.DisplayName))];
+    private static readonly IReadOnlyList<TemplateSymbologyFilter> SymbologyFilters = [.. DeviceConfigurationGroups.SymbologyGroups.Select(group => new TemplateSymbologyFilter(group.Group, group.Title))];
     private readonly Func<TemplateSettingCode, Bitmap?>? _renderSettingCode;
     private TemplateModel? _draftModel;
     private string? _draftLegacyTransport;
@@ -1358,7 +1358,7 @@ public sealed class TemplatePageViewModel : ObservableObject, IDisposable
         var domains = _sdkSettings.Select(entry => entry.DomainKey).ToHashSet(StringComparer.Ordinal);
         var categories = DeviceConfigurationGroups.Categories
             .Where(group => domains.Contains(group.Key))
-            .Select(group => new TemplateParameterCategory(group.Key, UiText.Get(group.Value)))
+            .Select(group => new TemplateParameterCategory(group.Key, UiText.Get(group.Title)))
             .ToArray();
         SdkParameterCategories = categories;
         var selectedCategory = categories.FirstOrDefault(group => group.Key == _sdkParameterCategoryKey) ?? categories.FirstOrDefault();
@@ -1414,7 +1414,7 @@ public sealed class TemplatePageViewModel : ObservableObject, IDisposable
                 var groupEntries = categoryEntries.Where(entry => entry.SymbologyGroup.GetValueOrDefault() == group);
                 // The "None" symbology group is listed flat, with no collapsible family headers,
                 // unlike every other symbology group.
-                if (group == DeviceSymbologyGroup.None)
+                if (group == DeviceSymbologyGroup.Global)
                     // “未知”是真实可写设置的兜底分区：直接列出，保持其它头部不折叠的原有行为。
                     foreach (DeviceConfigurationEntry entry in groupEntries) AddRow(entry, entry.EntryKey);
                 else AddSettings(groupEntries, collapsibleGroup: group);
@@ -1784,7 +1784,7 @@ public sealed class TemplatePageViewModel : ObservableObject, IDisposable
     public string ApplyActionLabel => HasSdkTemplate ? UiText.Get("应用到设备") : UiText.Get("差异与应用演示");
     public string ApplyPreviewTitle => HasSdkTemplate ? UiText.Get("应用到设备") : UiText.Get("差异预览 · 演示");
     public IReadOnlyList<LiveDevice> TemplateDevices => _deviceApplication?.Devices.Where(device =>
-        device.State == LiveDeviceConnectionState.Connected && device.Session is not null).ToArray() ?? [];
+        device.State == LiveDeviceConnectionState.Ready && device.Session is not null).ToArray() ?? [];
     public LiveDevice? SelectedTemplateDevice
     {
         get => _selectedTemplateDevice;
