@@ -1,7 +1,6 @@
 using System.Globalization;
 using Scanner.Application.Shared;
 using ScannerSDK;
-using DomainDeviceConfiguration = Scanner.Domain.Device.DeviceConfiguration;
 using DomainDeviceConfigurationEntry = Scanner.Domain.Device.DeviceConfigurationEntry;
 using DomainDeviceConfigurationOption = Scanner.Domain.Device.DeviceConfigurationOption;
 using DomainDeviceConfigurationRisk = Scanner.Domain.Device.DeviceConfigurationRisk;
@@ -19,9 +18,9 @@ internal static class ScannerSdkConfigurationCatalog
         CapabilityLabelKind.Section,
         CapabilityLabelKind.Family,
         CapabilityLabelKind.Group,
-        CapabilityLabelKind.Entry,
-        CapabilityLabelKind.EntryOption,
-        CapabilityLabelKind.Value
+        CapabilityLabelKind.Setting,
+        CapabilityLabelKind.Action,
+        CapabilityLabelKind.EnumValue
     ];
 
     internal static (DomainDeviceConfigurationEntry Entry, string DisabledValue, string EnabledValue)? FindReadAckBeepSetting(
@@ -30,7 +29,7 @@ internal static class ScannerSdkConfigurationCatalog
         var entry = configuration?.FirstOrDefault(static entry =>
             entry is { EntryKey: "setting.SetAckBeepEnabled", CanWrite: true } &&
             entry.ValueKind == DomainDeviceConfigurationValueKind.Boolean &&
-            entry.Risk == DomainDeviceConfigurationRisk.Standard);
+            entry.Risk == DomainDeviceConfigurationRisk.Normal);
         if (entry is null || !entry.AcceptsTarget(BooleanOff) || !entry.AcceptsTarget(BooleanOn))
             return null;
 
@@ -38,7 +37,7 @@ internal static class ScannerSdkConfigurationCatalog
     }
 
     internal static IReadOnlyList<DomainDeviceConfigurationEntry>? TryLoad(
-        ScannerSdk sdk,
+        ScannerSDK.ScannerSdk sdk,
         ScannerSession session,
         CancellationToken cancellationToken,
         out Func<CultureInfo, IReadOnlyList<DomainDeviceConfigurationEntry>>? localize)
@@ -61,14 +60,14 @@ internal static class ScannerSdkConfigurationCatalog
                 : Load(sdk, domains, entries, labels, support, CancellationToken.None, culture, false);
             return initial;
         }
-        catch (ScannerException) when (session.LatestState == SessionState.Closed)
+        catch (ScannerException) when (session.LatestState == SessionState.Disconnected)
         {
             return null;
         }
     }
 
     internal static IReadOnlyList<DomainDeviceConfigurationEntry> Load(
-        ScannerSdk sdk,
+        ScannerSDK.ScannerSdk sdk,
         IReadOnlyList<CapabilityDomain> capabilityDomains,
         IReadOnlyList<CapabilityEntry> capabilityEntries,
         DeviceCapabilitySummary support,
@@ -86,7 +85,7 @@ internal static class ScannerSdkConfigurationCatalog
             templateCulture is not null);
     }
 
-    private static Dictionary<(CapabilityLabelKind Kind, string Key, string OwnerKey), CapabilityLabel> ReadLabels(ScannerSdk sdk)
+    private static Dictionary<(CapabilityLabelKind Kind, string Key, string OwnerKey), CapabilityLabel> ReadLabels(ScannerSDK.ScannerSdk sdk)
     {
         // DistinctBy keeps the first label per (Kind, Key, OwnerKey), so duplicate keys from
         // several kinds never make ToDictionary throw.
@@ -96,8 +95,8 @@ internal static class ScannerSdkConfigurationCatalog
             .ToDictionary(label => (label.Kind, label.Key, label.OwnerKey));
     }
 
-    private static IReadOnlyList<DomainDeviceConfigurationEntry> Load(
-        ScannerSdk sdk,
+    internal static IReadOnlyList<DomainDeviceConfigurationEntry> Load(
+        ScannerSDK.ScannerSdk sdk,
         IReadOnlyList<CapabilityDomain> capabilityDomains,
         IReadOnlyList<CapabilityEntry> capabilityEntries,
         IReadOnlyDictionary<(CapabilityLabelKind Kind, string Key, string OwnerKey), CapabilityLabel> labels,
@@ -139,15 +138,15 @@ internal static class ScannerSdkConfigurationCatalog
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 var entry = item.Entry;
-                // Command entries take their label from the SettingValue kind rather than Entry
+                // Action entries take their label from the Action kind rather than Setting
                 // and are flagged as boolean-value labels.
-                var booleanValueLabel = entry.Kind == CapabilityEntryKind.Command;
+                var booleanValueLabel = entry.Kind == CapabilityEntryKind.Action;
                 // Group, family and section lookups can still miss and return null; later code
                 // handles that with ?. and ?? fallbacks.
                 var groupLabel = LabelFor(CapabilityLabelKind.Group, entry.GroupKey)!;
                 var familyLabel = LabelFor(CapabilityLabelKind.Family, entry.FamilyKey)!;
                 var sectionLabel = LabelFor(CapabilityLabelKind.Section, entry.SectionKey)!;
-                var entryLabel = LabelFor(booleanValueLabel ? CapabilityLabelKind.SettingValue : CapabilityLabelKind.Entry, entry.SemanticKey);
+                var entryLabel = LabelFor(booleanValueLabel ? CapabilityLabelKind.Action : CapabilityLabelKind.Setting, entry.SemanticKey);
                 // Templates always label by EntryKey; otherwise SemanticKey is used unless it is
                 // blank.
                 var rawEntryLabel = forTemplate || string.IsNullOrWhiteSpace(entry.SemanticKey) ? entry.EntryKey : entry.SemanticKey;
@@ -162,7 +161,7 @@ internal static class ScannerSdkConfigurationCatalog
                 };
                 string? LocalizedValue(string value)
                 {
-                    var label = LabelFor(CapabilityLabelKind.Value, value, entry.SemanticKey);
+                    var label = LabelFor(CapabilityLabelKind.EnumValue, value, entry.SemanticKey);
                     return LocalizedText(label);
                 }
 
@@ -191,7 +190,7 @@ internal static class ScannerSdkConfigurationCatalog
                 var valueKind = GetConfigurableValueKind(entry);
                 var choices = valueKind switch
                 {
-                    DomainDeviceConfigurationValueKind.Enumeration => entry.Options
+                    DomainDeviceConfigurationValueKind.Choice => entry.Options
                         .Where(option => IsCanonicalEnumValue(entry, option.Value))
                         .DistinctBy(static option => option.Value, StringComparer.Ordinal)
                         .Select(option => new DomainDeviceConfigurationOption(option.Value, LocalizedValue(option.Value) ?? option.Value))
@@ -233,7 +232,7 @@ internal static class ScannerSdkConfigurationCatalog
                         CanWrite = supportedValueKind && entry.SupportsWrite && support.SupportsSettingsWrite &&
                             writeUnavailableReason is null,
                         WriteUnavailableReason = writeUnavailableReason,
-                        Risk = supportedValueKind ? MapRisk(entry) : DomainDeviceConfigurationRisk.Standard
+                        Risk = supportedValueKind ? MapRisk(entry) : DomainDeviceConfigurationRisk.Normal
                     },
                     GroupRank: item.DisplayGroup == "system" ? 0 : groupLabel?.Rank ?? int.MaxValue,
                     FamilyRank: familyLabel?.Rank ?? int.MaxValue,
@@ -263,9 +262,11 @@ internal static class ScannerSdkConfigurationCatalog
         // barcode configuration uses 0x00/0x01, then 0x0D/0x0E.
         if (entry.Options.Count != 2)
             return null;
-        if (entry.Source == CapabilityEntrySource.BluetoothSetting && HasPair("AutoOff", "AutoOn"))
+        // Bluetooth settings live on the master board (the SDK's Master source); barcode
+        // configuration lives in the decode module (Module).
+        if (entry.Source == CapabilityEntrySource.Master && HasPair("AutoOff", "AutoOn"))
             return enabled ? "AutoOn" : "AutoOff";
-        if (entry.Source != CapabilityEntrySource.BarcodeConfiguration)
+        if (entry.Source != CapabilityEntrySource.Module)
             return null;
         if (HasPair("0x00", "0x01"))
             return enabled ? "0x01" : "0x00";
@@ -284,11 +285,11 @@ internal static class ScannerSdkConfigurationCatalog
 
         return entry.ValueKind switch
         {
-            CapabilityValueKind.Enumeration when entry.Options.Any(option => IsCanonicalEnumValue(entry, option.Value)) =>
-                DomainDeviceConfigurationValueKind.Enumeration,
+            CapabilityValueKind.Enum when entry.Options.Any(option => IsCanonicalEnumValue(entry, option.Value)) =>
+                DomainDeviceConfigurationValueKind.Choice,
             CapabilityValueKind.Boolean => DomainDeviceConfigurationValueKind.Boolean,
-            CapabilityValueKind.UnsignedInteger or CapabilityValueKind.SignedInteger => DomainDeviceConfigurationValueKind.Integer,
-            CapabilityValueKind.String => DomainDeviceConfigurationValueKind.String,
+            CapabilityValueKind.UInt16 or CapabilityValueKind.UInt8 => DomainDeviceConfigurationValueKind.Integer,
+            CapabilityValueKind.BytesAscii => DomainDeviceConfigurationValueKind.Text,
             _ => DomainDeviceConfigurationValueKind.Unsupported
         };
     }
@@ -301,9 +302,9 @@ internal static class ScannerSdkConfigurationCatalog
 
     internal static bool UsesBinaryEnumOption(CapabilityEntry entry, string value)
     {
-        // Only barcode-configuration entries treat "0x"-prefixed values as hex bytes; other
-        // sources accept them as plain text.
-        return entry.Source == CapabilityEntrySource.BarcodeConfiguration &&
+        // Only barcode-configuration (decode module) entries treat "0x"-prefixed values as hex
+        // bytes; other sources accept them as plain text.
+        return entry.Source == CapabilityEntrySource.Module &&
             value.StartsWith("0x", StringComparison.OrdinalIgnoreCase);
     }
 
@@ -325,9 +326,9 @@ internal static class ScannerSdkConfigurationCatalog
 
     private static (int Minimum, int? Maximum) GetIntegerRange(CapabilityEntry entry)
     {
-        // Signed ranges fall back to ushort.MaxValue >> 8, which is 255, and unsigned ranges to
+        // UInt8 ranges fall back to ushort.MaxValue >> 8, which is 255, and UInt16 ranges to
         // 65535; a parsed maximum above this cap is rejected.
-        var fallbackMaximum = entry.ValueKind == CapabilityValueKind.SignedInteger ? ushort.MaxValue >> 8 : ushort.MaxValue;
+        var fallbackMaximum = entry.ValueKind == CapabilityValueKind.UInt8 ? ushort.MaxValue >> 8 : ushort.MaxValue;
         const string prefix = "Integer range ";
         if (!entry.ValueHint.StartsWith(prefix, StringComparison.Ordinal))
             return (0, fallbackMaximum);
@@ -363,11 +364,11 @@ internal static class ScannerSdkConfigurationCatalog
     {
         return entry.RiskLevel switch
         {
-            CapabilityRiskLevel.None when entry.DomainKey == "connectivity" => DomainDeviceConfigurationRisk.Confirm,
-            CapabilityRiskLevel.None => DomainDeviceConfigurationRisk.Standard,
-            CapabilityRiskLevel.Connectivity => DomainDeviceConfigurationRisk.Confirm,
+            CapabilityRiskLevel.Normal when entry.DomainKey == "connectivity" => DomainDeviceConfigurationRisk.Connectivity,
+            CapabilityRiskLevel.Normal => DomainDeviceConfigurationRisk.Normal,
+            CapabilityRiskLevel.Connectivity => DomainDeviceConfigurationRisk.Connectivity,
             CapabilityRiskLevel.Destructive => DomainDeviceConfigurationRisk.Destructive,
-            _ => DomainDeviceConfigurationRisk.Caution
+            _ => DomainDeviceConfigurationRisk.DataLoss
         };
     }
 
@@ -376,8 +377,8 @@ internal static class ScannerSdkConfigurationCatalog
         return groupKey switch
         {
             "symbology_global" => DomainDeviceSymbologyGroup.Global,
-            "symbology_linear" or "symbology_upc_ean" or "symbology_postal" => DomainDeviceSymbologyGroup.OneDimensional,
-            "symbology_2d" => DomainDeviceSymbologyGroup.TwoDimensional,
+            "symbology_linear" or "symbology_upc_ean" or "symbology_postal" => DomainDeviceSymbologyGroup.Linear,
+            "symbology_2d" => DomainDeviceSymbologyGroup.Matrix,
             _ => null
         };
     }

@@ -21,7 +21,7 @@ internal sealed partial class ScannerSdkLiveDeviceGateway(TransportType[] usbDis
     {
         return QuerySdkCatalogAsync<IReadOnlyList<BluetoothSetupCode>>(() =>
         {
-            var entries = _sdk.GetSettingCodeEntries(modelKey, TransportType.Bluetooth);
+            var entries = _sdk.GetSettingCodeEntries(modelKey, TransportType.BleGatt);
             // Cancellation is checked between the two SDK calls, because the query runs
             // synchronously on the thread pool.
             cancellationToken.ThrowIfCancellationRequested();
@@ -73,14 +73,14 @@ internal sealed partial class ScannerSdkLiveDeviceGateway(TransportType[] usbDis
         {
             var result = _sdk.BuildSettingCode(
                 modelKey,
-                TransportType.Bluetooth,
+                TransportType.BleGatt,
                 matches[0].CodeKey);
             // An incomplete or empty payload is never shown as a scannable code.
             if (!result.TextBytesComplete || result.TextBytes.Length == 0)
             {
                 return Unavailable(WorkspaceText.Get("SDK 返回的设置码为空或不完整。"));
             }
-            return result.Symbology is SettingCodeSymbology.QrCode or SettingCodeSymbology.Barcode1D
+            return result.Symbology is SettingCodeSymbology.QrCode or SettingCodeSymbology.Code128
                 ? new BluetoothSetupCode(
                     title,
                     result.Symbology.ToString(),
@@ -190,7 +190,7 @@ internal sealed partial class ScannerSdkLiveDeviceGateway(TransportType[] usbDis
             .DistinctBy(static model => model.ModelKey));
 
     public IReadOnlyList<DeviceDiscoveryModel> GetBluetoothDiscoveryModels() => ToDiscoveryModels(
-        _sdk.GetSupportedDeviceModels(TransportType.Bluetooth));
+        _sdk.GetSupportedDeviceModels(TransportType.BleGatt));
 
     private static DeviceDiscoveryModel[] ToDiscoveryModels(IEnumerable<SupportedDeviceModel> models) => models
         .Select(model => new DeviceDiscoveryModel(
@@ -266,9 +266,9 @@ internal sealed partial class ScannerSdkLiveDeviceGateway(TransportType[] usbDis
     /// </summary>
     private static Exception BluetoothDiscoveryException(DiscoveryFailure failure) => failure.Code switch
     {
-        DiscoveryFailureCode.BluetoothDisabled => new BluetoothAdapterDisabledException(),
-        DiscoveryFailureCode.PermissionDenied => new UnauthorizedAccessException(),
-        DiscoveryFailureCode.BackendUnavailable when failure.BleScanIssue is null => new UnauthorizedAccessException(),
+        DiscoveryFailureCode.BleAdapterDisabled => new BluetoothAdapterDisabledException(),
+        DiscoveryFailureCode.BlePermissionDenied => new UnauthorizedAccessException(),
+        DiscoveryFailureCode.BleScannerUnavailable when failure.BleScanIssue is null => new UnauthorizedAccessException(),
         _ => new InvalidOperationException(WorkspaceText.Get("SDK 无法发现蓝牙设备。")),
     };
 
@@ -340,7 +340,7 @@ internal sealed partial class ScannerSdkLiveDeviceGateway(TransportType[] usbDis
                             info = await native.RefreshInfoAsync(cancellationToken).ConfigureAwait(false);
                         }
                     }
-                    catch (ScannerException) when (native.LatestState == SessionState.Connected)
+                    catch (ScannerException) when (native.LatestState == SessionState.Ready)
                     {
                     }
 
@@ -358,7 +358,7 @@ internal sealed partial class ScannerSdkLiveDeviceGateway(TransportType[] usbDis
                                 batteryRemaining = battery.Percent;
                             }
                         }
-                        catch (ScannerException) when (native.LatestState == SessionState.Connected)
+                        catch (ScannerException) when (native.LatestState == SessionState.Ready)
                         {
                         }
                     }
@@ -372,12 +372,12 @@ internal sealed partial class ScannerSdkLiveDeviceGateway(TransportType[] usbDis
                             : ScannerSdkConfigurationCatalog.TryLoad(_sdk, native, cancellationToken, out localizeConfiguration);
                     var supportsTriggerScan = GetSupportedQuickActionEntry(native, DeviceQuickAction.TriggerScan)
                         is not null;
-                    var supportsImmediateSleep = GetSupportedQuickActionEntry(native, DeviceQuickAction.DeviceSleep)
+                    var supportsImmediateSleep = GetSupportedQuickActionEntry(native, DeviceQuickAction.Sleep)
                         is not null;
                     cancellationToken.ThrowIfCancellationRequested();
                     // The probes above can tolerate errors. This final check makes sure a session
                     // that dropped during probing is not handed out as connected.
-                    if (native.LatestState != SessionState.Connected)
+                    if (native.LatestState != SessionState.Ready)
                     {
                         throw new InvalidOperationException(WorkspaceText.Get("SDK 会话在连接期间结束。"));
                     }
@@ -467,15 +467,15 @@ internal sealed partial class ScannerSdkLiveDeviceGateway(TransportType[] usbDis
             }
             return value.Kind switch
             {
-                CapabilityValueKind.BooleanValue when value.BooleanValue is { } boolean
+                CapabilityValueKind.Boolean when value.BooleanValue is { } boolean
                     => boolean ? "On" : "Off",
-                CapabilityValueKind.EnumValue => DecodeEnumOption(entry, value.Bytes),
+                CapabilityValueKind.Enum => DecodeEnumOption(entry, value.Bytes),
                 CapabilityValueKind.UInt8 when value.Bytes.Length == 1
                     => value.Bytes[0].ToString(System.Globalization.CultureInfo.InvariantCulture),
                 CapabilityValueKind.UInt16 when value.Bytes.Length == 2
                     => BinaryPrimitives.ReadUInt16BigEndian(value.Bytes).ToString(
                         System.Globalization.CultureInfo.InvariantCulture),
-                CapabilityValueKind.AsciiText when value.Bytes.All(static item => item is >= 0x20 and <= 0x7E)
+                CapabilityValueKind.BytesAscii when value.Bytes.All(static item => item is >= 0x20 and <= 0x7E)
                     => value.TextValue,
                 _ => null
             };
@@ -510,7 +510,7 @@ internal sealed partial class ScannerSdkLiveDeviceGateway(TransportType[] usbDis
             var response = await native.WriteCapabilityValueAsync(
                 entry.EntryKey,
                 encoded,
-                requestAcknowledgement: true,
+                persist: true,
                 cancellationToken).ConfigureAwait(false);
             cancellationToken.ThrowIfCancellationRequested();
             GetActiveSession(session);
@@ -524,11 +524,11 @@ internal sealed partial class ScannerSdkLiveDeviceGateway(TransportType[] usbDis
 
     private static CapabilityValue EncodeConfigurationValue(CapabilityEntry entry, string value) => entry.ValueKind switch
     {
-        CapabilityValueKind.BooleanValue when value == "Off" => CapabilityValue.FromBoolean(false),
-        CapabilityValueKind.BooleanValue when value == "On" => CapabilityValue.FromBoolean(true),
-        CapabilityValueKind.EnumValue when ScannerSdkConfigurationCatalog.IsEnumOption(entry, value) =>
+        CapabilityValueKind.Boolean when value == "Off" => CapabilityValue.FromBoolean(false),
+        CapabilityValueKind.Boolean when value == "On" => CapabilityValue.FromBoolean(true),
+        CapabilityValueKind.Enum when ScannerSdkConfigurationCatalog.IsEnumOption(entry, value) =>
             CapabilityValue.FromBytes(
-                CapabilityValueKind.EnumValue,
+                CapabilityValueKind.Enum,
                 ScannerSdkConfigurationCatalog.UsesBinaryEnumOption(entry, value)
                     ? Convert.FromHexString(value.AsSpan(2))
                     : Encoding.ASCII.GetBytes(value)),
@@ -544,7 +544,7 @@ internal sealed partial class ScannerSdkLiveDeviceGateway(TransportType[] usbDis
             out var number16) => CapabilityValue.FromBytes(
             CapabilityValueKind.UInt16,
             [(byte)(number16 >> 8), (byte)(number16 & 0xFF)]),
-        CapabilityValueKind.AsciiText => CapabilityValue.FromAsciiText(value),
+        CapabilityValueKind.BytesAscii => CapabilityValue.FromAsciiText(value),
         _ => throw new ArgumentException(WorkspaceText.Get("设置值不在当前设备支持的范围内。"), nameof(value))
     };
 
@@ -585,8 +585,9 @@ internal sealed partial class ScannerSdkLiveDeviceGateway(TransportType[] usbDis
                 return text;
             }
         }
-        // Hex matching applies only to profile-setting entries. Empty bytes never match.
-        if (entry.Source != CapabilityEntrySource.ProfileSetting || bytes.Length == 0)
+        // Hex matching applies only to profile-setting entries, which the SDK reports as decode
+        // module (Module) entries. Empty bytes never match.
+        if (entry.Source != CapabilityEntrySource.Module || bytes.Length == 0)
         {
             return null;
         }
@@ -654,7 +655,7 @@ internal sealed partial class ScannerSdkLiveDeviceGateway(TransportType[] usbDis
             cancellationToken.ThrowIfCancellationRequested();
             var response = await GetActiveSession(session).ExecuteCapabilityActionAsync(
                 entryKey,
-                arguments: null,
+                valueBytes: null,
                 cancellationToken).ConfigureAwait(false);
             return response.Acknowledged;
         }
@@ -676,7 +677,7 @@ internal sealed partial class ScannerSdkLiveDeviceGateway(TransportType[] usbDis
             var entryKey = action switch
             {
                 DeviceQuickAction.TriggerScan when native.GetOperationSupport().SupportsTriggerScan => "action.TriggerScan",
-                DeviceQuickAction.DeviceSleep when native.GetDeviceCapabilitySummary().SupportsDeviceCommands => "action.PowerOff",
+                DeviceQuickAction.Sleep when native.GetDeviceCapabilitySummary().SupportsDeviceCommands => "action.PowerOff",
                 _ => null
             };
             if (entryKey is null)
@@ -686,14 +687,14 @@ internal sealed partial class ScannerSdkLiveDeviceGateway(TransportType[] usbDis
             var entry = native.FindCapabilityEntry(entryKey);
             return entry is {
                 Kind: CapabilityEntryKind.Action,
-                Availability: CapabilityEntryAvailability.Supported,
+                Availability: CapabilityEntryAvailability.Available,
                 SupportsExecute: true,
                 RequiresValue: false
             }
                 ? entryKey
                 : null;
         }
-        catch (ScannerException) when (native.LatestState == SessionState.Connected)
+        catch (ScannerException) when (native.LatestState == SessionState.Ready)
         {
             return null;
         }
@@ -939,12 +940,12 @@ internal sealed partial class ScannerSdkLiveDeviceGateway(TransportType[] usbDis
             deviceModelName = target.Device.DeviceKind switch
             {
                 DeviceKind.WirelessScanner => "无线扫描枪",
-                DeviceKind.UsbScanner => "有线扫描枪",
-                DeviceKind.UsbScanDevice => "有线扫描设备",
+                DeviceKind.WiredScanner => "有线扫描枪",
+                DeviceKind.ScanModule => "有线扫描设备",
                 _ => "USB 设备"
             };
         }
-        bool isBluetooth = target.Device.TransportType == TransportType.Bluetooth;
+        bool isBluetooth = target.Device.TransportType == TransportType.BleGatt;
         if (isBluetooth)
         {
             // For Bluetooth the advertised device name replaces the model-derived display name,
@@ -954,12 +955,12 @@ internal sealed partial class ScannerSdkLiveDeviceGateway(TransportType[] usbDis
         var transportLabel = isBluetooth
             ? "蓝牙 BLE"
             : UsbTransportLabel(target.Device.TransportType);
-        var modelSource = DeviceModelSource.Unspecified;
+        var modelSource = DeviceModelSource.Unknown;
         if (!isDiscovery && hasModelKey)
         {
             // A null ModelKey on the target means the user gave no model and the key came from the
             // SDK. A non-null key was chosen by the user.
-            modelSource = target.ModelKey is null ? DeviceModelSource.Resolved : DeviceModelSource.UserSelected;
+            modelSource = target.ModelKey is null ? DeviceModelSource.Automatic : DeviceModelSource.Manual;
         }
         return new DiscoveredDevice(
             target.Id,
@@ -977,12 +978,12 @@ internal sealed partial class ScannerSdkLiveDeviceGateway(TransportType[] usbDis
 
     private static string UsbTransportLabel(TransportType transport) => transport switch
     {
-        TransportType.Usb => "USB HID Report",
-        TransportType.Serial => "USB 串口",
+        TransportType.UsbHid => "USB HID Report",
+        TransportType.UsbSerial => "USB 串口",
         _ => "USB HID Report"
     };
 
-    private static bool IsTerminal(SessionState state) => state is SessionState.Disconnected or SessionState.Faulted;
+    private static bool IsTerminal(SessionState state) => state is SessionState.Disconnected or SessionState.Error;
 
     public async IAsyncEnumerable<DeviceScanTestResult> WatchScansAsync(
         DeviceSession session,
@@ -992,14 +993,14 @@ internal sealed partial class ScannerSdkLiveDeviceGateway(TransportType[] usbDis
         var native = GetActiveSession(session);
         // A session that is not connected yields nothing. Leaving the stream early is how the
         // caller learns the session has gone.
-        if (native.LatestState != SessionState.Connected)
+        if (native.LatestState != SessionState.Ready)
         {
             yield break;
         }
         await foreach (var scan in native.ScanEvents.WithCancellation(cancellationToken).ConfigureAwait(false))
         {
             cancellationToken.ThrowIfCancellationRequested();
-            if (native.LatestState != SessionState.Connected)
+            if (native.LatestState != SessionState.Ready)
             {
                 yield break;
             }
@@ -1054,11 +1055,11 @@ internal sealed partial class ScannerSdkLiveDeviceGateway(TransportType[] usbDis
     private const string StorageModeValue = "Store";
     private const string UploadStorageEntryKey = "action.UploadMemoryData";
     private const string ClearStorageEntryKey = "action.ClearMemory";
-    private static readonly TransportType[] BluetoothTransports = [TransportType.Bluetooth];
+    private static readonly TransportType[] BluetoothTransports = [TransportType.BleGatt];
     private static readonly UTF8Encoding StrictUtf8 = new(false, true);
     private static readonly TransportType[] TemplateUsbTransports = [
-        TransportType.Serial,
-        TransportType.Usb
+        TransportType.UsbSerial,
+        TransportType.UsbHid
     ];
 
     public async Task<DeviceReceiveMode> ReadReceiveModeAsync(
@@ -1072,7 +1073,7 @@ internal sealed partial class ScannerSdkLiveDeviceGateway(TransportType[] usbDis
             var native = GetActiveSession(session);
             if (!session.HasKnownFirmware || !ResolveReceiveCapabilities(native).CanReadMode)
             {
-                return DeviceReceiveMode.Unsupported;
+                return DeviceReceiveMode.Unknown;
             }
             var value = await native.ReadCapabilityValueAsync(WorkModeEntryKey, cancellationToken)
                 .ConfigureAwait(false);
@@ -1080,14 +1081,14 @@ internal sealed partial class ScannerSdkLiveDeviceGateway(TransportType[] usbDis
             GetActiveSession(session);
             // Work mode is read from TextValue and falls back to the raw bytes as ASCII. A
             // non-enum reply or an unknown text maps to Unsupported.
-            var text = value.Kind == CapabilityValueKind.EnumValue
+            var text = value.Kind == CapabilityValueKind.Enum
                 ? value.TextValue ?? Encoding.ASCII.GetString(value.Bytes)
                 : null;
             return text switch
             {
                 NormalModeValue => DeviceReceiveMode.Normal,
                 StorageModeValue => DeviceReceiveMode.Storage,
-                _ => DeviceReceiveMode.Unsupported
+                _ => DeviceReceiveMode.Unknown
             };
         }
         finally
@@ -1118,10 +1119,10 @@ internal sealed partial class ScannerSdkLiveDeviceGateway(TransportType[] usbDis
                 throw new NotSupportedException(WorkspaceText.Get("当前设备会话不支持切换工作模式。"));
             }
             var value = CapabilityValue.FromBytes(
-                CapabilityValueKind.EnumValue,
+                CapabilityValueKind.Enum,
                 Encoding.ASCII.GetBytes(enumValue));
             var response = await native.WriteCapabilityValueAsync(
-                WorkModeEntryKey, value, requestAcknowledgement: true, cancellationToken).ConfigureAwait(false);
+                WorkModeEntryKey, value, persist: true, cancellationToken).ConfigureAwait(false);
             cancellationToken.ThrowIfCancellationRequested();
             GetActiveSession(session);
             if (!HasStorageCommandAcknowledgement(response))
@@ -1173,7 +1174,7 @@ internal sealed partial class ScannerSdkLiveDeviceGateway(TransportType[] usbDis
                 throw new NotSupportedException(WorkspaceText.Get("当前设备会话不支持上传储存。"));
             }
             var response = await native.ExecuteCapabilityActionAsync(
-                UploadStorageEntryKey, arguments: null, cancellationToken).ConfigureAwait(false);
+                UploadStorageEntryKey, valueBytes: null, cancellationToken).ConfigureAwait(false);
             cancellationToken.ThrowIfCancellationRequested();
             GetActiveSession(session);
             // A missing acknowledgement is tolerated when records came back anyway. Only an
@@ -1194,7 +1195,7 @@ internal sealed partial class ScannerSdkLiveDeviceGateway(TransportType[] usbDis
             return new DeviceStorageUpload(
                 records,
                 Complete: response.RecordsComplete && records.Length == response.RecordCount,
-                RecordCount: response.RecordCount);
+                ReportedCount: response.RecordCount);
         }
         finally
         {
@@ -1216,7 +1217,7 @@ internal sealed partial class ScannerSdkLiveDeviceGateway(TransportType[] usbDis
                 throw new NotSupportedException(WorkspaceText.Get("当前设备会话不支持清空储存。"));
             }
             var response = await native.ExecuteCapabilityActionAsync(
-                ClearStorageEntryKey, arguments: null, cancellationToken).ConfigureAwait(false);
+                ClearStorageEntryKey, valueBytes: null, cancellationToken).ConfigureAwait(false);
             cancellationToken.ThrowIfCancellationRequested();
             GetActiveSession(session);
             if (!HasStorageCommandAcknowledgement(response))
@@ -1245,17 +1246,17 @@ internal sealed partial class ScannerSdkLiveDeviceGateway(TransportType[] usbDis
         }
         var workMode = native.FindCapabilityEntry(WorkModeEntryKey);
         // Work mode is usable only as a supported enum setting that comes from an extension
-        // action.
+        // action, which the SDK reports as a master-board (Master) entry.
         var supportsWorkMode = workMode is {
             Kind: CapabilityEntryKind.Setting,
-            Availability: CapabilityEntryAvailability.Supported,
-            ValueKind: CapabilityValueKind.EnumValue,
-            Source: CapabilityEntrySource.ExtensionAction
+            Availability: CapabilityEntryAvailability.Available,
+            ValueKind: CapabilityValueKind.Enum,
+            Source: CapabilityEntrySource.Master
         };
         // Switching modes also needs a no-data-risk writable entry that lists both the Normal and
         // Store options, so only verified enum values are ever written.
         var canWriteWorkMode = supportsWorkMode && summary.SupportsSettingsWrite
-            && workMode is { SupportsWrite: true, RiskLevel: CapabilityRiskLevel.NoData }
+            && workMode is { SupportsWrite: true, RiskLevel: CapabilityRiskLevel.Normal }
             && ScannerSdkConfigurationCatalog.IsEnumOption(workMode, NormalModeValue)
             && ScannerSdkConfigurationCatalog.IsEnumOption(workMode, StorageModeValue);
         return new DeviceReceiveCapabilities(
@@ -1264,16 +1265,16 @@ internal sealed partial class ScannerSdkLiveDeviceGateway(TransportType[] usbDis
             CanQueryStorage: true,
             CanUploadStorage: SupportsStorageAction(
                 native.FindCapabilityEntry(UploadStorageEntryKey),
-                CapabilityRiskLevel.NoData),
+                CapabilityRiskLevel.Normal),
             CanClearStorage: SupportsStorageAction(
                 native.FindCapabilityEntry(ClearStorageEntryKey),
-                CapabilityRiskLevel.HighRisk));
+                CapabilityRiskLevel.DataLoss));
     }
 
     private static bool SupportsStorageAction(CapabilityEntry? action, CapabilityRiskLevel risk) => action is {
         Kind: CapabilityEntryKind.Action,
-        Source: CapabilityEntrySource.ExtensionAction,
-        Availability: CapabilityEntryAvailability.Supported,
+        Source: CapabilityEntrySource.Master,
+        Availability: CapabilityEntryAvailability.Available,
         SupportsExecute: true,
         RequiresValue: false
     } && action.RiskLevel == risk;
@@ -1401,7 +1402,7 @@ internal sealed partial class ScannerSdkLiveDeviceGateway(TransportType[] usbDis
         var capabilitiesByKey = capabilities.ToDictionary(entry => entry.EntryKey, StringComparer.Ordinal);
         var codes = _sdk.GetSettingCodeEntries(model.ModelKey, transport)
             .Where(entry => entry.CapabilityKind == CapabilityEntryKind.Setting
-                && entry.RiskLevel == CapabilityRiskLevel.NoData)
+                && entry.RiskLevel == CapabilityRiskLevel.Normal)
             .ToLookup(entry => entry.EntryKey, StringComparer.Ordinal);
         var transportLabel = UsbTransportLabel(transport);
         return targets
@@ -1486,7 +1487,7 @@ internal sealed partial class ScannerSdkLiveDeviceGateway(TransportType[] usbDis
         culture)
         .Where(entry => entry is not null
             && !entry.IsAction
-            && entry.CanWrite && entry.Risk == DeviceConfigurationRisk.NoData)
+            && entry.CanWrite && entry.Risk == DeviceConfigurationRisk.Normal)
         .ToArray();
 
     private static DeviceConfigurationEntry? IntersectTemplateSetting(
@@ -1499,9 +1500,9 @@ internal sealed partial class ScannerSdkLiveDeviceGateway(TransportType[] usbDis
         }
         // Templates may be prepared while no scanner session is attached. Intersect only the
         // validated SDK settings and never synthesise an unsupported value or command.
-        if (entry.ValueKind == DeviceConfigurationValueKind.UInt16)
+        if (entry.ValueKind == DeviceConfigurationValueKind.Integer)
         {
-            // A UInt16 setting without a maximum on either side is dropped. Otherwise the ranges
+            // An integer setting without a maximum on either side is dropped. Otherwise the ranges
             // are intersected, so [0, 500] and [10, 300] give [10, 300], and disjoint ranges drop
             // the setting.
             if (entry.MaximumInteger is not { } maximum || other.MaximumInteger is not { } otherMaximum)
@@ -1529,7 +1530,7 @@ internal sealed partial class ScannerSdkLiveDeviceGateway(TransportType[] usbDis
                 ? result with { DefaultValue = null }
                 : result;
         }
-        if (entry.ValueKind is not (DeviceConfigurationValueKind.EnumText or DeviceConfigurationValueKind.BooleanValue))
+        if (entry.ValueKind is not (DeviceConfigurationValueKind.Choice or DeviceConfigurationValueKind.Boolean))
         {
             return entry;
         }
@@ -1571,7 +1572,7 @@ internal sealed partial class ScannerSdkLiveDeviceGateway(TransportType[] usbDis
         // DynamicCode is authoritative even when a public string label is ambiguous; never
         // reverse-map a display label to a differently-encoded native value.
         var value = target.TargetValue;
-        if (setting.ValueKind == DeviceConfigurationValueKind.BooleanValue)
+        if (setting.ValueKind == DeviceConfigurationValueKind.Boolean)
         {
             if (!bool.TryParse(value, out var enabled))
             {
@@ -1617,7 +1618,7 @@ internal sealed partial class ScannerSdkLiveDeviceGateway(TransportType[] usbDis
             {
                 return Unavailable(WorkspaceText.Get("SDK 返回的设置码为空或不完整。"));
             }
-            if (result.Symbology is not (SettingCodeSymbology.QrCode or SettingCodeSymbology.Barcode1D))
+            if (result.Symbology is not (SettingCodeSymbology.QrCode or SettingCodeSymbology.Code128))
             {
                 return Unavailable(WorkspaceText.Get("当前不支持预览 SDK 返回的码制。"));
             }
