@@ -5,7 +5,7 @@ using Scanner.Desktop.Composition;
 
 namespace Scanner.Desktop;
 
-public partial class App : Application
+public partial class App : Avalonia.Application
 {
     public override void Initialize() => AvaloniaXamlLoader.Load(this);
 

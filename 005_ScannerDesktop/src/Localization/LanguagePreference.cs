@@ -108,7 +108,7 @@ public sealed class TextExtension(string source)
     /// The revision binding is a dependency so that the converter runs again whenever the language
     /// changes. The revision value itself is not used.
     /// </summary>
-    public BindingBase ProvideValue(IServiceProvider serviceProvider)
+    public BindingBase ProvideValue(IServiceProvider? serviceProvider = null)
     {
         if (Value is null)
         {
@@ -133,7 +133,7 @@ public sealed class ValueExtension(BindingBase value)
     public IValueConverter? Converter { get; set; }
     public string? Fallback { get; set; }
 
-    public BindingBase ProvideValue(IServiceProvider serviceProvider) => LanguageBinding.WithValue(value, (input, culture) =>
+    public BindingBase ProvideValue(IServiceProvider? serviceProvider = null) => LanguageBinding.WithValue(value, (input, culture) =>
     {
         if (input is null)
         {

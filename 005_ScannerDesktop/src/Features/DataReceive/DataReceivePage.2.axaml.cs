@@ -142,16 +142,3 @@ public partial class DataReceivePage : UserControl
         return grid;
     });
 }
-
-public sealed record ReceiveDeviceOption(ReceiveDeviceContext Device)
-{
-    /// <summary>
-    /// A null Device stands for the all-devices choice and gets the localized all-devices label.
-    /// </summary>
-    public string DisplayName => Device?.DisplayName ?? UiText.Get("全部已连接设备");
-    /// <summary>
-    /// With a null Device the key becomes an empty string, which the option template treats as no
-    /// transport and hides.
-    /// </summary>
-    public string Transport => UiText.Get(Device?.Transport ?? "");
-}
