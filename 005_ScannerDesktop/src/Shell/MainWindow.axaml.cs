@@ -41,7 +41,8 @@ public partial class MainWindow : FAAppWindow
         TitleBar.Height = TitleBarHost.Height;
         PageSearchBox.FilterMode = AutoCompleteFilterMode.Custom;
         PageSearchBox.ItemFilter = (text, item) => item is ShellPageSearchItem page && page.Matches(text);
-        KeyDown += OnWindowKeyDown;
+        // Tunnelling lets the exit overlay swallow keys before any control sees them.
+        AddHandler(KeyDownEvent, OnWindowKeyDown, RoutingStrategies.Tunnel);
         Closing += OnWindowClosing;
         DataContextChanged += OnDataContextChanged;
         PropertyChanged += (_, e) =>
