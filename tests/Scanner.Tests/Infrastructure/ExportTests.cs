@@ -68,7 +68,7 @@ public sealed class ExportTests
     [Fact]
     public void NoticesSplitIntoOneSectionPerPackage()
     {
-        var text = EmbeddedNoticeReader.Read(typeof(ExportTests).Assembly, "Scanner.Desktop.ThirdPartyNotices");
+        var text = EmbeddedNoticeReader.Read(typeof(Scanner.Desktop.App).Assembly, "Scanner.Desktop.ThirdPartyNotices");
         var titles = ThirdPartyNoticeSection.Parse(text).Select(section => section.Title.Split(' ')[0]);
         Assert.Equal(["第三方组件与许可", "Avalonia", "Avalonia.Desktop", "FluentAvaloniaUI", "HidSharp",
             "System.IO.Ports", "ClosedXML", "ZXing.Net", "SkiaSharp"], titles);
