@@ -15,7 +15,6 @@
  * always invoked without the library lock held.
  */
 #include <pthread.h>
-#include <stdarg.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -40,9 +39,7 @@ enum { V_BOOL = 1, V_ENUM = 2, V_U8 = 3, V_U16 = 4, V_ASCII = 5, V_ACTION = 6 };
 enum { P_TEXT = 1, P_MODULE = 2 };
 enum { SYM_CODE128 = 1, SYM_QR = 2 };
 enum { DK_UNKNOWN = 0, DK_WIRELESS = 1, DK_WIRED = 2, DK_MODULE = 3 };
-enum { ST_STARTED = 0, ST_INFO = 1, ST_BATTERY = 2, ST_SUMMARY = 3, ST_SUPPORT = 4, ST_DONE = 5 };
-enum { NT_READ_VERSION = 1, NT_START = 2, NT_READ_PARAM = 4, NT_WRITE_PARAM = 5, NT_DEFAULTS = 6,
-       NT_SCAN_ON = 7, NT_SCAN_OFF = 8, NT_SLEEP = 9 };
+enum { NT_READ_VERSION = 1, NT_START_DECODE = 2, NT_NAK = 14 };
 
 #define ABI_VERSION 0x010000u
 #define STORAGE_CAPACITY 1000
@@ -56,7 +53,6 @@ typedef uint64_t u64;
 typedef void (*StateCb)(u64, int, void *);
 typedef void (*PtrCb)(u64, const void *, void *);
 typedef void (*DeviceCb)(const void *, void *);
-typedef void (*LogCb)(int, const char *, void *);
 typedef void (*RecordCb)(u32, const void *, u32, void *);
 
 typedef struct {
@@ -155,10 +151,6 @@ typedef struct {
     u32 StructSize; u64 TimestampMs; int BarcodeType; const u8 *TextBytes; u32 TextSize;
     const u8 *RawBytes; u32 RawSize; u32 Reserved[4];
 } ScanData;
-typedef struct {
-    u32 StructSize; char SelectedModelKey[64]; int Stage; u64 TimestampMs, TraceId; int Success;
-    int ErrorCode; char Message[256]; u32 Reserved[4];
-} StageEvent;
 
 /* The managed Marshal.SizeOf of each struct; a mismatch here means a layout drifted. */
 _Static_assert(sizeof(Callbacks) == 152, "NativeCallbacks");
@@ -186,7 +178,6 @@ _Static_assert(sizeof(SettingCodeEntry) == 1148, "NativeSettingCodeEntry");
 _Static_assert(sizeof(SettingCodeResult) == 1060, "NativeSettingCodeResult");
 _Static_assert(sizeof(DataRuleLabel) == 148, "NativeDataRuleKindLabel");
 _Static_assert(sizeof(ScanData) == 72, "NativeScanData");
-_Static_assert(sizeof(StageEvent) == 368, "NativeSessionInitializationStageEvent");
 
 /* ---- Catalogue ---- */
 enum { F_VIBRATION = 1, F_BLUETOOTH = 2, F_STORAGE = 4, F_SLEEP = 8, F_BATTERY = 16, F_NT212X = 32 };
@@ -335,14 +326,13 @@ typedef struct {
 typedef struct { u8 a[32], b[32]; u32 na, nb; int set; } Rule;
 typedef struct Session {
     u64 handle;
-    int unit, model, transport, state, asleep, scan_enabled, model_config_applied;
+    int unit, model, transport, state, asleep, model_config_applied;
     char selected[64];
     Value values[COUNT(ENTRIES)];
     Rule rules[8];
     u8 terminator[8];
     u32 terminator_len;
     long long rtc_delta_ms;
-    u8 params[256];
     struct Session *next;
 } Session;
 typedef struct Job {
@@ -362,7 +352,7 @@ static int g_initialized, g_worker_running, g_worker_stop;
 static pthread_t g_worker;
 static Job *g_jobs;
 static Session *g_sessions;
-static u64 g_next_handle = 1, g_trace_id = 1;
+static u64 g_next_handle = 1;
 static Unit g_units[COUNT(UNITS)];
 static u64 g_start_ms;
 static struct { int active; u64 generation; u32 mask; char model[64]; u32 tick; } g_discovery;
@@ -391,22 +381,12 @@ static void put(void *dst, size_t cap, const char *src) {
 static void clear_after_size(void *s, size_t size) { memset((u8 *)s + 4, 0, size - 4); }
 #define CHECK_OUT(p, T) do { if (!(p) || (p)->StructSize < sizeof(T)) return E_ARG; clear_after_size((p), sizeof(T)); } while (0)
 
-/* ---- Logging and callbacks (never under g_lock) ---- */
+/* ---- Callbacks (never under g_lock) ---- */
 static Callbacks callbacks(void) {
     pthread_mutex_lock(&g_lock);
     Callbacks cb = g_cb;
     pthread_mutex_unlock(&g_lock);
     return cb;
-}
-static void nlog(int level, const char *format, ...) {
-    Callbacks cb = callbacks();
-    if (!cb.Log) return;
-    char message[256];
-    va_list args;
-    va_start(args, format);
-    vsnprintf(message, sizeof message, format, args);
-    va_end(args);
-    ((LogCb)cb.Log)(level, message, cb.LogUd);
 }
 static void raise_state(u64 handle, int state) {
     Callbacks cb = callbacks();
@@ -612,7 +592,6 @@ static void run_job(Job *job) {
     if (job->type == JOB_SLEEP) {
         remove_session(s);
         pthread_mutex_unlock(&g_lock);
-        nlog(1, "session %llu: device went to sleep", (unsigned long long)job->handle);
         raise_state(job->handle, S_DISCONNECTED);
         pthread_mutex_lock(&g_lock);
         return;
@@ -664,8 +643,9 @@ API int nsdk_initialize(void) {
         g_worker_stop = 0;
         g_worker_running = pthread_create(&g_worker, NULL, worker, NULL) == 0;
     }
+    int rc = g_worker_running ? OK : -1;
     pthread_mutex_unlock(&g_lock);
-    return g_worker_running ? OK : -1;
+    return rc;
 }
 API int nsdk_shutdown(void) {
     pthread_mutex_lock(&g_lock);
@@ -745,7 +725,6 @@ API int nsdk_discovery_start(const DiscoveryRequest *request) {
         schedule(job, 150);
     }
     pthread_mutex_unlock(&g_lock);
-    nlog(1, "discovery started, transport mask 0x%X", request->TransportMask);
     return job ? OK : -1;
 }
 API int nsdk_discovery_stop(void) {
@@ -1192,7 +1171,6 @@ API int nsdk_session_connect(const ConnectRequest *request, u64 *handle) {
     s->model = UNITS[u].model;
     s->transport = transport;
     s->state = S_CONNECTING;
-    s->scan_enabled = 1;
     s->model_config_applied = request->ModelConfigPolicy != 1;
     put(s->selected, sizeof s->selected, request->SelectedModelKey);
     memcpy(s->values, unit(u)->saved, sizeof s->values);
@@ -1203,7 +1181,6 @@ API int nsdk_session_connect(const ConnectRequest *request, u64 *handle) {
     *handle = s->handle;
     pthread_mutex_unlock(&g_lock);
     raise_state(*handle, S_CONNECTING);
-    nlog(1, "session %llu: connecting to %s", (unsigned long long)*handle, request->DeviceId);
     return OK;
 }
 API int nsdk_session_wait_until_ready(u64 handle, u32 timeout_ms) {
@@ -1228,7 +1205,6 @@ API int nsdk_session_wait_until_ready(u64 handle, u32 timeout_ms) {
         if (!s) return E_STATE;
         raise_state(handle, state);
     }
-    nlog(1, "session %llu: ready", (unsigned long long)handle);
     return OK;
 }
 API int nsdk_session_disconnect(u64 handle) {
@@ -1236,7 +1212,6 @@ API int nsdk_session_disconnect(u64 handle) {
     Session *s = find_session(handle);
     if (s) remove_session(s);
     pthread_mutex_unlock(&g_lock);
-    if (s) nlog(1, "session %llu: disconnected", (unsigned long long)handle);
     return OK;
 }
 
@@ -1293,36 +1268,16 @@ API int nsdk_session_refresh_scanner_info(u64 handle, ScannerInfo *info) {
 API int nsdk_session_get_cached_scanner_info(u64 handle, ScannerInfo *info) {
     return nsdk_session_refresh_scanner_info(handle, info);
 }
-static void raise_stage(u64 handle, const char *model, int stage, int rc, const char *message) {
-    Callbacks cb = callbacks();
-    if (!cb.Stage) return;
-    StageEvent ev = { .StructSize = sizeof ev, .Stage = stage, .TimestampMs = now_ms(), .Success = rc == OK,
-                      .ErrorCode = rc };
-    pthread_mutex_lock(&g_lock);
-    ev.TraceId = g_trace_id++;
-    pthread_mutex_unlock(&g_lock);
-    put(ev.SelectedModelKey, 64, model);
-    put(ev.Message, 256, message);
-    ((PtrCb)cb.Stage)(handle, &ev, cb.StageUd);
-}
 API int nsdk_session_initialize(u64 handle, ScannerInfo *info, BatteryInfo *battery, int *config_applied) {
     CHECK_OUT(info, ScannerInfo);
     CHECK_OUT(battery, BatteryInfo);
     Session *s;
     int rc = lock_session(handle, &s);
     if (rc != OK) return rc;
-    char selected[64];
-    put(selected, sizeof selected, s->selected);
     fill_info(info, s);
-    int battery_rc = fill_battery(battery, s);
+    fill_battery(battery, s);   /* a model without a battery leaves the figures empty */
     if (config_applied) *config_applied = s->model_config_applied;
     pthread_mutex_unlock(&g_lock);
-    raise_stage(handle, selected, ST_STARTED, OK, "");
-    raise_stage(handle, selected, ST_INFO, OK, info->FirmwareVersion);
-    raise_stage(handle, selected, ST_BATTERY, battery_rc, battery_rc == OK ? battery->RawText : "no battery");
-    raise_stage(handle, selected, ST_SUMMARY, OK, "");
-    raise_stage(handle, selected, ST_SUPPORT, OK, "");
-    raise_stage(handle, selected, ST_DONE, OK, "");
     return OK;
 }
 API int nsdk_session_get_resolved_model_key(u64 handle, char *out, u32 size) {
@@ -1528,10 +1483,6 @@ static int decode_barcode(Session *s, char *text, size_t cap) {
 }
 static int trigger_scan(Session *s, CommandResponse *response) {
     char text[160];
-    if (!s->scan_enabled) {
-        reply(response, 0, "SCAN DISABLED");
-        return OK;
-    }
     int type = decode_barcode(s, text, sizeof text);
     if (!type) {
         reply(response, 1, "NO READ");
@@ -1637,30 +1588,11 @@ API int nsdk_session_execute_nt212x_command(u64 handle, const Nt212xRequest *req
     Session *s;
     int rc = lock_session(handle, &s);
     if (rc != OK) return rc;
-    char text[32];
+    /* The decode module reports its version and decodes on request; other commands are acknowledged. */
     if (!(MODELS[s->model].features & F_NT212X)) rc = E_UNSUPPORTED;
     else if (request->Kind == NT_READ_VERSION) reply(response, 1, MODELS[s->model].firmware);
-    else if (request->Kind == NT_START) rc = trigger_scan(s, response);
-    else if (request->Kind == NT_READ_PARAM || request->Kind == NT_WRITE_PARAM) {
-        if (!request->ParameterSize || (request->Kind == NT_WRITE_PARAM && request->PayloadSize != 1)) {
-            rc = E_ARG;
-        } else {
-            u8 *p = &s->params[request->ParameterBytes[0]];
-            if (request->Kind == NT_WRITE_PARAM) *p = request->PayloadBytes[0];
-            response->RawBytes[0] = *p;
-            response->RawSize = response->RawFullSize = 1;
-            snprintf(text, sizeof text, "0x%02X", *p);
-            reply(response, 1, text);
-        }
-    } else if (request->Kind == NT_DEFAULTS) {
-        defaults(s->values);
-        memset(s->params, 0, sizeof s->params);
-        reply(response, 1, "OK");
-    } else if (request->Kind == NT_SCAN_ON || request->Kind == NT_SCAN_OFF) {
-        s->scan_enabled = request->Kind == NT_SCAN_ON;
-        reply(response, 1, "OK");
-    } else if (request->Kind == NT_SLEEP) go_to_sleep(s, response);
-    else if (request->Kind >= 1 && request->Kind <= 14) reply(response, request->Kind != 14, request->Kind != 14 ? "ACK" : "NAK");
+    else if (request->Kind == NT_START_DECODE) rc = trigger_scan(s, response);
+    else if (request->Kind >= 1 && request->Kind <= NT_NAK) reply(response, request->Kind != NT_NAK, request->Kind != NT_NAK ? "ACK" : "NAK");
     else rc = E_ARG;
     pthread_mutex_unlock(&g_lock);
     return rc;
@@ -1699,15 +1631,10 @@ API int nsdk_session_set_rtc_timestamp(u64 handle, long long unix_ms, int utc_of
     Session *s;
     int rc = lock_session(handle, &s);
     if (rc != OK) return rc;
+    /* The device clock then runs at the given time; scans carry its timestamps. */
+    (void)utc_offset_s;
     s->rtc_delta_ms = unix_ms - (long long)now_ms();
-    time_t local = (time_t)(unix_ms / 1000 + utc_offset_s);
-    struct tm t;
-    gmtime_r(&local, &t);
-    char text[64];
-    int offset = utc_offset_s < 0 ? -utc_offset_s : utc_offset_s;
-    snprintf(text, sizeof text, "RTC %04d-%02d-%02d %02d:%02d:%02d %c%02d:%02d", t.tm_year + 1900, t.tm_mon + 1,
-             t.tm_mday, t.tm_hour, t.tm_min, t.tm_sec, utc_offset_s < 0 ? '-' : '+', offset / 3600, offset % 3600 / 60);
-    reply(response, 1, text);
+    reply(response, 1, "OK");
     pthread_mutex_unlock(&g_lock);
     return OK;
 }
