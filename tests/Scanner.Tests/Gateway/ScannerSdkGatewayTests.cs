@@ -5,6 +5,7 @@ using ScannerSDK;
 
 namespace Scanner.Tests.Gateway;
 
+[Collection(nameof(ScannerSdkCollection))]
 public sealed class ScannerSdkGatewayTests
 {
     private static readonly CapabilityEntry Code128 = new(
