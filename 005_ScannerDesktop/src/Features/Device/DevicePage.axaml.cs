@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data.Converters;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -14,6 +15,10 @@ public partial class DevicePage : UserControl
     public DevicePage()
     {
         InitializeComponent();
+        DeviceList.ItemsPanel = RecentList.ItemsPanel = new FuncTemplate<Panel?>(CreateDevicesPanel);
+        DeviceList.ItemTemplate = new FuncDataTemplate<DiscoveredDevice>((_, _) => CreateDeviceCard());
+        RecentList.ItemTemplate = new FuncDataTemplate<RecentDevice>((_, _) => CreateRecentCard());
+        ManualExampleBox.ItemTemplate = new FuncDataTemplate<DiscoveredDevice>((_, _) => CreateDeviceNameText());
     }
 
     /// <summary>

@@ -301,8 +301,9 @@ public sealed class DevicePageViewModel : ObservableObject, IDisposable {
             FilterSettings();
             // A new session starts with a fresh preview summary, no test records and no pending
             // action confirmation. The live-mode test status is cleared too, so no state carries
-            // over between devices.
-            SetPreviewSummary(DefaultPreviewSummary); ScanTests.Clear();if(!IsPreview)SetTestStatus(default);ShowActionConfirmation=false;OnPropertyChanged(nameof(ScanTestCount));
+            // over between devices. Without a session the settings and scan tabs are gone, so the
+            // page goes back to the device list.
+            SetPreviewSummary(DefaultPreviewSummary); ScanTests.Clear();if(_displayedSession is null)SelectedTabIndex=0;if(!IsPreview)SetTestStatus(default);ShowActionConfirmation=false;OnPropertyChanged(nameof(ScanTestCount));
         }
         foreach(DeviceSettingEditor editor in Settings)editor.RefreshOperation();
         // Recent records are new objects after each refresh, so the selection is restored by
