@@ -11,6 +11,7 @@ using Scanner.Application.Features.Device;
 using Scanner.Application.Features.DataReceive;
 using Scanner.Application.Features.LocalData;
 using Scanner.Application.Features.Support;
+using Scanner.Application.Features.Wifi;
 using Scanner.Application.Shared;
 using Scanner.Desktop.Features.Device;
 using Scanner.Desktop.Features.DataReceive;
@@ -21,6 +22,7 @@ using Scanner.Desktop.Features.Settings;
 using Scanner.Desktop.Features.Support;
 using Scanner.Desktop.Features.Template;
 using Scanner.Desktop.Features.Tools;
+using Scanner.Desktop.Features.Wifi;
 using Scanner.Desktop.Shared;
 using Scanner.Desktop.Shell;
 using Scanner.Desktop.Localization;
@@ -111,6 +113,8 @@ public static class DesktopComposition
                 return session is null ? null
                     : new ReceiveDeviceContext(session.Device.Id, session.Device.DisplayName, "");
             });
+        // The Wi-Fi receive demo always runs on a simulated port, in both modes.
+        var wifi = new WifiWorkspace(preferences, journal, new PreviewReceivePort());
         // The handler is kept in a variable so the same delegate can be unsubscribed in the
         // shutdown callback below.
         EventHandler deviceChanged = (_, _) => receive.HandleDeviceChanged();
@@ -210,6 +214,8 @@ public static class DesktopComposition
                     new("receive", "数据接收",
                         receive.IsLive ? "接收已连接扫描枪的数据，查看和导出记录。" : "演示扫码接收、设备储存、历史记录与导出。",
                         new DataReceivePageViewModel(receive, preferences, actions, navigate), "tools"),
+                    new("wifi", "Wi-Fi 接收", "演示 TCP、HTTP 与 MQTT 网络接收；不打开真实端口。",
+                        new WifiPageViewModel(wifi, preferences, actions, navigate), "tools"),
                     new("offline-delivery", "离线交付", "检查设置目标与顺序，预览交付步骤。",
                         new OfflineDeliveryPageViewModel(templates, actions, navigate), "templates"),
                     new("diagnostics", "操作日志", "按关键词、模块或结果筛选当前会话的操作记录。", diagnostics, "settings"),
@@ -229,6 +235,7 @@ public static class DesktopComposition
                     _ = previewDevice.DisconnectAsync();
                 }
                 receive.Dispose();
+                wifi.Dispose();
             },
             () => active(),
             liveDevices);

@@ -17,9 +17,12 @@ public sealed class ToolsPageViewModel
             : UiText.Get("演示实时接收、记录查看与导出。");
         // Navigates with the route key "receive".
         OpenDeviceReceiveCommand = new RelayCommand(() => navigate("receive"));
+        OpenWifiReceiveCommand = new RelayCommand(() => navigate("wifi"));
     }
 
     public string ReceiveDescription { get; }
 
     public ICommand OpenDeviceReceiveCommand { get; }
+
+    public ICommand OpenWifiReceiveCommand { get; }
 }

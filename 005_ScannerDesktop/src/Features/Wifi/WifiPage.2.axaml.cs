@@ -11,11 +11,6 @@ namespace Scanner.Desktop.Features.Wifi;
 
 public partial class WifiPage : UserControl
 {
-    public WifiPage()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     /// <summary>
     /// The path is resolved against each item's data context; a wrong path leaves the text empty
     /// rather than failing.

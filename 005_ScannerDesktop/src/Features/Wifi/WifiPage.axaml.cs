@@ -17,5 +17,14 @@ public partial class WifiPage : UserControl
     /// status text is localized.
     /// </summary>
     public static FuncValueConverter<WifiSendResult?, string> SendSummary { get; } = new(result => result is null ? "" : $"{result.Timestamp.ToLocalTime():HH:mm:ss} · {result.Target} · {result.ByteCount} UTF-8 bytes · {UiText.Get(result.Submitted ? "演示已提交，非设备确认" : "演示失败，可重试")}");
-    public WifiPage() => InitializeComponent();
+    public WifiPage()
+    {
+        InitializeComponent();
+        // The list templates are built in code (WifiPage.2.axaml.cs), so they are set here.
+        WifiSources.ItemTemplate = CreateSourceSummaryTemplate();
+        WifiSent.ItemTemplate = CreateSendSummaryTemplate();
+        WifiRecords.ItemTemplate = CreateReceiveRecordTemplate();
+        WifiSessionFilter.ItemTemplate = CreateTrimmedTextTemplate("Label");
+        WifiSourceFilter.ItemTemplate = CreateTrimmedTextTemplate("Label");
+    }
 }
