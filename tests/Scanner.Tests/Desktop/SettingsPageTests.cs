@@ -39,7 +39,7 @@ public class SettingsPageTests
     }
 
     [AvaloniaFact]
-    public async Task SavedDiscoveryFilterNarrowsTheDeviceListAndUnsavedEditsAskBeforeLeaving()
+    public async Task DiscoveryFilterAndKnownDevicesNarrowTheDeviceListAndUnsavedEditsAskBeforeLeaving()
     {
         var (window, shell) = Open();
         var devices = await DiscoveredDevices(shell);
@@ -58,6 +58,8 @@ public class SettingsPageTests
 
         Assert.Equal("已开启 · 1 个关键词", settings.DiscoveryFilterSummary);
         Assert.Equal("preview-handheld-a", Assert.Single(devices.VisibleDevices).Id);
+        settings.OnlyKnownDevices = true;
+        Assert.Empty(devices.VisibleDevices);
         shell.Navigate("devices");
         Assert.Equal("devices", shell.SelectedPage.Key);
     }
