@@ -5,6 +5,7 @@ using ScannerSDK;
 
 namespace Scanner.Tests.Gateway;
 
+[Collection("native discovery")]
 public sealed class ScannerSdkGatewayTests
 {
     private static readonly CapabilityEntry Code128 = new(

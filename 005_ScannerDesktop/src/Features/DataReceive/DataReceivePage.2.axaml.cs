@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
@@ -105,7 +106,7 @@ public partial class DataReceivePage : UserControl
             TextTrimming = TextTrimming.CharacterEllipsis,
             FontWeight = FontWeight.SemiBold
         };
-        name.Bind(TextBlock.TextProperty, new Binding("Name"));
+        name.Bind(TextBlock.TextProperty, new Binding("Text"));
         grid.Children.Add(name);
 
         var source = new TextBlock
@@ -123,7 +124,7 @@ public partial class DataReceivePage : UserControl
 
         var kind = new TextBlock();
         Grid.SetColumn(kind, 2);
-        kind.Bind(TextBlock.TextProperty, new ValueExtension(new Binding("Kind")).ProvideValue());
+        kind.Bind(TextBlock.TextProperty, new ValueExtension(new Binding("Channel")).ProvideValue());
         kind.Classes.Add("secondary");
         grid.Children.Add(kind);
 
@@ -136,7 +137,7 @@ public partial class DataReceivePage : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(value, 3);
-        value.Bind(TextBlock.TextProperty, new Binding("ReceivedAtText"));
+        value.Bind(TextBlock.TextProperty, new Binding("TimeLabel"));
         grid.Children.Add(value);
 
         return grid;
