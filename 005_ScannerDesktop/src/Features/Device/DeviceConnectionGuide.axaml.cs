@@ -15,6 +15,8 @@ public partial class DeviceConnectionGuide : UserControl
 	public DeviceConnectionGuide()
 	{
 		InitializeComponent();
+		GuideModelResults.ItemTemplate = ModelOptionTemplate;
+		GuideDeviceResults.ItemTemplate = DeviceRowTemplate;
 		GuideDiscoveryProgress.PropertyChanged += OnDiscoveryProgressChanged;
 		// Tunnel routing sees keys before the search box or list handles them, so Escape, Down,
 		// Enter and Space reach this handler.

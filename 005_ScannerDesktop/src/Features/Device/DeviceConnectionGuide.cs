@@ -20,11 +20,6 @@ public partial class DeviceConnectionGuide : UserControl
     /// </summary>
     internal static readonly FuncDataTemplate<object> DeviceRowTemplate = new((_, _) => BuildDeviceRow());
 
-    public DeviceConnectionGuide()
-    {
-        InitializeComponent();
-    }
-
     private static Control BuildModelOption(INameScope scope)
     {
         // The name gets three fifths of the width after the 12px gap and the series two fifths, so
@@ -56,7 +51,7 @@ public partial class DeviceConnectionGuide : UserControl
             VerticalAlignment = VerticalAlignment.Center,
         };
         Grid.SetColumn(modelSeries, 1);
-        modelSeries.Bind(TextBlock.TextProperty, new Binding("Series"));
+        modelSeries.Bind(TextBlock.TextProperty, new Binding("SeriesName"));
         modelSeries.Classes.Add("secondary");
         grid.Children.Add(modelSeries);
         scope.Register("GuideModelSeries", modelSeries);
@@ -89,7 +84,7 @@ public partial class DeviceConnectionGuide : UserControl
         text.Children.Add(title);
 
         var detail = new TextBlock { FontSize = 12 };
-        detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
+        detail.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
         detail.Classes.Add("secondary");
         text.Children.Add(detail);
 

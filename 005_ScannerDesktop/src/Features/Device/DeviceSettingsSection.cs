@@ -103,11 +103,11 @@ public sealed class LiveDeviceSettingRow:ObservableObject
   =>_session.HasKnownFirmware&&Entry.CanWrite;
 
  /// <summary>
- /// The toggle appears only for enumerations whose value was read from the device; a value known
+ /// The toggle appears only for on/off settings whose value was read from the device; a value known
  /// only from a confirmed write falls back to the choice list.
  /// </summary>
  public bool ShowToggle
-  =>CanWrite&&Entry.ValueKind==DeviceConfigurationValueKind.Choice
+  =>CanWrite&&Entry.ValueKind==DeviceConfigurationValueKind.Boolean
    &&ActualValue is not null;
 
  public bool ShowChoices

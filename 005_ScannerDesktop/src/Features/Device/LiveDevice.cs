@@ -43,7 +43,14 @@ public sealed class LiveDeviceRow : LiveDeviceTab
             (entry, targetLabel, apply) => confirmConfigurationWrite(this, entry, targetLabel, apply));
         ConnectCommand = new AsyncRelayCommand(() => workspace.ConnectAsync(device));
         DisconnectCommand = new AsyncRelayCommand(() => workspace.DisconnectAsync(device));
-        TriggerScanCommand = new AsyncRelayCommand(() => workspace.RunQuickActionAsync(device, DeviceQuickAction.TriggerScan));
+        // The trigger runs as a scan test: the wait starts first, so the scan the trigger produces
+        // lands in the scan list.
+        TriggerScanCommand = new AsyncRelayCommand(async () =>
+        {
+            var scan = workspace.WaitForScanAsync(device);
+            await workspace.RunQuickActionAsync(device, DeviceQuickAction.TriggerScan);
+            await scan;
+        });
         ImmediateSleepCommand = new AsyncRelayCommand(() => workspace.RunQuickActionAsync(device, DeviceQuickAction.Sleep));
         // Refresh runs last, after Configuration is created, because it updates Configuration with
         // the current session.

@@ -18,17 +18,17 @@ public partial class LiveDevicePage : UserControl
         var row = new Button();
         row.Classes.Add("DeviceRosterRow");
         row.BindClass("selected", new Binding("IsSelected"), null);
-        row.Bind(AutomationProperties.NameProperty, new Binding("DisplayName"));
-        row.Bind(AutomationProperties.HelpTextProperty, new Binding("Description"));
-        row.Bind(AutomationProperties.ItemStatusProperty, new Binding("StatusText"));
+        row.Bind(AutomationProperties.NameProperty, new Binding("Name"));
+        row.Bind(AutomationProperties.HelpTextProperty, new Binding("Subtitle"));
+        row.Bind(AutomationProperties.ItemStatusProperty, new Binding("Status"));
         row.AddHandler(Button.ClickEvent, OnDeviceRowClick, RoutingStrategies.Direct | RoutingStrategies.Bubble);
 
         var tip = new StackPanel { Spacing = 2 };
         var tipTitle = new TextBlock();
-        tipTitle.Bind(TextBlock.TextProperty, new Binding("Title"));
+        tipTitle.Bind(TextBlock.TextProperty, new Binding("Name"));
         tip.Children.Add(tipTitle);
         var tipDescription = new TextBlock();
-        tipDescription.Bind(TextBlock.TextProperty, new Binding("Description"));
+        tipDescription.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
         tipDescription.Classes.Add("secondary");
         tip.Children.Add(tipDescription);
         ToolTip.SetTip(row, tip);
@@ -77,7 +77,7 @@ public partial class LiveDevicePage : UserControl
             TextWrapping = TextWrapping.NoWrap,
             TextTrimming = TextTrimming.LeadingCharacterEllipsis,
         };
-        nameText.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        nameText.Bind(TextBlock.TextProperty, new Binding("RosterName"));
         textPanel.Children.Add(nameText);
 
         var transportText = new TextBlock
@@ -88,7 +88,7 @@ public partial class LiveDevicePage : UserControl
             TextWrapping = TextWrapping.NoWrap,
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
-        transportText.Bind(TextBlock.TextProperty, new Binding("TransportText"));
+        transportText.Bind(TextBlock.TextProperty, new Binding("RosterTransport"));
         transportText.Classes.Add("secondary");
         textPanel.Children.Add(transportText);
 
@@ -100,7 +100,7 @@ public partial class LiveDevicePage : UserControl
             TextAlignment = TextAlignment.Center,
         };
         Grid.SetColumn(statusText, 2);
-        statusText.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+        statusText.Bind(TextBlock.TextProperty, new Binding("Status"));
         statusText.Classes.Add("DeviceState");
         statusText.BindClass("ready", new Binding("IsReady"), null);
         statusText.BindClass("failed", new Binding("IsFailed"), null);
