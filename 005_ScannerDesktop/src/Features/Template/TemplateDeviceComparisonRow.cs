@@ -17,4 +17,6 @@ public sealed record TemplateDeviceComparisonRow(
     /// ignores MatchesTarget.
     /// </summary>
     public string Status => IsBlocked ? UiText.Get("无法应用") : CurrentValueUnknown ? UiText.Get("当前值未知") : MatchesTarget ? UiText.Get("值相同") : UiText.Get("值不同");
+
+    public bool IsCaution => CurrentValueUnknown || !MatchesTarget;
 }

@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 
 namespace Scanner.Desktop.Features.Template;
 
@@ -10,5 +11,10 @@ public partial class TemplatePage : UserControl
     public TemplatePage()
     {
         InitializeComponent();
+        SizeChanged += OnSizeChanged;
+        AttachedToVisualTree += OnAttachedToVisualTree;
+        DataContextChanged += OnAttachedToVisualTree;
+        TemplateDeviceComparisonTable.ItemTemplate =
+            new FuncDataTemplate<TemplateDeviceComparisonRow>((_, _) => BuildDeviceComparisonRow());
     }
 }

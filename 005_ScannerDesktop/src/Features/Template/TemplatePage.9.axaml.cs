@@ -15,9 +15,9 @@ namespace Scanner.Desktop.Features.Template;
 public partial class TemplatePage : UserControl
 {
     /// <summary>
-    /// Builds one comparison row bound to its DataContext by property name: SettingName,
-    /// CurrentValue, CurrentValueDetail, TargetValue, StatusText, IsCaution, IsBlocked and
-    /// StatusDetail.
+    /// Builds one comparison row bound to its DataContext by property name: Name,
+    /// CurrentValue, Source, TargetValue, Status, IsCaution, IsBlocked and
+    /// BlockedReason.
     /// </summary>
     private static Control BuildDeviceComparisonRow()
     {
@@ -44,7 +44,7 @@ public partial class TemplatePage : UserControl
         // Setting name
         var settingName = new TextBlock();
         grid.Children.Add(settingName);
-        settingName.Bind(TextBlock.TextProperty, new Binding("SettingName"));
+        settingName.Bind(TextBlock.TextProperty, new Binding("Name"));
         settingName.Classes.Add("TemplateDeviceSettingName");
         settingName.FontWeight = FontWeight.SemiBold;
         settingName.TextWrapping = TextWrapping.Wrap;
@@ -72,8 +72,8 @@ public partial class TemplatePage : UserControl
         currentValue.Bind(TextBlock.TextProperty, new Binding("CurrentValue"));
         // The detail is exposed both as a tooltip and as automation help text, so screen readers
         // get what mouse users see on hover.
-        currentValue.Bind(ToolTip.TipProperty, new Binding("CurrentValueDetail"));
-        currentValue.Bind(AutomationProperties.HelpTextProperty, new Binding("CurrentValueDetail"));
+        currentValue.Bind(ToolTip.TipProperty, new Binding("Source"));
+        currentValue.Bind(AutomationProperties.HelpTextProperty, new Binding("Source"));
         currentValue.TextWrapping = TextWrapping.Wrap;
 
         // Template target value
@@ -105,7 +105,7 @@ public partial class TemplatePage : UserControl
 
         var status = new TextBlock();
         statusCell.Children.Add(status);
-        status.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+        status.Bind(TextBlock.TextProperty, new Binding("Status"));
         status.FontSize = 12;
         status.Classes.Add("TemplateDeviceStatus");
         // The caution and blocked classes follow the bound booleans, so the status can switch
@@ -116,13 +116,13 @@ public partial class TemplatePage : UserControl
 
         var statusDetail = new TextBlock();
         statusCell.Children.Add(statusDetail);
-        statusDetail.Bind(TextBlock.TextProperty, new Binding("StatusDetail"));
+        statusDetail.Bind(TextBlock.TextProperty, new Binding("BlockedReason"));
         statusDetail.Classes.Add("secondary");
         statusDetail.FontSize = 12;
         statusDetail.TextWrapping = TextWrapping.Wrap;
-        // Hides the detail line when StatusDetail is null or empty, so the status cell keeps no
+        // Hides the detail line when BlockedReason is null or empty, so the status cell keeps no
         // blank second line or its 2px spacing.
-        statusDetail.Bind(Visual.IsVisibleProperty, new Binding("StatusDetail")
+        statusDetail.Bind(Visual.IsVisibleProperty, new Binding("BlockedReason")
         {
             Converter = StringConverters.IsNotNullOrEmpty,
         });

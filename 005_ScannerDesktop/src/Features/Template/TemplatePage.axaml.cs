@@ -15,6 +15,46 @@ namespace Scanner.Desktop.Features.Template;
 
 public partial class TemplatePage : UserControl
 {
+    private const double TwoColumnMinimumWidth = 760;
+    private const double MinimumListWidth = 240;
+    private const double MaximumListWidth = 440;
+    private TemplatePageViewModel? _viewModel;
+    private FAContentDialog? _discardDialog, _sdkParameterDialog;
+    private bool _discardDialogDismissed, _isWide, _detailOpened;
+    private double _wideListWidth = 300;
+
+    private void AttachViewModel()
+    {
+        var viewModel = DataContext as TemplatePageViewModel;
+        if (!ReferenceEquals(viewModel, _viewModel))
+        {
+            if (_viewModel is not null) _viewModel.PropertyChanged -= OnViewModelPropertyChanged;
+            _viewModel = viewModel;
+            if (viewModel is not null) viewModel.PropertyChanged += OnViewModelPropertyChanged;
+        }
+
+        UpdatePaneLayout();
+        UpdateDiscardDialog();
+    }
+
+    private void OnViewModelPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (sender is not TemplatePageViewModel viewModel || !ReferenceEquals(viewModel, _viewModel)) return;
+        switch (e.PropertyName)
+        {
+            case nameof(viewModel.IsEditing) or nameof(viewModel.ShowApplyPreview) or nameof(viewModel.ShowSettingCodes):
+                UpdatePaneLayout();
+                break;
+            case nameof(viewModel.ShowDiscardConfirmation):
+                UpdateDiscardDialog();
+                break;
+            case nameof(viewModel.ShowSdkParameterPicker):
+                if (!viewModel.ShowSdkParameterPicker) DismissSdkParameterDialog();
+                FocusParameterPickerTransition(viewModel);
+                break;
+        }
+    }
+
     private void OnSettingCodeMetadataButtonChanged(object? sender, AvaloniaPropertyChangedEventArgs e)
     {
         // The flyout is closed only when the button becomes hidden while the flyout is open.
@@ -526,7 +566,7 @@ public partial class TemplatePage : UserControl
         };
         dialog.PrimaryButtonClick += (_, _) =>
         {
-            var validationError = viewModel.ValueValidationError;
+            var validationError = viewModel.PendingSdkValueError;
             if (validationError is not null)
             {
                 // The template is removed so that the validation message replaces the editor
@@ -537,7 +577,7 @@ public partial class TemplatePage : UserControl
             }
 
             // If adding fails, the dialog closes without moving focus.
-            if (!viewModel.AddSdkParameterSetting())
+            if (!viewModel.ConfirmAddSdkSetting())
             {
                 return;
             }
@@ -545,9 +585,8 @@ public partial class TemplatePage : UserControl
             // Focus moves directionally after the dialog closes, so that focus does not sit on a
             // control that is being removed.
             Dispatcher.UIThread.Post(() =>
-                host.FocusManager?.TryMoveFocus(NavigationMethod.Directional));
+                host.FocusManager?.TryMoveFocus(NavigationDirection.Next));
         };
-        dialog.Opened += (_, _) => viewModel.ConfigureValueEditor();
         _sdkParameterDialog = dialog;
         try
         {
