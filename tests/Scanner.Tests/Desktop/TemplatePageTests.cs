@@ -1,0 +1,94 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using FluentAvalonia.UI.Controls;
+using Scanner.Desktop.Composition;
+using Scanner.Desktop.Features.Template;
+using Scanner.Desktop.Shell;
+using Scanner.Infrastructure.Persistence;
+
+namespace Scanner.Tests.Desktop;
+
+public class TemplatePageTests
+{
+    private static (MainWindow Window, TemplatePageViewModel Templates) Open(
+        string? storePath = null, Func<CancellationToken, Task<string?>>? pickTemplateJson = null)
+    {
+        var window = DesktopComposition.CreateMainWindow(
+            templateStore: new JsonTemplateStore(storePath), pickTemplateJson: pickTemplateJson);
+        window.Show();
+        var shell = (MainWindowViewModel)window.DataContext!;
+        var navigation = window.FindControl<FANavigationView>("NavigationView")!;
+        navigation.SelectedItem = window.FindControl<FANavigationViewItem>("TemplatesNavigationItem");
+        Dispatcher.UIThread.RunJobs();
+        return (window, (TemplatePageViewModel)shell.Pages.Single(page => page.Key == "templates").ViewModel);
+    }
+
+    private static void AddTarget(TemplatePageViewModel templates, string key, string kind, string value)
+    {
+        templates.OpenCustomTargetCommand.Execute(null);
+        templates.EntryKey = key;
+        templates.EntryName = key;
+        templates.CustomValueKind = kind;
+        templates.TargetValue = value;
+        templates.AddTargetCommand.Execute(null);
+    }
+
+    [AvaloniaFact]
+    public void SavedTemplateIsListedAgainAfterRestart()
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"templates-{Guid.NewGuid():N}.json");
+        try
+        {
+            var (window, templates) = Open(path);
+            templates.CreateCommand.Execute(null);
+            templates.DraftName = "仓库 A";
+            AddTarget(templates, "prefix", "Text", "ABC");
+            AddTarget(templates, "beep", "Boolean", "true");
+            templates.SaveCommand.Execute(null);
+            Dispatcher.UIThread.RunJobs();
+            Assert.False(templates.IsEditing);
+            Assert.Single(window.GetVisualDescendants().OfType<TemplatePage>());
+            window.Close();
+
+            var (_, reloaded) = Open(path);
+            var template = Assert.Single(reloaded.Templates);
+            Assert.Equal("仓库 A", template.Name);
+            Assert.Equal(["prefix:ABC", "beep:true"], template.Targets.Select(t => $"{t.EntryKey}:{t.TargetValue}"));
+        }
+        finally { File.Delete(path); }
+    }
+
+    [AvaloniaFact]
+    public void BrokenImportFileReportsItsErrorAndOpensNoDraft()
+    {
+        var (_, templates) = Open(pickTemplateJson: _ => Task.FromResult<string?>("{\"Format\": broken"));
+
+        templates.PickImportFileCommand.Execute(null);
+
+        Assert.False(string.IsNullOrEmpty(templates.FeedbackError));
+        Assert.False(templates.IsEditing);
+        Assert.Empty(templates.OpenTemplateTabs);
+    }
+
+    [AvaloniaFact]
+    public async Task ApplyPreviewListsTheTargetsAndTheSimulatedRunFailsTheSecond()
+    {
+        var (_, templates) = Open();
+        templates.CreateCommand.Execute(null);
+        AddTarget(templates, "prefix", "Text", "ABC");
+        AddTarget(templates, "volume", "Integer", "3");
+        templates.SaveCommand.Execute(null);
+
+        templates.PreviewApplyCommand.Execute(null);
+        Assert.True(templates.ShowApplyPreview);
+        Assert.Equal(["prefix=ABC", "volume=3"], templates.Differences.Select(d => $"{d.EntryKey}={d.TargetValue}"));
+
+        templates.SimulateFailure = true;
+        templates.StartApplyCommand.Execute(null);
+        for (var i = 0; i < 100 && (templates.IsApplying || templates.ApplyResults.Count == 0); i++) await Task.Delay(50);
+        Assert.StartsWith("模拟成功", templates.ApplyResults[0].Status);
+        Assert.StartsWith("模拟失败", templates.ApplyResults[1].Status);
+    }
+}
