@@ -162,16 +162,7 @@ public sealed class JsonLiveDeviceRecentStore : ILiveDeviceRecentStore
         try
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var directory = Path.GetDirectoryName(path)!;
-            if (OperatingSystem.IsWindows())
-            {
-                Directory.CreateDirectory(directory);
-            }
-            else
-            {
-                Directory.CreateDirectory(directory,
-                    UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-            }
+            CreatePrivateDirectory(Path.GetDirectoryName(path)!);
 
             // Retries while another process holds the lock file open exclusively: 20 attempts 50
             // ms apart, about one second, before the last IOException is reported.
@@ -237,7 +228,23 @@ public sealed class JsonLiveDeviceRecentStore : ILiveDeviceRecentStore
         }
     }
 
-    private static FileStream OpenPrivateWriteFile(string path, FileMode mode, FileAccess access)
+    /// <summary>
+    /// On Unix a new data folder is created accessible only to the current user.
+    /// </summary>
+    internal static void CreatePrivateDirectory(string directory)
+    {
+        if (OperatingSystem.IsWindows())
+        {
+            Directory.CreateDirectory(directory);
+        }
+        else
+        {
+            Directory.CreateDirectory(directory,
+                UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        }
+    }
+
+    internal static FileStream OpenPrivateWriteFile(string path, FileMode mode, FileAccess access)
     {
         var options = new FileStreamOptions
         {

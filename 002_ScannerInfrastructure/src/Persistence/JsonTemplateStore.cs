@@ -111,24 +111,8 @@ public sealed class JsonTemplateStore : ITemplateStore
         var temporaryPath = path + $".{Guid.NewGuid():N}.tmp";
         try
         {
-            var directory = Path.GetDirectoryName(path)!;
-            if (OperatingSystem.IsWindows())
-            {
-                Directory.CreateDirectory(directory);
-            }
-            else
-            {
-                Directory.CreateDirectory(directory,
-                    UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-            }
-
-            var options = new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write };
-            if (!OperatingSystem.IsWindows())
-            {
-                // New files are readable and writable only by the current user on Unix.
-                options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
-            }
-            using (var stream = new FileStream(temporaryPath, options))
+            JsonLiveDeviceRecentStore.CreatePrivateDirectory(Path.GetDirectoryName(path)!);
+            using (var stream = JsonLiveDeviceRecentStore.OpenPrivateWriteFile(temporaryPath, FileMode.CreateNew, FileAccess.Write))
             {
                 JsonSerializer.Serialize(stream, new TemplateFile(CurrentVersion, [.. templates]), JsonOptions);
                 stream.Flush(flushToDisk: true);
