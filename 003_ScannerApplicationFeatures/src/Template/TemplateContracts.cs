@@ -3,6 +3,9 @@ namespace Scanner.Application.Features.Template;
 public sealed record OfflinePreviewHistoryEntry(
     DateTimeOffset HappenedAt, string? TemplateId, int ItemCount, string Action, string Result)
 {
+    /// <summary>The template's current name, filled in by the page; the id where it was deleted.</summary>
+    public string? TemplateName { get; init; }
+
     /// <summary>
     /// Result is matched by exact string; unmatched or null values show the unknown-preview label,
     /// never an error.

@@ -138,7 +138,7 @@ public sealed class TemplateWorkspace
 
     public IReadOnlyList<TemplateDifference> BuildPreviewDiff(TemplateDefinition template)
         => template.Targets.Select(x => new TemplateDifference(x.Name, x.EntryKey, x.TargetValue, "未知",
-            "Unknown · 尚无设备读取证据")).ToArray();
+            WorkspaceText.Get("Unknown · 尚无设备读取证据"))).ToArray();
 
     public async Task<TemplateApplyReport> SimulateApplyAsync(
         TemplateDefinition template, bool failSecond, Action<TemplateApplyReport> progress,

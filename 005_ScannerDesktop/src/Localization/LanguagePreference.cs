@@ -80,7 +80,7 @@ public sealed class LanguagePreference : ObservableObject
             {
                 // On failure the previous selection is restored through SetProperty, so the setter
                 // is not triggered and no new save starts.
-                SetProperty(ref _selectedLanguage, previousSelection);
+                SetProperty(ref _selectedLanguage, previousSelection, nameof(SelectedLanguage));
                 Feedback = UiText.Get("无法保存界面语言。请重新选择。");
                 return;
             }

@@ -1,6 +1,7 @@
 using Avalonia.Headless.XUnit;
 using Scanner.Desktop.Composition;
 using Scanner.Desktop.Features.Device;
+using Scanner.Desktop.Localization;
 using Scanner.Desktop.Shell;
 
 namespace Scanner.Tests.Desktop;
@@ -82,5 +83,24 @@ public class DevicePageTests
         devices.DisconnectCommand.Execute(null);
         await Until(() => !devices.IsConnected);
         Assert.Equal(0, devices.SelectedTabIndex);
+    }
+
+    [AvaloniaFact]
+    public async Task AGroupChosenInEnglishListsItsSettings()
+    {
+        UiText.ApplyLanguage(UiText.Languages[1]);
+        try
+        {
+            var devices = await ConnectedAsync();
+            devices.SettingGroup = "Scanning";
+            Assert.Equal(["preview.scan.mode", "preview.scan.interval"], devices.VisibleSettings.Select(item => item.Definition.EntryKey));
+
+            devices.OpenRenameCommand.Execute(null);
+            Assert.Equal("preview.device.name", Assert.Single(devices.VisibleSettings).Definition.EntryKey);
+        }
+        finally
+        {
+            UiText.ApplyLanguage(UiText.Languages[0]);
+        }
     }
 }

@@ -31,4 +31,20 @@ public class LanguageTests
         }
         Assert.Equal("设备", shell.Pages[0].Title);
     }
+
+    [AvaloniaFact]
+    public async Task AFailedSavePutsTheSelectorBack()
+    {
+        UiText.ApplyAtStartup("zh-CN");
+        var preference = new LanguagePreference(_ => throw new IOException("read-only"));
+        var changes = new List<string?>();
+        preference.PropertyChanged += (_, e) => changes.Add(e.PropertyName);
+
+        preference.SelectedLanguage = UiText.Languages[1];
+        await preference.WaitForSaveAsync();
+
+        Assert.Equal(UiText.Languages[0], preference.SelectedLanguage);
+        Assert.Equal(2, changes.Count(name => name == nameof(LanguagePreference.SelectedLanguage)));
+        Assert.Equal(UiText.Languages[0], UiText.Language);
+    }
 }

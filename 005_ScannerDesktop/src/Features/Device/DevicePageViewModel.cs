@@ -349,7 +349,7 @@ public sealed class DevicePageViewModel : ObservableObject, IDisposable {
         OnPropertyChanged(nameof(HasDevices));OnPropertyChanged(nameof(ShowEmptyDevices));OnPropertyChanged(nameof(HasDeviceFilter));OnPropertyChanged(nameof(DiscoveryResultSummary));OnPropertyChanged(nameof(EmptyDeviceTitle));OnPropertyChanged(nameof(EmptyDeviceDescription));
     }
     private void FilterSettings() {
-        VisibleSettings.Clear();foreach(DeviceSettingEditor editor in Settings.Where(item=>(_settingGroup==GroupKeys[0]||item.Definition.Group==_settingGroup)&&$"{item.Label} {item.Description} {item.Definition.EntryKey}".Contains(SettingsSearchQuery.Trim(),StringComparison.OrdinalIgnoreCase)))VisibleSettings.Add(editor);
+        VisibleSettings.Clear();foreach(DeviceSettingEditor editor in Settings.Where(item=>(_settingGroup==GroupKeys[0]||item.Group==SettingGroup)&&$"{item.Label} {item.Description} {item.Definition.EntryKey}".Contains(SettingsSearchQuery.Trim(),StringComparison.OrdinalIgnoreCase)))VisibleSettings.Add(editor);
         OnPropertyChanged(nameof(HasNoMatchingSettings));
     }
     private void PreviewSettings() {

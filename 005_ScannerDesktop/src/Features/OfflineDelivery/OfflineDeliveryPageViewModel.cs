@@ -180,6 +180,7 @@ public sealed class OfflineDeliveryPageViewModel : ObservableObject, IDisposable
         // refresh when the workspace hands back the same template object.
         SelectedTemplate = Templates.FirstOrDefault(x => x.Id == previous) ?? Templates.FirstOrDefault();
         OnPropertyChanged(nameof(NoTemplates));
+        RefreshHistory();
     }
 
     private void RefreshHistory()
@@ -187,7 +188,7 @@ public sealed class OfflineDeliveryPageViewModel : ObservableObject, IDisposable
         History.Clear();
         // Only the first ten entries are shown, taken in the order the workspace lists them.
         foreach (var entry in _workspace.OfflineHistory.Take(10))
-            History.Add(entry);
+            History.Add(entry with { TemplateName = _workspace.Templates.FirstOrDefault(x => x.Id == entry.TemplateId)?.Name ?? entry.TemplateId });
     }
 
     private void ItemChanged(object? sender, PropertyChangedEventArgs e) => Invalidate();
