@@ -20,15 +20,20 @@ public sealed class JsonTemplateStore : ITemplateStore
     };
 
     private readonly string? _filePath;
+    private readonly TemplateDefinition[] _examples;
     private List<TemplateDefinition> _templates = [];
 
     /// <summary>
     /// A null path keeps templates in memory only. A damaged file is left as it is: LoadError says
-    /// so and changes are refused, so the file is never overwritten with data lost.
+    /// so and changes are refused, so the file is never overwritten with data lost. The examples
+    /// file, shipped with the program, is read in the same form; its templates are served before
+    /// the user's own and never written to the user's file.
     /// </summary>
-    public JsonTemplateStore(string? filePath)
+    public JsonTemplateStore(string? filePath, string? examplesPath = null)
     {
         _filePath = string.IsNullOrEmpty(filePath) ? null : Path.GetFullPath(filePath);
+        _examples = examplesPath is not null && File.Exists(examplesPath)
+            ? [.. Read(examplesPath).Where(static item => item.IsExample)] : [];
         if (_filePath is null)
         {
             return;
@@ -36,17 +41,7 @@ public sealed class JsonTemplateStore : ITemplateStore
 
         try
         {
-            var document = JsonSerializer.Deserialize<TemplateFile>(File.ReadAllBytes(_filePath), JsonOptions);
-            // The whole file is rejected if any template fails the template rules or an Id repeats.
-            if (document is null || document.Version != CurrentVersion || document.Templates is null
-                || !document.Templates.All(IsValid)
-                || document.Templates.Select(static item => item.Id).Distinct(StringComparer.Ordinal).Count()
-                    != document.Templates.Length)
-            {
-                throw new JsonException();
-            }
-
-            _templates = [.. document.Templates];
+            _templates = [.. Read(_filePath)];
         }
         catch (FileNotFoundException)
         {
@@ -64,9 +59,24 @@ public sealed class JsonTemplateStore : ITemplateStore
         }
     }
 
+    private static TemplateDefinition[] Read(string path)
+    {
+        var document = JsonSerializer.Deserialize<TemplateFile>(File.ReadAllBytes(path), JsonOptions);
+        // The whole file is rejected if any template fails the template rules or an Id repeats.
+        if (document is null || document.Version != CurrentVersion || document.Templates is null
+            || !document.Templates.All(IsValid)
+            || document.Templates.Select(static item => item.Id).Distinct(StringComparer.Ordinal).Count()
+                != document.Templates.Length)
+        {
+            throw new JsonException();
+        }
+
+        return document.Templates;
+    }
+
     public string? LoadError { get; }
 
-    public IReadOnlyList<TemplateDefinition> GetAll() => [.. _templates];
+    public IReadOnlyList<TemplateDefinition> GetAll() => [.. _examples, .. _templates];
 
     public void Save(TemplateDefinition template) => Update(templates =>
     {

@@ -48,6 +48,13 @@ public static class DesktopComposition
     private static UiLanguageStore LanguageStore() =>
         new(GetDataFilePath("interface-language.txt"));
 
+    /// <summary>
+    /// The user's templates in the given file, served beside the read-only examples shipped next
+    /// to the program.
+    /// </summary>
+    internal static JsonTemplateStore TemplateStore(string? path) =>
+        new(path, Path.Combine(AppContext.BaseDirectory, "ExampleTemplates.json"));
+
     internal static void InitializeLanguage() =>
         UiText.ApplyAtStartup(LanguageStore().Read());
 
@@ -59,7 +66,7 @@ public static class DesktopComposition
         CreateMainWindow(
             deviceGateway: ScannerSdkDeviceGateway.CreateForDesktop(
                 UsbDiscoveryTransport.WindowsSdk),
-            templateStore: new JsonTemplateStore(GetDataFilePath("templates.json")),
+            templateStore: TemplateStore(GetDataFilePath("templates.json")),
             recentDeviceStore: new JsonLiveDeviceRecentStore(GetDataFilePath("recent-devices.json")),
             languagePreference: new LanguagePreference(LanguageStore().SaveAsync),
             showDeveloperTests: showDeveloperTests,

@@ -13,10 +13,11 @@ namespace Scanner.Tests.Desktop;
 public class TemplatePageTests
 {
     private static (MainWindow Window, TemplatePageViewModel Templates) Open(
-        string? storePath = null, Func<CancellationToken, Task<string?>>? pickTemplateJson = null)
+        string? storePath = null, Func<CancellationToken, Task<string?>>? pickTemplateJson = null, bool examples = false)
     {
         var window = DesktopComposition.CreateMainWindow(
-            templateStore: new JsonTemplateStore(storePath), pickTemplateJson: pickTemplateJson);
+            templateStore: examples ? DesktopComposition.TemplateStore(storePath) : new JsonTemplateStore(storePath),
+            pickTemplateJson: pickTemplateJson);
         window.Show();
         var shell = (MainWindowViewModel)window.DataContext!;
         var navigation = window.FindControl<FANavigationView>("NavigationView")!;
@@ -90,5 +91,29 @@ public class TemplatePageTests
         for (var i = 0; i < 100 && (templates.IsApplying || templates.ApplyResults.Count == 0); i++) await Task.Delay(50);
         Assert.StartsWith("模拟成功", templates.ApplyResults[0].Status);
         Assert.StartsWith("模拟失败", templates.ApplyResults[1].Status);
+    }
+
+    [AvaloniaFact]
+    public void ShippedExamplesAreListedSuggestTheirTargetsAndACopyIsTheUsersOwn()
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"templates-{Guid.NewGuid():N}.json");
+        try
+        {
+            var (_, templates) = Open(path, examples: true);
+            templates.FilterIndex = 1;
+            Assert.Equal(3, templates.Templates.Count(t => t.IsExample));
+            templates.CreateCommand.Execute(null);
+            Assert.Equal(templates.Templates.SelectMany(t => t.Targets).Select(t => t.EntryKey).Distinct(),
+                templates.AvailableSuggestedTargets.Select(t => t.EntryKey));
+
+            templates.OpenTemplate(templates.Templates[0]);
+            templates.EditCommand.Execute(null);
+            Assert.EndsWith(" 副本", templates.DraftName);
+            templates.SaveCommand.Execute(null);
+
+            var (_, reloaded) = Open(path, examples: true);
+            Assert.Equal([true, true, true, false], reloaded.Templates.Select(t => t.IsExample));
+        }
+        finally { File.Delete(path); }
     }
 }
