@@ -85,8 +85,8 @@ public sealed class OfflineDeliveryPageViewModel : ObservableObject, IDisposable
         CopyCommand = new AsyncRelayCommand(CopyAsync);
         _workspace.Changed += Refresh;
         _workspace.HistoryChanged += RefreshHistory;
+        // Refresh also rebuilds the history, so the names in it follow the templates.
         Refresh();
-        RefreshHistory();
     }
 
     public TemplateDefinition? SelectedTemplate
