@@ -76,7 +76,9 @@ internal static class UsbHidFingerprint
                 CultureInfo.InvariantCulture, out _))
             return null;
 
-        var sysfsLink = new DirectoryInfo(Path.Combine("/sys/class/hidraw", name, "device"));
+        var classEntry = new DirectoryInfo(Path.Combine("/sys/class/hidraw", name));
+        var classDirectory = classEntry.ResolveLinkTarget(true)?.FullName ?? classEntry.FullName;
+        var sysfsLink = new DirectoryInfo(Path.Combine(classDirectory, "device"));
         var target = sysfsLink.ResolveLinkTarget(true);
         // Walks up from the resolved sysfs device towards the root, looking for the USB interface
         // directory.
