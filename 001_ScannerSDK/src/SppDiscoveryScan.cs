@@ -80,8 +80,9 @@ internal static class SppDiscoveryScan
             var window = waitForWindow ?? Task.Delay;
             var scanWindow = window(timeout, cancellationToken);
             var failure = failed.Task;
+            using var cancelWait = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             var cancellation = cancellationToken.CanBeCanceled
-                ? Task.Delay(Timeout.Infinite, cancellationToken)
+                ? Task.Delay(Timeout.Infinite, cancelWait.Token)
                 : null;
             var first = cancellation is null
                 ? await Task.WhenAny(scanWindow, failure).ConfigureAwait(false)
@@ -91,6 +92,7 @@ internal static class SppDiscoveryScan
             {
                 // Normal completion must consume cancellation's benign
                 // exception and clear its token-registration continuation.
+                cancelWait.Cancel();
                 await cancellation.SuppressCancellation().ConfigureAwait(false);
             }
             // A watcher failure wins over the scan window; the window task is drained first so its

@@ -81,4 +81,33 @@ public sealed class SdkRulesTests
         Assert.Throws<ArgumentOutOfRangeException>(() => DataRule.Suffix(new byte[11]));
         Assert.Throws<ArgumentException>(() => DataRule.Prefix("é"));
     }
+
+    [Fact]
+    public async Task SppDiscoveryReturnsWhenItsWindowEndsUnderALiveToken()
+    {
+        using var cancellation = new CancellationTokenSource();
+        var watcher = new QuietWatcher();
+        var found = await SppDiscoveryScan.DiscoverAsync(watcher, TimeSpan.FromSeconds(1), cancellation.Token,
+            (_, _) =>
+            {
+                watcher.See(new SppDiscoveryObservation("id-1", "NT-1228", "aa:bb:cc:dd:ee:ff"));
+                return Task.CompletedTask;
+            }).WaitAsync(TimeSpan.FromSeconds(10), TestContext.Current.CancellationToken);
+
+        Assert.Equal("ith-spp:AABBCCDDEEFF", Assert.Single(found).DeviceId);
+    }
+
+    private sealed class QuietWatcher : ISppDiscoveryWatcher
+    {
+        public event Action<SppDiscoveryObservation>? Added;
+        public event Action<SppDiscoveryObservation>? Updated { add { } remove { } }
+        public event Action<string>? Removed { add { } remove { } }
+        public event Action<SppDiscoveryWatcherStatus>? Stopped { add { } remove { } }
+        public event Action<Exception>? Error { add { } remove { } }
+        public SppDiscoveryWatcherStatus Status => SppDiscoveryWatcherStatus.Created;
+        public void See(SppDiscoveryObservation item) => Added?.Invoke(item);
+        public void Start() { }
+        public void Stop() { }
+        public void Dispose() { }
+    }
 }
