@@ -8,7 +8,7 @@ namespace Scanner.Desktop.Features.Support;
 /// fixed at compile time, so adding or renaming a model means editing this file and, if it needs
 /// its own picture, adding a matching asset under Assets/ManualModels.
 /// </summary>
-public static class ManualCatalog
+public static partial class ManualCatalog
 {
     public static IReadOnlyList<ManualCatalogGroup> Groups { get; } =
     [
