@@ -20,7 +20,7 @@ public partial class WifiPage : UserControl
     public WifiPage()
     {
         InitializeComponent();
-        // The list templates are built in code (WifiPage.2.axaml.cs), so they are set here.
+        // The list templates are built in code (WifiPage.DataTemplates.cs), so they are set here.
         WifiSources.ItemTemplate = CreateSourceSummaryTemplate();
         WifiSent.ItemTemplate = CreateSendSummaryTemplate();
         WifiRecords.ItemTemplate = CreateReceiveRecordTemplate();
