@@ -139,14 +139,14 @@ internal static class ScannerSdkConfigurationCatalog
                 cancellationToken.ThrowIfCancellationRequested();
                 var entry = item.Entry;
                 // Action entries take their label from the Action kind rather than Setting
-                // and are flagged as boolean-value labels.
-                var booleanValueLabel = entry.Kind == CapabilityEntryKind.Action;
+                // and are flagged as actions.
+                var isAction = entry.Kind == CapabilityEntryKind.Action;
                 // Group, family and section lookups can still miss and return null; later code
                 // handles that with ?. and ?? fallbacks.
                 var groupLabel = LabelFor(CapabilityLabelKind.Group, entry.GroupKey)!;
                 var familyLabel = LabelFor(CapabilityLabelKind.Family, entry.FamilyKey)!;
                 var sectionLabel = LabelFor(CapabilityLabelKind.Section, entry.SectionKey)!;
-                var entryLabel = LabelFor(booleanValueLabel ? CapabilityLabelKind.Action : CapabilityLabelKind.Setting, entry.SemanticKey);
+                var entryLabel = LabelFor(isAction ? CapabilityLabelKind.Action : CapabilityLabelKind.Setting, entry.SemanticKey);
                 // Templates always label by EntryKey; otherwise SemanticKey is used unless it is
                 // blank.
                 var rawEntryLabel = forTemplate || string.IsNullOrWhiteSpace(entry.SemanticKey) ? entry.EntryKey : entry.SemanticKey;
@@ -218,7 +218,7 @@ internal static class ScannerSdkConfigurationCatalog
                         FormatSection(familyTitle, LocalizedText(sectionLabel)),
                         LocalizedText(entryLabel) ?? rawEntryLabel,
                         choiceValues,
-                        booleanValueLabel)
+                        isAction)
                     {
                         GroupTitle = groupTitle,
                         SymbologyGroup = GetSymbologyGroup(entry.GroupKey),

@@ -370,9 +370,9 @@ internal sealed partial class ScannerSdkLiveDeviceGateway(TransportType[] usbDis
                         String.IsNullOrWhiteSpace(resolvedModelKey)
                             ? null
                             : ScannerSdkConfigurationCatalog.TryLoad(_sdk, native, cancellationToken, out localizeConfiguration);
-                    var supportsTriggerScan = GetSupportedQuickActionEntry(native, DeviceQuickAction.TriggerScan)
+                    var supportsTriggerScan = GetSupportedQuickActionEntryKey(native, DeviceQuickAction.TriggerScan)
                         is not null;
-                    var supportsImmediateSleep = GetSupportedQuickActionEntry(native, DeviceQuickAction.Sleep)
+                    var supportsImmediateSleep = GetSupportedQuickActionEntryKey(native, DeviceQuickAction.Sleep)
                         is not null;
                     cancellationToken.ThrowIfCancellationRequested();
                     // The probes above can tolerate errors. This final check makes sure a session
@@ -468,7 +468,7 @@ internal sealed partial class ScannerSdkLiveDeviceGateway(TransportType[] usbDis
             return value.Kind switch
             {
                 CapabilityValueKind.Boolean when value.BooleanValue is { } boolean
-                    => boolean ? "On" : "Off",
+                    => boolean ? ScannerSdkConfigurationCatalog.BooleanOn : ScannerSdkConfigurationCatalog.BooleanOff,
                 CapabilityValueKind.Enum => DecodeEnumOption(entry, value.Bytes),
                 CapabilityValueKind.UInt8 when value.Bytes.Length == 1
                     => value.Bytes[0].ToString(System.Globalization.CultureInfo.InvariantCulture),
@@ -524,8 +524,8 @@ internal sealed partial class ScannerSdkLiveDeviceGateway(TransportType[] usbDis
 
     private static CapabilityValue EncodeConfigurationValue(CapabilityEntry entry, string value) => entry.ValueKind switch
     {
-        CapabilityValueKind.Boolean when value == "Off" => CapabilityValue.FromBoolean(false),
-        CapabilityValueKind.Boolean when value == "On" => CapabilityValue.FromBoolean(true),
+        CapabilityValueKind.Boolean when value == ScannerSdkConfigurationCatalog.BooleanOff => CapabilityValue.FromBoolean(false),
+        CapabilityValueKind.Boolean when value == ScannerSdkConfigurationCatalog.BooleanOn => CapabilityValue.FromBoolean(true),
         CapabilityValueKind.Enum when ScannerSdkConfigurationCatalog.IsEnumOption(entry, value) =>
             CapabilityValue.FromBytes(
                 CapabilityValueKind.Enum,
@@ -650,7 +650,7 @@ internal sealed partial class ScannerSdkLiveDeviceGateway(TransportType[] usbDis
             cancellationToken.ThrowIfCancellationRequested();
             // Support is checked against the current native session right before execution, not
             // against the flags stored on DeviceSession at connect time.
-            var entryKey = GetSupportedQuickActionEntry(GetActiveSession(session), action)
+            var entryKey = GetSupportedQuickActionEntryKey(GetActiveSession(session), action)
                 ?? throw new NotSupportedException(WorkspaceText.Get("当前设备会话不支持此操作。"));
             cancellationToken.ThrowIfCancellationRequested();
             var response = await GetActiveSession(session).ExecuteCapabilityActionAsync(
@@ -670,7 +670,7 @@ internal sealed partial class ScannerSdkLiveDeviceGateway(TransportType[] usbDis
     /// entry is a supported, executable action that needs no value. SDK errors during the check
     /// count as unsupported while the link is still connected.
     /// </summary>
-    private static string? GetSupportedQuickActionEntry(ScannerSession native, DeviceQuickAction action)
+    private static string? GetSupportedQuickActionEntryKey(ScannerSession native, DeviceQuickAction action)
     {
         try
         {
@@ -933,7 +933,7 @@ internal sealed partial class ScannerSdkLiveDeviceGateway(TransportType[] usbDis
     private static DiscoveredDevice CreateDevice(ConnectionTarget target, string? modelKey, bool isDiscovery = false)
     {
         bool hasModelKey = !String.IsNullOrWhiteSpace(modelKey);
-        string resolvedModelKey = hasModelKey ? modelKey! : "未知型号";
+        string resolvedModelKey = hasModelKey ? modelKey! : DeviceModelName.Unknown;
         string deviceModelName = DeviceModelName.ForDisplay(resolvedModelKey);
         if (isDiscovery && !hasModelKey)
         {
@@ -953,7 +953,7 @@ internal sealed partial class ScannerSdkLiveDeviceGateway(TransportType[] usbDis
             deviceModelName = target.Device.Name.Trim();
         }
         var transportLabel = isBluetooth
-            ? "蓝牙 BLE"
+            ? LiveDeviceWorkspace.BluetoothTransport
             : UsbTransportLabel(target.Device.TransportType);
         var modelSource = DeviceModelSource.Unknown;
         if (!isDiscovery && hasModelKey)
@@ -1588,31 +1588,31 @@ internal sealed partial class ScannerSdkLiveDeviceGateway(TransportType[] usbDis
             return Unavailable(WorkspaceText.Get("设置值不在此型号支持的范围内。"));
         }
 
-        var bitmaps = entries.Where(entry => entry.SupportsStaticCode && !entry.RequiresValue).ToArray();
+        var staticCodes = entries.Where(entry => entry.SupportsStaticCode && !entry.RequiresValue).ToArray();
         // An exact static code for the value wins. Without one, a single value-taking template
         // code is used. Two exact codes, or two value-taking codes with no exact code, are
         // ambiguous.
-        var exactBitmaps = bitmaps.Where(entry => entry.Value == value).Take(2).ToArray();
-        var option = entries.Where(entry => entry.SupportsTemplateCode && entry.RequiresValue).Take(2).ToArray();
-        if (exactBitmaps.Length > 1 || (exactBitmaps.Length == 0 && option.Length > 1))
+        var exactStaticCodes = staticCodes.Where(entry => entry.Value == value).Take(2).ToArray();
+        var templateCodes = entries.Where(entry => entry.SupportsTemplateCode && entry.RequiresValue).Take(2).ToArray();
+        if (exactStaticCodes.Length > 1 || (exactStaticCodes.Length == 0 && templateCodes.Length > 1))
         {
             return Unavailable(WorkspaceText.Get("SDK 目录中的设置码无法唯一匹配。"));
         }
-        if (bitmaps.Length == 0 && option.Length == 0)
+        if (staticCodes.Length == 0 && templateCodes.Length == 0)
         {
             return Unavailable(WorkspaceText.Get("SDK 未提供此项的离线设置码。"));
         }
 
-        var selectedBitmap = exactBitmaps.SingleOrDefault();
-        var selectedOption = selectedBitmap is null ? option.SingleOrDefault() : null;
+        var selectedStaticCode = exactStaticCodes.SingleOrDefault();
+        var selectedTemplateCode = selectedStaticCode is null ? templateCodes.SingleOrDefault() : null;
         try
         {
-            var result = selectedBitmap is not null
-                ? _sdk.BuildSettingCode(modelKey, transport, selectedBitmap.CodeKey)
+            var result = selectedStaticCode is not null
+                ? _sdk.BuildSettingCode(modelKey, transport, selectedStaticCode.CodeKey)
                 : _sdk.BuildSettingCode(
                     modelKey,
                     transport,
-                    selectedOption?.CodeKey ?? target.EntryKey,
+                    selectedTemplateCode?.CodeKey ?? target.EntryKey,
                     EncodeConfigurationValue(capability, value).Bytes);
             if (!result.TextBytesComplete || result.TextBytes.Length == 0)
             {
@@ -1624,13 +1624,13 @@ internal sealed partial class ScannerSdkLiveDeviceGateway(TransportType[] usbDis
             }
 
             var payload = StrictUtf8.GetString(result.TextBytes);
-            var matchedEntry = selectedBitmap ?? selectedOption;
+            var matchedEntry = selectedStaticCode ?? selectedTemplateCode;
             if (matchedEntry is null)
             {
                 // When the code was built without a catalog entry, it is accepted only if its
                 // symbology and payload match exactly one static catalog entry. That entry's code
                 // key is then reported.
-                var matches = bitmaps.Where(entry => entry.Symbology == result.Symbology
+                var matches = staticCodes.Where(entry => entry.Symbology == result.Symbology
                     && entry.PayloadText == payload).Take(2).ToArray();
                 if (matches.Length != 1)
                 {

@@ -903,7 +903,7 @@ public sealed partial class LiveDeviceWorkspace
         try
         {
             // The beep is muted first so each read command does not make the device sound an
-            // acknowledgement; the finally block restores the original value.
+            // acknowledgement; the finally block turns it back on.
             if (ackBeepSetting is var (muteEntry, offValue, _))
             {
                 device.ConfigurationFeedbackMessage = null;
@@ -940,35 +940,35 @@ public sealed partial class LiveDeviceWorkspace
         {
             // Runs even after cancellation or failure so the ACK beep is restored; it uses its own
             // 3-second timeout because the operation token may already be cancelled.
-            if (ackBeepSetting is var (restoreEntry, _, originalValue))
+            if (ackBeepSetting is var (restoreEntry, _, onValue))
             {
                 using var restoreTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(3));
                 bool restored = await SetAckBeepAsync(
                     session,
                     restoreEntry,
-                    originalValue,
+                    onValue,
                     WorkspaceText.Get("开启 ACK 蜂鸣音"),
                     restoreTimeout.Token);
                 // Only reported while the same session is still attached; a disconnect that
                 // already cleared the session makes the result moot.
                 if (ReferenceEquals(device.Session, session))
                 {
-                    WorkspaceMessage restoreFailure = WorkspaceText.Message(
+                    WorkspaceMessage restoreMessage = WorkspaceText.Message(
                         restored
                             ? "设备已确认开启 ACK 蜂鸣音。"
                             : "未能确认开启 ACK 蜂鸣音，请在「提示反馈」中重新开启。");
                     if (!restored)
                     {
-                        device.ConfigurationFeedbackMessage = restoreFailure;
+                        device.ConfigurationFeedbackMessage = restoreMessage;
                     }
                     DeviceConfigurationReading? reading = restored
                         ? new DeviceConfigurationReading(
-                            originalValue,
+                            onValue,
                             DeviceConfigurationValueSource.LastSuccessfulWrite,
                             DateTimeOffset.UtcNow)
                         : null;
                     report(restoreEntry, new DeviceConfigurationResult(
-                        restoreFailure,
+                        restoreMessage,
                         reading,
                         !restored));
                 }

@@ -29,29 +29,29 @@ public sealed class SupportWorkspace(IRuntimeInfoProvider runtime, OperationJour
         var compatibility = SdkPackageVersion is { } version
             ? WorkspaceText.Format($"ScannerSdk：NuGet {version}")
             : WorkspaceText.Get(IsLocalSdkEnabled ? "ScannerSdk：本地源码" : "ScannerSdk：未接入");
-        var summary = text
+        text
             .AppendLine(compatibility)
             .AppendLine(WorkspaceText.Get("数据范围：不包含接收正文、网络凭据、设备唯一标识或真实设备日志。"));
         if (includeOperations)
         {
-            summary.AppendLine().AppendLine(WorkspaceText.Get("最近操作摘要（最多 20 条，默认脱敏）："));
+            text.AppendLine().AppendLine(WorkspaceText.Get("最近操作摘要（最多 20 条，默认脱敏）："));
             // Caps the listed operations at the first 20 journal entries, in the order the journal
             // yields them.
             foreach (var entry in journal.Entries.Take(20))
             {
-                summary.AppendLine($"{entry.TimeLabel} | {WorkspaceText.Get(entry.Area)} | {WorkspaceText.Get(entry.Action)} | {WorkspaceText.Get(entry.Outcome)}");
+                text.AppendLine($"{entry.TimeLabel} | {WorkspaceText.Get(entry.Area)} | {WorkspaceText.Get(entry.Action)} | {WorkspaceText.Get(entry.Outcome)}");
             }
             // An empty journal still gets an explicit line so the section is never left blank.
             if (journal.Count == 0)
             {
-                summary.AppendLine(WorkspaceText.Get("当前会话没有操作记录。"));
+                text.AppendLine(WorkspaceText.Get("当前会话没有操作记录。"));
             }
         }
         else
         {
-            summary.AppendLine(WorkspaceText.Get("操作摘要：未选择。"));
+            text.AppendLine(WorkspaceText.Get("操作摘要：未选择。"));
         }
-        summary.AppendLine().AppendLine(WorkspaceText.Get("SDK 原始日志：未采集。"));
-        return summary.ToString();
+        text.AppendLine().AppendLine(WorkspaceText.Get("SDK 原始日志：未采集。"));
+        return text.ToString();
     }
 }

@@ -23,7 +23,7 @@ public static class OfflineDeliveryRules
  // sorting would still succeed.
  if(items.Select(x=>x.Order).Distinct().Count()!=items.Count)errors.Add("步骤序号不能重复。");
  if(items.Select(x=>x.Target.EntryKey).Distinct(StringComparer.Ordinal).Count()!=items.Count)errors.Add("设置目标不可重复。");
- foreach(var i in items){var reason=TemplateRules.ValidateTarget(i.Target);if(reason!=null)errors.Add(i.Target.Name+": "+reason);}
+ foreach(var item in items){var reason=TemplateRules.ValidateTarget(item.Target);if(reason!=null)errors.Add(item.Target.Name+": "+reason);}
  // Items are returned sorted by Order, e.g. orders 3,1,2 become 1,2,3; title and scope are trimmed
  // only after validation.
  return new(title.Trim(),targetScope.Trim(),copies,items.OrderBy(x=>x.Order).ToArray(),errors);}

@@ -47,7 +47,7 @@ public sealed class SettingCodeExportWriter : ISettingCodeExportWriter
         var temporary = Path.Combine(
             Path.GetDirectoryName(target) ?? throw new ArgumentException(WorkspaceText.Get("无法确定导出目录。"), nameof(path)),
             $".scanner-setting-codes-{Guid.NewGuid():N}.tmp");
-        var completed = false;
+        var temporaryCreated = false;
         try
         {
             cancellationToken.ThrowIfCancellationRequested();
@@ -75,7 +75,7 @@ public sealed class SettingCodeExportWriter : ISettingCodeExportWriter
                 // The temporary file now exists, so from here until the move succeeds the finally
                 // block must delete it. Any failure or cancellation while writing leaves no stray
                 // .tmp file beside the target.
-                completed = true;
+                temporaryCreated = true;
                 if (format == SettingCodeExportFormat.Pdf)
                 {
                     WritePdf(output, header, rows, text, cancellationToken);
@@ -93,11 +93,11 @@ public sealed class SettingCodeExportWriter : ISettingCodeExportWriter
             File.Move(temporary, target, overwrite: true);
             // After the move the temporary name no longer exists, so clearing the flag stops the
             // finally block from deleting anything.
-            completed = false;
+            temporaryCreated = false;
         }
         finally
         {
-            if (completed)
+            if (temporaryCreated)
             {
                 try { File.Delete(temporary); }
                 catch (IOException) { }
@@ -205,8 +205,8 @@ public sealed class SettingCodeExportWriter : ISettingCodeExportWriter
         // A PDF point is 1/72 inch, so the pixel scale times 72 gives dots per inch, and dividing
         // by 0.0254 converts that to pixels per metre. For example, a scale of 2 gives 144 per
         // inch, which rounds to 5669 per metre.
-        var dpi = (int)Math.Round(pixelScale * 72 / 0.0254);
-        StreamingPngWriter.Write(stream, width, totalHeight, dpi, writeBand =>
+        var pixelsPerMetre = (int)Math.Round(pixelScale * 72 / 0.0254);
+        StreamingPngWriter.Write(stream, width, totalHeight, pixelsPerMetre, writeBand =>
         {
             DrawBand(headerHeight, canvas => DrawHeader(canvas, header, text));
             foreach (var row in rows)
