@@ -33,7 +33,7 @@ public sealed class ScannerException : Exception
     {
         // Maps 0 to 13 and -1 to fixed names; any other code, e.g. 14 or -2, becomes UnknownError
         // rather than throwing.
-        var name = code switch
+        return code switch
         {
             0 => "Ok",
 
@@ -67,8 +67,6 @@ public sealed class ScannerException : Exception
 
             _ => "UnknownError"
         };
-
-        return name;
     }
 
     private static string BuildMessage(int code, string operation, string errorName, string errorMessage)

@@ -259,9 +259,9 @@ sealed class BluetoothTransportRuntime {
             foreach (var candidate in await backend.DiscoverAsync(transport, options.DiscoveryTimeout,
                          token).ConfigureAwait(false)) {
                 token.ThrowIfCancellationRequested();
-                if (BleDiscoveryProfiles.Resolve(candidate.Services, candidate.Name, model) is { } profile) {
+                if (BleDiscoveryProfiles.Resolve(candidate.Services, candidate.Name, model) is { } match) {
                     sdk.OnPlatformDiscovery(candidate.DeviceId, candidate.Name, candidate.Transport,
-                        profile.Item1, profile.Item2);
+                        match.ModelId, match.MatchReason);
                 }
             }
         } catch (OperationCanceledException) when (token.IsCancellationRequested) {

@@ -753,8 +753,8 @@ public sealed class ScannerSdk : IDisposable
             var result = nativeLifecycle.StopDiscovery();
             switch (result)
             {
-                case (int)ScannerError.Success:
-                case (int)ScannerError.KeyNotFound:
+                case ScannerError.Success:
+                case ScannerError.KeyNotFound:
                     break;
                 default:
                     NativeMapper.Check(result, "stopDiscovery");
@@ -1106,7 +1106,7 @@ public sealed class ScannerSdk : IDisposable
         }
 
         var profile = NativeStructs.DeviceModelProfile();
-        return NativeMethods.nsdk_device_model_get_profile(modelKey, ref profile) == 0
+        return NativeMethods.nsdk_device_model_get_profile(modelKey, ref profile) == ScannerError.Success
             ? NativeMapper.ToManaged(profile)
             : null;
     }
@@ -1199,7 +1199,7 @@ public sealed class ScannerSdk : IDisposable
 
         var label = NativeStructs.CapabilityLabel();
         var result = NativeMethods.nsdk_capability_label_find_by_key(kind, ownerKey, key, ref label);
-        if (result == (int)ScannerError.KeyNotFound)
+        if (result == ScannerError.KeyNotFound)
         {
             return null;
         }
@@ -1241,7 +1241,7 @@ public sealed class ScannerSdk : IDisposable
         }
         var entry = NativeStructs.CapabilityEntry();
         var result = NativeMethods.nsdk_capability_entry_find_by_key(modelKey, transport, entryKey, ref entry);
-        if (result == (int)ScannerError.KeyNotFound)
+        if (result == ScannerError.KeyNotFound)
         {
             return null;
         }
@@ -1285,7 +1285,7 @@ public sealed class ScannerSdk : IDisposable
             entryKey,
             ref entry
         );
-        if (result == (int)ScannerError.KeyNotFound)
+        if (result == ScannerError.KeyNotFound)
         {
             return null;
         }
@@ -1333,7 +1333,7 @@ public sealed class ScannerSdk : IDisposable
         );
         // OptionCount is tested before the status; on KeyNotFound the struct keeps its default
         // value, so either condition yields an empty list.
-        if (entryResult == (int)ScannerError.KeyNotFound || entry.OptionCount == 0)
+        if (entryResult == ScannerError.KeyNotFound || entry.OptionCount == 0)
         {
             return Array.Empty<CapabilityOption>();
         }

@@ -158,11 +158,11 @@ public sealed class ScannerSession
             EnsureReady(nameof(InitializeAsync));
             var nativeInfo = NativeStructs.ScannerInfo();
             var nativeBattery = NativeStructs.BatteryInfo();
-            NativeMapper.Check(NativeMethods.nsdk_session_initialize(Handle, ref nativeInfo, ref nativeBattery, out var capabilityRefreshed), "initialize");
+            NativeMapper.Check(NativeMethods.nsdk_session_initialize(Handle, ref nativeInfo, ref nativeBattery, out var modelConfigApplied), "initialize");
             return new SessionInitializationResult(
                 NativeMapper.ToManaged(nativeInfo),
                 NativeMapper.ToManaged(nativeBattery),
-                capabilityRefreshed != 0);
+                modelConfigApplied != 0);
         }, cancellationToken);
 
     public ScannerInfo GetCachedInfo()

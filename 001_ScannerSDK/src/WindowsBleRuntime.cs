@@ -321,10 +321,9 @@ internal static class WindowsBleRuntime
 
     private static DiscoveryFailure BuildStartFailure(Exception exception)
     {
-        var code = DiscoveryFailureCode.BleUnfilteredScanFailed;
         return new DiscoveryFailure(
             TransportType.BleGatt,
-            code,
+            DiscoveryFailureCode.BleUnfilteredScanFailed,
             $"Windows BLE discovery could not start: {DescribeException(exception)}",
             PlatformErrorCode: exception.HResult != 0 ? exception.HResult : null);
     }

@@ -323,7 +323,7 @@ typedef struct {
     char ble_name[32];
     u32 scan_counter;
 } Unit;
-typedef struct { u8 a[32], b[32]; u32 na, nb; int set; } Rule;
+typedef struct { u8 primary[32], secondary[32]; u32 primary_len, secondary_len; int set; } Rule;
 typedef struct Session {
     u64 handle;
     int unit, model, transport, state, asleep, model_config_applied;
@@ -1428,13 +1428,13 @@ API int nsdk_session_write_capability_value(u64 handle, const WriteRequest *requ
 static void apply_rules(const Session *s, char *text, size_t cap) {
     char out[160];
     const Rule *r = s->rules;
-    if (r[7].set && r[7].na) {   /* Replace every occurrence of a with b */
+    if (r[7].set && r[7].primary_len) {   /* Replace every occurrence of primary with secondary */
         size_t n = 0;
-        for (const char *p = text; *p && n + r[7].nb < sizeof out - 1;) {
-            if (strncmp(p, (const char *)r[7].a, r[7].na) == 0) {
-                memcpy(out + n, r[7].b, r[7].nb);
-                n += r[7].nb;
-                p += r[7].na;
+        for (const char *p = text; *p && n + r[7].secondary_len < sizeof out - 1;) {
+            if (strncmp(p, (const char *)r[7].primary, r[7].primary_len) == 0) {
+                memcpy(out + n, r[7].secondary, r[7].secondary_len);
+                n += r[7].secondary_len;
+                p += r[7].primary_len;
             } else {
                 out[n++] = *p++;
             }
@@ -1443,14 +1443,14 @@ static void apply_rules(const Session *s, char *text, size_t cap) {
         put(text, cap, out);
     }
     size_t len = strlen(text);
-    if (r[5].set) for (size_t i = 0; i < r[5].a[0] && i < len; i++) text[i] = '*';               /* HideStart */
-    if (r[4].set) for (size_t i = r[4].a[0] ? r[4].a[0] - 1u : 0, k = 0; k < r[4].b[0] && i < len; i++, k++)
+    if (r[5].set) for (size_t i = 0; i < r[5].primary[0] && i < len; i++) text[i] = '*';               /* HideStart */
+    if (r[4].set) for (size_t i = r[4].primary[0] ? r[4].primary[0] - 1u : 0, k = 0; k < r[4].secondary[0] && i < len; i++, k++)
         text[i] = '*';                                                                            /* HideMiddle */
-    if (r[3].set) for (size_t i = 0; i < r[3].a[0] && i < len; i++) text[len - 1 - i] = '*';     /* HideEnd */
+    if (r[3].set) for (size_t i = 0; i < r[3].primary[0] && i < len; i++) text[len - 1 - i] = '*';     /* HideEnd */
     char prefix[64];
     current_text(s, "setting.Prefix", prefix, sizeof prefix);
-    snprintf(out, sizeof out, "%s%.*s%s%.*s", prefix, r[2].set ? (int)r[2].na : 0, (const char *)r[2].a, text,
-             r[1].set ? (int)r[1].na : 0, (const char *)r[1].a);
+    snprintf(out, sizeof out, "%s%.*s%s%.*s", prefix, r[2].set ? (int)r[2].primary_len : 0, (const char *)r[2].primary, text,
+             r[1].set ? (int)r[1].primary_len : 0, (const char *)r[1].primary);
     put(text, cap, out);
 }
 /* Decodes the next barcode of the unit: EAN-13, Code 128 and QR in turn, skipping disabled ones. */
@@ -1607,10 +1607,10 @@ API int nsdk_session_apply_data_rule(u64 handle, int kind, const u8 *primary, u3
     int rc = lock_session(handle, &s);
     if (rc != OK) return rc;
     Rule *r = &s->rules[kind];
-    memcpy(r->a, primary, primary_size);
-    memcpy(r->b, secondary, secondary_size);
-    r->na = primary_size;
-    r->nb = secondary_size;
+    memcpy(r->primary, primary, primary_size);
+    memcpy(r->secondary, secondary, secondary_size);
+    r->primary_len = primary_size;
+    r->secondary_len = secondary_size;
     r->set = primary_size > 0;
     reply(response, 1, "OK");
     pthread_mutex_unlock(&g_lock);

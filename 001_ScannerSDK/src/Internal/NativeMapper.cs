@@ -26,7 +26,7 @@ internal static class NativeMapper
     /// </summary>
     public static void Check(int code, string operation)
     {
-        if (code == 0)
+        if (code == ScannerError.Success)
         {
             return;
         }
