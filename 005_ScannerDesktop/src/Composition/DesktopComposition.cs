@@ -244,7 +244,7 @@ public static class DesktopComposition
                 receive.Dispose();
                 wifi.Dispose();
             },
-            () => active(),
+            () => DescribeActiveWork(),
             liveDevices);
         // Closing waits for any pending language save first. In live mode, receiving is disposed
         // before the devices are closed.
@@ -262,7 +262,7 @@ public static class DesktopComposition
 
         // Lists everything that would be lost or interrupted by closing. Returns null when there
         // is nothing, otherwise one localized sentence joined with the localized separator.
-        string? active()
+        string? DescribeActiveWork()
         {
             var activeWork = new List<string>();
             if (liveDevices is not null && (liveDevices.ActiveSessionCount > 0 || liveDevices.IsBusy))

@@ -31,8 +31,7 @@ internal static class DesktopWorkspaceActions
             // Resolved per call rather than captured once, so dialogs always attach to whichever
             // window is current when the action runs.
             var top = getWindow() ?? throw new InvalidOperationException(UiText.Get("当前窗口不可用。"));
-            var provider = top.StorageProvider;
-            var file = await provider.SaveFilePickerAsync(new FilePickerSaveOptions
+            var file = await top.StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
             {
                 Title = UiText.Get("保存导出文件"), SuggestedFileName = name, ShowOverwritePrompt = true
             });
@@ -160,7 +159,7 @@ internal static class DesktopWorkspaceActions
 
         // Read without allocating the whole file;
         // one extra character is enough to reject oversized templates.
-        var remaining = 1_000_001;
+        var remaining = TemplateWorkspace.MaxImportJsonLength + 1;
         while (remaining > 0)
         {
             // Each read asks for at most the remaining budget, e.g. with 1,000 chars left only

@@ -174,7 +174,7 @@ public partial class MainWindow : FAAppWindow
                 await closeAsync();
             }
         }
-        catch (Exception exception)
+        catch (Exception)
         {
             Trace.TraceWarning(UiText.Get("ScannerSdk 会话关闭未确认。"));
         }

@@ -128,17 +128,17 @@ public partial class DataReceivePage : UserControl
         kind.Classes.Add("secondary");
         grid.Children.Add(kind);
 
-        // A monospace font gives every row's value the same character width within its 66-wide
+        // A monospace font gives every row's time the same character width within its 66-wide
         // column.
-        var value = new TextBlock
+        var time = new TextBlock
         {
             FontFamily = new FontFamily("monospace"),
             FontSize = 12,
             VerticalAlignment = VerticalAlignment.Center
         };
-        Grid.SetColumn(value, 3);
-        value.Bind(TextBlock.TextProperty, new Binding("TimeLabel"));
-        grid.Children.Add(value);
+        Grid.SetColumn(time, 3);
+        time.Bind(TextBlock.TextProperty, new Binding("TimeLabel"));
+        grid.Children.Add(time);
 
         return grid;
     });

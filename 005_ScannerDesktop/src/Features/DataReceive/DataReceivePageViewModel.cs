@@ -492,9 +492,9 @@ namespace Scanner.Desktop.Features.DataReceive
                 var record = SelectedRecord;
                 if (record is null)
                     return "";
-                var transport = RecordSourceLabel(record);
+                var source = RecordSourceLabel(record);
                 if (!string.IsNullOrEmpty(record.Transport))
-                    transport += " · " + UiText.Get(record.Transport);
+                    source += " · " + UiText.Get(record.Transport);
                 var byteText = record.PayloadByteCount is null
                     ? UiText.Format($"正文 {record.ByteCount} UTF-8 字节")
                     : UiText.Format($"载荷 {record.ByteCount} 字节");
@@ -507,7 +507,7 @@ namespace Scanner.Desktop.Features.DataReceive
                 var origin = record.IsPreview
                     ? "\n" + UiText.Get(record.OriginLabel)
                     : "";
-                return $"{transport}\n{record.ReceivedAt.ToLocalTime():yyyy-MM-dd HH:mm:ss}\n{UiText.Get(record.Channel)} · {byteText}{barcode}{session}{origin}";
+                return $"{source}\n{record.ReceivedAt.ToLocalTime():yyyy-MM-dd HH:mm:ss}\n{UiText.Get(record.Channel)} · {byteText}{barcode}{session}{origin}";
             }
         }
 

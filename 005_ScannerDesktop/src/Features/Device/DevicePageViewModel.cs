@@ -59,9 +59,9 @@ public sealed class DevicePageViewModel : ObservableObject, IDisposable {
         DiscoverCommand=new AsyncRelayCommand(workspace.DiscoverAsync);
         // The failure flag is read and cleared before the await, so it applies to this one attempt
         // only. A later click never inherits it, even if this connect is still running.
-        ConnectCommand=new AsyncRelayCommand(async()=>{bool f=SimulateFailure;SimulateFailure=false;await workspace.ConnectAsync(SelectedDevice,f);});
-        ManualConnectCommand=new AsyncRelayCommand(async()=>{bool f=SimulateFailure;SimulateFailure=false;await workspace.ConnectManualExampleAsync(SelectedManualDevice,f);});
-        ReconnectCommand=new AsyncRelayCommand(async()=>{bool f=SimulateFailure;SimulateFailure=false;await workspace.ReconnectAsync(SelectedRecentDevice,f);});
+        ConnectCommand=new AsyncRelayCommand(async()=>{bool shouldFail=SimulateFailure;SimulateFailure=false;await workspace.ConnectAsync(SelectedDevice,shouldFail);});
+        ManualConnectCommand=new AsyncRelayCommand(async()=>{bool shouldFail=SimulateFailure;SimulateFailure=false;await workspace.ConnectManualExampleAsync(SelectedManualDevice,shouldFail);});
+        ReconnectCommand=new AsyncRelayCommand(async()=>{bool shouldFail=SimulateFailure;SimulateFailure=false;await workspace.ReconnectAsync(SelectedRecentDevice,shouldFail);});
         // The active session's device is never offered for clearing. If only that record exists,
         // the array is empty and RequestRecentRemoval does nothing.
         ClearRecentDevicesCommand=new RelayCommand(()=>RequestRecentRemoval(workspace.RecentDevices.Where(item=>item.Device.Id!=workspace.Session?.Device.Id).ToArray()));
@@ -81,7 +81,7 @@ public sealed class DevicePageViewModel : ObservableObject, IDisposable {
         // The session is captured before waiting. If it changed during the wait, the result
         // belongs to another session and is dropped. The newest record goes first and the list is
         // capped at 50 entries.
-        StartScanTestCommand=new AsyncRelayCommand(async()=>{DeviceSession? session=workspace.Session;DeviceScanTestResult? result=await workspace.WaitForScanTestAsync();if(!ReferenceEquals(workspace.Session,session)){return;}SetTestStatus(workspace.StatusMessageValue);if(result is null){return;}WorkspaceMessage preview=IsPreview?WorkspaceText.FormatMessage($"{result.TextUtf8Bytes} UTF-8 字节 · 结束符 {WorkspaceText.Message(result.EndingLabel)} · 主动注入的演示事件"):WorkspaceText.FormatMessage($"SDK 扫码 · 文本 {result.DeviceTextBytes.Length} 字节 · 原始数据 {result.RawBytes.Length} 字节");ScanTests.Insert(0,new(result.Timestamp.ToLocalTime().ToString("HH:mm:ss"),result.Text,preview));if(ScanTests.Count>50)ScanTests.RemoveAt(50);OnPropertyChanged(nameof(ScanTestCount));});
+        StartScanTestCommand=new AsyncRelayCommand(async()=>{DeviceSession? session=workspace.Session;DeviceScanTestResult? result=await workspace.WaitForScanTestAsync();if(!ReferenceEquals(workspace.Session,session)){return;}SetTestStatus(workspace.StatusMessageValue);if(result is null){return;}WorkspaceMessage detail=IsPreview?WorkspaceText.FormatMessage($"{result.TextUtf8Bytes} UTF-8 字节 · 结束符 {WorkspaceText.Message(result.EndingLabel)} · 主动注入的演示事件"):WorkspaceText.FormatMessage($"SDK 扫码 · 文本 {result.DeviceTextBytes.Length} 字节 · 原始数据 {result.RawBytes.Length} 字节");ScanTests.Insert(0,new(result.Timestamp.ToLocalTime().ToString("HH:mm:ss"),result.Text,detail));if(ScanTests.Count>50)ScanTests.RemoveAt(50);OnPropertyChanged(nameof(ScanTestCount));});
         InjectScanTestCommand=new RelayCommand(()=>SetTestStatus(WorkspaceText.Message(workspace.InjectScanTestSample(TestInput,_testEnding)?"虚构事件已注入，等待演示流程完成。":"请先开始等待，并输入 1–256 个字符的虚构内容。")));
         SimulateScanTimeoutCommand=new RelayCommand(workspace.SimulateScanTestTimeout);
         PrepareActionCommand=new RelayCommand(()=>{if(CanRunAction&&SelectedAction is not null){_preparedAction=SelectedAction.Action;ShowActionConfirmation=true;}});
@@ -239,7 +239,7 @@ public sealed class DevicePageViewModel : ObservableObject, IDisposable {
     /// Changing the step re-raises every property derived from it. Nothing is raised when the value
     /// is unchanged.
     /// </summary>
-    public int GuideStep { get=>_guideStep; private set { if(!SetProperty(ref _guideStep,value)) return; foreach(string n in new[]{nameof(GuideTitle),nameof(GuideBody),nameof(GuideProgress),nameof(CanGuidePrevious),nameof(GuideNextLabel),nameof(ShowGuideModel)}) OnPropertyChanged(n); } }
+    public int GuideStep { get=>_guideStep; private set { if(!SetProperty(ref _guideStep,value)) return; foreach(string name in new[]{nameof(GuideTitle),nameof(GuideBody),nameof(GuideProgress),nameof(CanGuidePrevious),nameof(GuideNextLabel),nameof(ShowGuideModel)}) OnPropertyChanged(name); } }
     /// <summary>
     /// Each of the four steps adds 25, so step 0 shows 25 and step 3 shows 100.
     /// </summary>

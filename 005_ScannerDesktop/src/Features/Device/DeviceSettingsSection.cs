@@ -323,11 +323,11 @@ public sealed class LiveDeviceSettingRow:ObservableObject
   OnPropertyChanged(nameof(Description));
   try
   {
-   var operation=await _workspace.WriteConfigurationAsync(
+   var result=await _workspace.WriteConfigurationAsync(
     _device,_session,Entry,target);
-   // A null operation keeps the previous result.
-   if(operation is not null)
-    _result=operation;
+   // A null result keeps the previous result.
+   if(result is not null)
+    _result=result;
   }finally
   {
    _progress=null;

@@ -51,7 +51,7 @@ public sealed class LiveDeviceConfigurationViewModel : ObservableObject
     public bool HasUngroupedRows => UngroupedRows.Count > 0;
 
     private string CurrentGroup => DeviceConfigurationGroups.Categories[_selectedGroup].Key;
-    private bool IsSymbology => CurrentGroup == "symbology";
+    private bool IsSymbology => CurrentGroup == DeviceConfigurationGroups.SymbologyKey;
     private IEnumerable<LiveDeviceSettingRow> CurrentRows => _rowsByGroup?[CurrentGroup] ?? [];
     /// <summary>
     /// Rows accept edits only while the view is open and no read is queued or running, so a write
@@ -299,7 +299,7 @@ public sealed class LiveDeviceConfigurationViewModel : ObservableObject
         var rowsByGroup = CurrentRows.ToLookup(row => row.Entry.SymbologyGroup);
         foreach (var (group, titleKey) in DeviceConfigurationGroups.SymbologyGroups)
         {
-            // Invalid marks the global settings, already handled as their own section.
+            // Global marks the global settings, already handled as their own section.
             if (group is DeviceSymbologyGroup.Global) continue;
             var title = UiText.Get(titleKey);
             var matchesCategory = title.Contains(query, StringComparison.OrdinalIgnoreCase);

@@ -24,7 +24,7 @@ public sealed partial class LiveDevicePageViewModel : ObservableObject, IDisposa
     private static readonly string[] UsbAndBluetoothTransports =
     [
         .. UsbTransports,
-        "蓝牙 BLE"
+        LiveDeviceWorkspace.BluetoothTransport
     ];
 
     private readonly LiveDeviceWorkspace _workspace;
@@ -981,20 +981,20 @@ public sealed partial class LiveDevicePageViewModel : ObservableObject, IDisposa
 
     private static DeviceDiscoveryModel FormatGuideModel(DeviceDiscoveryModel model)
     {
-        var vendor = model.SeriesKey.Trim();
-        var modelSeries = model.SeriesName.Trim();
+        var seriesKey = model.SeriesKey.Trim();
+        var seriesName = model.SeriesName.Trim();
         // Known series keys get fixed localized names. Otherwise a trailing " series" becomes the
         // localized suffix, so for example "Foo series" becomes "Foo" followed by that suffix.
         // Failing both, the series name is used, or the key if the name is empty.
-        var series = vendor.ToLowerInvariant() switch
+        var series = seriesKey.ToLowerInvariant() switch
         {
             "radar" => UiText.Get("镭达系列"),
             "legacy_z" => UiText.Get("老款 Z 系列"),
             "industrial" => UiText.Get("工业扫描枪"),
             "wx" => UiText.Get("通用无线扫描枪"),
-            _ when modelSeries.EndsWith(" series", StringComparison.OrdinalIgnoreCase)
-                => modelSeries[..^" series".Length] + UiText.Get(" 系列"),
-            _ => modelSeries.Length > 0 ? modelSeries : vendor
+            _ when seriesName.EndsWith(" series", StringComparison.OrdinalIgnoreCase)
+                => seriesName[..^" series".Length] + UiText.Get(" 系列"),
+            _ => seriesName.Length > 0 ? seriesName : seriesKey
         };
         // The compare is against the untrimmed name, so even whitespace-only differences produce a
         // copy.
@@ -1012,7 +1012,7 @@ public sealed partial class LiveDevicePageViewModel : ObservableObject, IDisposa
 
         // The guide's method follows the row's transport: anything that is not Bluetooth BLE opens
         // the USB guide.
-        OpenGuide(row.Transport == "蓝牙 BLE"
+        OpenGuide(row.Transport == LiveDeviceWorkspace.BluetoothTransport
             ? ConnectionMethod.Bluetooth
             : ConnectionMethod.Usb);
         if (GuideCanShowSetup)
@@ -1159,7 +1159,7 @@ public sealed partial class LiveDevicePageViewModel : ObservableObject, IDisposa
         var discovered = _guideSearchSucceeded
             ? _rows.Values
                 .Where(row => row.Device.IsDiscovered
-                              && (row.Transport == "蓝牙 BLE") == IsBluetoothGuide)
+                              && (row.Transport == LiveDeviceWorkspace.BluetoothTransport) == IsBluetoothGuide)
                 .ToArray()
             : [];
         var rows = discovered.Where(PassesDiscoveryPreferences).ToArray();

@@ -8,7 +8,7 @@ namespace Scanner.Desktop.Features.Diagnostics;
 public partial class DiagnosticsPage : UserControl
 {
     /// <summary>
-    /// View only; state and commands come from the bound DiagnosticsViewModel.
+    /// View only; state and commands come from the bound DiagnosticsPageViewModel.
     /// </summary>
     public DiagnosticsPage()
     {

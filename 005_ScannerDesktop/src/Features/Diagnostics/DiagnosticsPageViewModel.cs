@@ -113,9 +113,9 @@ public sealed partial class DiagnosticsPageViewModel : ObservableObject, IDispos
         set { if (!SetProperty(ref _selectedEntry, value)) return; OnPropertyChanged(nameof(SelectedDetails)); OnPropertyChanged(nameof(HasSelection)); }
     }
 
-    public string SelectedDetails => SelectedEntry is not { } e
+    public string SelectedDetails => SelectedEntry is not { } entry
         ? UiText.Get("选择一条记录查看脱敏详情。")
-        : UiText.Format($"{e.Timestamp.ToLocalTime():yyyy-MM-dd HH:mm:ss}\n模块：{UiText.Get(e.Area)}\n操作：{UiText.Get(e.Action)}\n结果：{UiText.Get(e.Outcome)}\n\n{UiText.Get(e.Detail)}\n\n范围：当前会话的应用操作摘要。");
+        : UiText.Format($"{entry.Timestamp.ToLocalTime():yyyy-MM-dd HH:mm:ss}\n模块：{UiText.Get(entry.Area)}\n操作：{UiText.Get(entry.Action)}\n结果：{UiText.Get(entry.Outcome)}\n\n{UiText.Get(entry.Detail)}\n\n范围：当前会话的应用操作摘要。");
 
     public bool IsDetailedDiagnostics => _diagnosticEnd is not null;
 

@@ -105,7 +105,7 @@ namespace Scanner.Desktop.Features.Template
                 Grid.SetColumn(failed, 1);
                 failed.Bind(TextBlock.TextProperty, new TextExtension("生成失败").ProvideValue());
                 // Hidden while the bound value is true, so the failure notice appears only when it
-                // is false. Details at 146 use the same value without negation, so the notice and
+                // is false. The failure details below use the same value without negation, so the notice and
                 // the failure details are never visible at the same time.
                 failed.Bind(Visual.IsVisibleProperty, BindTo(XamlIlHelpers.exd(), negate: true));
                 failed.FontSize = 11;
@@ -152,8 +152,8 @@ namespace Scanner.Desktop.Features.Template
                 metadata.Bind(TextBlock.TextProperty, BindTo(XamlIlHelpers.exg()));
                 metadata.FontSize = 12;
                 metadata.TextWrapping = TextWrapping.Wrap;
-                // Focusable lets the user select and copy the text. Line 145 does the same for the
-                // failure details.
+                // Focusable lets the user select and copy the text. The failure details below do
+                // the same.
                 metadata.Focusable = true;
 
                 var failureDetails = new SelectableTextBlock();
@@ -163,7 +163,7 @@ namespace Scanner.Desktop.Features.Template
                 failureDetails.TextWrapping = TextWrapping.Wrap;
                 failureDetails.Focusable = true;
                 // Shown only while the bound value is true, which is the opposite of the failure
-                // notice at 98.
+                // notice above.
                 failureDetails.Bind(Visual.IsVisibleProperty, BindTo(XamlIlHelpers.exd()));
 
                 button.Flyout = flyout;

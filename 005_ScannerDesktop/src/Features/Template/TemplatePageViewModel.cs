@@ -1321,7 +1321,7 @@ public sealed class TemplatePageViewModel : ObservableObject, IDisposable
     /// Symbology sub-filters apply only when browsing the "symbology" category. A search spans
     /// every category and ignores them.
     /// </summary>
-    public bool ShowSdkSymbologyFilters => !IsSdkParameterSearching && SelectedSdkParameterCategory?.Key == "symbology";
+    public bool ShowSdkSymbologyFilters => !IsSdkParameterSearching && SelectedSdkParameterCategory?.Key == DeviceConfigurationGroups.SymbologyKey;
     public IReadOnlyList<TemplateSymbologyFilter> SdkSymbologyFilters => SymbologyFilters;
 
     public TemplateSymbologyFilter SelectedSdkSymbologyFilter
@@ -1408,11 +1408,11 @@ public sealed class TemplatePageViewModel : ObservableObject, IDisposable
         else if (SelectedSdkParameterCategory is { } selected)
         {
             var categoryEntries = _sdkSettings.Where(entry => entry.DomainKey == selected.Key);
-            if (selected.Key == "symbology")
+            if (selected.Key == DeviceConfigurationGroups.SymbologyKey)
             {
                 var group = SelectedSdkSymbologyFilter.Group;
                 var groupEntries = categoryEntries.Where(entry => entry.SymbologyGroup.GetValueOrDefault() == group);
-                // The "None" symbology group is listed flat, with no collapsible family headers,
+                // The Global symbology group is listed flat, with no collapsible family headers,
                 // unlike every other symbology group.
                 if (group == DeviceSymbologyGroup.Global)
                     // “未知”是真实可写设置的兜底分区：直接列出，保持其它头部不折叠的原有行为。
