@@ -2,8 +2,8 @@
  * Stand-in for the maker's native scanner SDK (libScannerSDKNative.so) and a simulated scanner.
  *
  * The real library and a real scanner cannot be had here. This library exports only the nsdk_*
- * functions that a managed call path of 001_ScannerSDK reaches on Linux, with the struct layouts
- * the managed side marshals (001_ScannerSDK/src/Internal), and behaves as a plain scanner would:
+ * functions that a managed call path of ScannerSDK reaches on Linux, with the struct layouts
+ * the managed side marshals (ScannerSDK/src/Internal), and behaves as a plain scanner would:
  * a small model catalogue (USB and BLE, VID/PID), capability domains, entries, options and
  * labels, values kept per session (and per device when persisted), scans raised through the scan
  * callback, stored records, battery and storage figures, setting codes built from the entry and
