@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using FluentAvalonia.UI.Controls;
@@ -7,17 +8,21 @@ using Scanner.Desktop.Composition;
 using Scanner.Desktop.Features.Template;
 using Scanner.Desktop.Shell;
 using Scanner.Infrastructure.Persistence;
+using Scanner.Infrastructure.ScannerSdk;
 
 namespace Scanner.Tests.Desktop;
 
+[Collection(nameof(Gateway.ScannerSdkCollection))]
 public class TemplatePageTests
 {
     private static (MainWindow Window, TemplatePageViewModel Templates) Open(
-        string? storePath = null, Func<CancellationToken, Task<string?>>? pickTemplateJson = null, bool examples = false)
+        string? storePath = null, Func<CancellationToken, Task<string?>>? pickTemplateJson = null, bool examples = false,
+        bool liveSdk = false)
     {
         var window = DesktopComposition.CreateMainWindow(
             templateStore: examples ? DesktopComposition.TemplateStore(storePath) : new JsonTemplateStore(storePath),
-            pickTemplateJson: pickTemplateJson);
+            pickTemplateJson: pickTemplateJson,
+            deviceGateway: liveSdk ? ScannerSdkDeviceGateway.CreateForDesktop(UsbDiscoveryTransport.WindowsSdk) : null);
         window.Show();
         var shell = (MainWindowViewModel)window.DataContext!;
         var navigation = window.FindControl<FANavigationView>("NavigationView")!;
@@ -115,5 +120,44 @@ public class TemplatePageTests
             Assert.Equal([true, true, true, false], reloaded.Templates.Select(t => t.IsExample));
         }
         finally { File.Delete(path); }
+    }
+
+    [AvaloniaFact]
+    public async Task AnSdkValueOutOfRangeKeepsItsDialogOpenUntilTheValueIsMended()
+    {
+        Environment.SetEnvironmentVariable("SCANNER_SDK_NATIVE_DISCOVERY", "1");
+        var (window, templates) = Open(liveSdk: true);
+        templates.CreateCommand.Execute(null);
+        for (var i = 0; i < 200 && templates.SdkModels.Count == 0; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(25); }
+        templates.DraftModel = templates.SdkModels.First(model => model.DisplayName == "NT-1228BC");
+        for (var i = 0; i < 200 && !templates.CanOpenSdkParameterPicker; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(25); }
+        templates.OpenSdkParameterPickerCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        window.GetVisualDescendants().OfType<Button>()
+            .First(button => button is { Name: "AddTemplateSdkSettingButton", DataContext: TemplateParameterRow { Entry.EntryKey: "setting.SleepTimeout" } })
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        async Task PressAdd()
+        {
+            Button? add = null;
+            for (var i = 0; i < 200 && add is null; i++)
+            {
+                Dispatcher.UIThread.RunJobs();
+                await Task.Delay(25);
+                add = window.GetVisualDescendants().OfType<Button>().FirstOrDefault(button => button.Name == "PrimaryButton");
+            }
+            add!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            for (var i = 0; i < 20; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(25); }
+        }
+
+        templates.PendingSdkValue = "9999";
+        await PressAdd();
+        Assert.Single(window.GetVisualDescendants().OfType<FAContentDialog>());
+        Assert.NotNull(templates.PendingSdkValueError);
+        Assert.Empty(templates.DraftTargets);
+
+        templates.PendingSdkValue = "300";
+        await PressAdd();
+        Assert.Equal("300", Assert.Single(templates.DraftTargets).TargetValue);
     }
 }

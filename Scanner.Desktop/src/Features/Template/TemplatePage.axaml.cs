@@ -564,21 +564,24 @@ public partial class TemplatePage : UserControl
             CloseButtonText = UiText.Get("取消"),
             DefaultButton = FAContentDialogButton.Primary
         };
-        dialog.PrimaryButtonClick += (_, _) =>
+        dialog.PrimaryButtonClick += (_, args) =>
         {
             var validationError = viewModel.PendingSdkValueError;
             if (validationError is not null)
             {
                 // The template is removed so that the validation message replaces the editor
-                // content. The dialog still closes as usual after this.
+                // content. The dialog stays open to show it.
                 dialog.ContentTemplate = null;
                 dialog.Content = validationError;
+                args.Cancel = true;
                 return;
             }
 
-            // If adding fails, the dialog closes without moving focus.
+            // A value that fails validation keeps the dialog open, with the message under the
+            // editor. Any other failure closes it without moving focus.
             if (!viewModel.ConfirmAddSdkSetting())
             {
+                args.Cancel = viewModel.PendingSdkValueError is not null;
                 return;
             }
 
