@@ -18,7 +18,7 @@ namespace Scanner.Tests.Desktop;
 [Collection("ScannerSdkCollection")]
 public sealed class LiveDevicePageTests
 {
-    private static async Task Until(Func<bool> condition)
+    internal static async Task Until(Func<bool> condition)
     {
         for (var i = 0; i < 400 && !condition(); i++)
         {

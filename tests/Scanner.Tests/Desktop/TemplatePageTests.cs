@@ -128,9 +128,9 @@ public class TemplatePageTests
         Environment.SetEnvironmentVariable("SCANNER_SDK_NATIVE_DISCOVERY", "1");
         var (window, templates) = Open(liveSdk: true);
         templates.CreateCommand.Execute(null);
-        for (var i = 0; i < 200 && templates.SdkModels.Count == 0; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(25); }
+        await LiveDevicePageTests.Until(() => templates.SdkModels.Count > 0);
         templates.DraftModel = templates.SdkModels.First(model => model.DisplayName == "NT-1228BC");
-        for (var i = 0; i < 200 && !templates.CanOpenSdkParameterPicker; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(25); }
+        await LiveDevicePageTests.Until(() => templates.CanOpenSdkParameterPicker);
         templates.OpenSdkParameterPickerCommand.Execute(null);
         Dispatcher.UIThread.RunJobs();
         window.GetVisualDescendants().OfType<Button>()
@@ -140,12 +140,8 @@ public class TemplatePageTests
         async Task PressAdd()
         {
             Button? add = null;
-            for (var i = 0; i < 200 && add is null; i++)
-            {
-                Dispatcher.UIThread.RunJobs();
-                await Task.Delay(25);
-                add = window.GetVisualDescendants().OfType<Button>().FirstOrDefault(button => button.Name == "PrimaryButton");
-            }
+            await LiveDevicePageTests.Until(() =>
+                (add = window.GetVisualDescendants().OfType<Button>().FirstOrDefault(button => button.Name == "PrimaryButton")) is not null);
             add!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             for (var i = 0; i < 20; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(25); }
         }
